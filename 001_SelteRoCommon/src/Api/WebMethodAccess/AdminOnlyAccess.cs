@@ -1,0 +1,15 @@
+using DotNetNuke.Entities.Modules;
+using DotNetNuke.Entities.Portals;
+using DotNetNuke.Entities.Tabs;
+using DotNetNuke.Entities.Users;
+
+namespace SelteRo.Common.Api.WebMethodAccess
+{
+    public class AdminOnlyAccess : IWebMethodAccess
+    {
+        public bool HasAccess(PortalSettings portal, UserInfo user, TabInfo tabInfo, ModuleInfo moduleInfo)
+        {
+            return user != null && portal != null && user.IsInRole(portal.AdministratorRoleName);
+        }
+    }
+}
