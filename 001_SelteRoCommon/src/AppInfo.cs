@@ -132,5 +132,12 @@ namespace SelteRo.Common {
             }
         }
         string _masterCacheKey;
+
+        private static readonly AppInfo common = new AppInfo { Name = "SelteRo.Common", MasterCacheKey = "SelteRo.Common.MasterCacheKey" };
+
+        /// <summary>
+        /// The master cache key of what the modules share, such as the credential store.
+        /// </summary>
+        public static string DnnMasterCacheKey => common.MasterCacheKey;
     }
 }

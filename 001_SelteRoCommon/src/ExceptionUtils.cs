@@ -134,7 +134,7 @@ namespace SelteRo.Common
                 }
             }
 
-            context.Log(Logging.eLogLevel.Error, FlattenException(ex));
+            context.Log(ElveZa.Logging.eLogLevel.Error, FlattenException(ex));
 
             if (showToUsers)
             {

@@ -8,6 +8,7 @@ using System.Web.Script.Serialization;
 using System.Net.Http;
 using System.Text;
 using SelteRo.Common.Strings;
+using ElveZa.Lib.Helpers.Json.Converters;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
 using Newtonsoft.Json.Serialization;

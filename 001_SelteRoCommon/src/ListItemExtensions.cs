@@ -1,4 +1,5 @@
 using System;
+using ElveZa.Lists.Models;
 
 namespace SelteRo.Common
 {

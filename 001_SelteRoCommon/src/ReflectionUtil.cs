@@ -146,5 +146,32 @@ namespace SelteRo.Common
             // not ones that could be loaded.
             return AppDomain.CurrentDomain.GetAssemblies().Any(x => x.GetName().Name == assemblyName);
         }
-    }
+    
+
+        /// <summary>
+        /// Sets each public writable property that a key names, ignoring case, to the key's value
+        /// converted to the property's type.
+        /// </summary>
+        public static void FillFromDictionary(this object target, Dictionary<string, object> values)
+        {
+            if (target == null || values == null)
+                return;
+
+            foreach (var property in target.GetType().GetProperties(BindingFlags.Public | BindingFlags.Instance))
+            {
+                var key = values.Keys.FirstOrDefault(k => string.Equals(k, property.Name, StringComparison.OrdinalIgnoreCase));
+                if (key == null || !property.CanWrite || property.GetIndexParameters().Length > 0)
+                    continue;
+
+                var value = values[key];
+                if (value != null && !property.PropertyType.IsInstanceOfType(value))
+                {
+                    value = property.PropertyType == typeof(SettingsDictionary) && value is IDictionary<string, object> dictionary
+                        ? new SettingsDictionary(dictionary)
+                        : ConvertUtils.Cast(value, property.PropertyType, property.PropertyType.GetDefault(), false);
+                }
+                property.SetValue(target, value ?? property.PropertyType.GetDefault(), null);
+            }
+        }
+}
 }

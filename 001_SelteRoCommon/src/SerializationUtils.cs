@@ -7,7 +7,7 @@ using System.Text.RegularExpressions;
 using SelteRo.Common.Actions;
 using Newtonsoft.Json;
 using ElveZa.Lib.Helpers.Types.Extensions;
-using ElveZa.Lib.Orm.Criteria;
+using SelteRo.Common.Criteria;
 using ElveZa.Logging;
 
 namespace SelteRo.Common
@@ -88,7 +88,7 @@ namespace SelteRo.Common
                 // Each value has all tokens applied before comparison, so a template like
                 // "[UserId]" compares against its filled value.
                 crits.Restrictions.Add(
-                    new Eq(crit.Key, context.ApplyAllTokens(crit.Value, null))
+                    new Eq(crit.Key, context.ApplyAllTokens(crit.Value))
                 );
             }
 

@@ -11,6 +11,7 @@ using System.Xml.Schema;
 using System.Xml.Serialization;
 using SelteRo.Common.Actions;
 using SelteRo.Common.Config;
+using ElveZa.Lists.Models;
 
 namespace SelteRo.Common
 {

@@ -23,6 +23,7 @@ using DotNetNuke.Entities.Users;
 using Newtonsoft.Json;
 using SelteRo.Common.Actions;
 using SelteRo.Common.Logging;
+using ElveZa.Logging;
 
 // ReSharper disable InconsistentNaming
 
@@ -664,7 +665,7 @@ namespace SelteRo.Common
             using (var cmd = connection.CreateCommand())
             {
                 cmd.CommandText = "select columnproperty(object_id(" + EncodeSql(tableName) + ")," + EncodeSql(columnName) + ",'IsIdentity')";
-                return ConvertUtils.ToBool(cmd.ExecuteScalar());
+                return ConvertUtils.ToBool(cmd.ExecuteScalar(), false);
             }
         }
 

@@ -10,7 +10,6 @@ namespace SelteRo.Common
     using DotNetNuke.Entities.Users;
     using ElveZa.Ioc;
     using ElveZa.Lib.Helpers.Caching.Services;
-    using ElveZa.Lib.Helpers.IO;
     using ElveZa.Lib.Helpers.Serialization;
 
     public static class XslSimpleTransform
@@ -25,7 +24,7 @@ namespace SelteRo.Common
             var fileDeps = new List<string>();
             // Cached entries depend on the files gathered from the template's folder, so changing
             // a file there rebuilds the transform.
-            FileUtils.FillFileDeps(fileDeps, templateFolder);
+            IO.DirectoryUtils.FillFileDeps(fileDeps, templateFolder);
 
             var cacheDeps = new List<string>();
             if (masterCacheKey != null)
@@ -196,7 +195,7 @@ namespace SelteRo.Common.Upgrade
         public ForVersionAttribute(eForVersion forVersion)
         {
             // Any other enum value leaves Version null.
-            if (forVersion == eForVersion.AnyVersion)
+            if (forVersion == eForVersion.Any)
             {
                 Version = AnyVersion;
             }

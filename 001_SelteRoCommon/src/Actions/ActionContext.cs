@@ -5,7 +5,6 @@ using ElveZa.Ioc;
 using ElveZa.Lists.Models;
 using ElveZa.Lib.Helpers.Json;
 using ElveZa.Lib.Helpers.Caching.Services;
-using ElveZa.Lib.Helpers.Reflection;
 using ElveZa.Lib.Helpers;
 using ElveZa.Licensing;
 using ElveZa.Licensing.Model;

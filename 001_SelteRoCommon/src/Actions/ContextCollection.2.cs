@@ -3,10 +3,9 @@ using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using SelteRo.Common.Actions.Result;
-using ElveZa.Lib.Helpers.Caching.Attributes;
 using ElveZa.Lib.Helpers.Types;
 using ElveZa.Lib.Helpers.Types.Extensions;
-using ElveZa.Lib.Orm.Criteria;
+using SelteRo.Common.Criteria;
 
 namespace SelteRo.Common.Actions
 {

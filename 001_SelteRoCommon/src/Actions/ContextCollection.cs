@@ -1,5 +1,5 @@
 using SelteRo.Common.Actions;
-using ElveZa.Lib.Orm.Criteria;
+using SelteRo.Common.Criteria;
 using System.Collections;
 using System.Collections.Generic;
 using System.Runtime.ConstrainedExecution;

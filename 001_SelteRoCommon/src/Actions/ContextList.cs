@@ -3,8 +3,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using SelteRo.Common.Actions.Result;
-using ElveZa.Lib.Helpers.Caching.Attributes;
-using ElveZa.Lib.Orm.Criteria;
+using SelteRo.Common.Criteria;
 
 namespace SelteRo.Common.Actions
 {

@@ -1,7 +1,6 @@
 using SelteRo.Common.Actions;
 using DotNetNuke.Entities.Modules;
 using ElveZa.Lib.Helpers.Types;
-using ElveZa.Lib.Web.Routing;
 using System;
 using System.Runtime.ExceptionServices;
 

@@ -20,7 +20,7 @@ namespace SelteRo.Common.Actions
 
         protected string _javaScriptCode;
 
-        protected ElveZa.Lib.Helpers.Types.SettingsDictionary ClientContext { get; set; }
+        protected SettingsDictionary ClientContext { get; set; }
 
         protected abstract void PopulateClientContext(ActionContext context);
 
@@ -63,7 +63,7 @@ namespace SelteRo.Common.Actions
 
             // All scripts share one dictionary under CacheKey, keyed by path and ignoring case. A
             // path that is already cached, or a file that doesn't exist, builds no new item.
-            var cacheData = cache.CreateOrUpdateItem(CacheKey,
+            var cacheData = cache.CreateOrUpdateItem<IDictionary<string, string>>(CacheKey,
                                 old =>
                                 {
                                     var item = new CacheItem<IDictionary<string, string>>();

@@ -1,6 +1,5 @@
 using DotNetNuke.Entities.Modules;
 using Newtonsoft.Json;
-using ElveZa.Lib.Helpers.Caching.Attributes;
 using ElveZa.Lib.Helpers.Json;
 using ElveZa.Lib.Helpers.Types;
 using ElveZa.Lib.Helpers.Caching.Services;

@@ -1,7 +1,7 @@
 using SelteRo.Common.Actions.Result;
 using SelteRo.Common.Actions.Result.Cache;
+using SelteRo.Common.TypeEx;
 using DotNetNuke.Entities.Modules;
-using ElveZa.Lib.Helpers.Caching.Attributes;
 using ElveZa.Lib.Helpers.Json;
 using ElveZa.Lib.Helpers.Types;
 using System.Text;

@@ -1,18 +1,14 @@
 using SelteRo.Common.Actions.Response;
 using DotNetNuke.Entities.Modules;
-using DotNetNuke.Web.Client;
 using ElveZa.Ioc;
 using ElveZa.Lib.Helpers.Caching.Services;
 using ElveZa.Lib.Helpers.Types;
 using ElveZa.Lib.Helpers.Types.Extensions;
-using ElveZa.Lib.Web;
 using System;
 using System.Runtime.ExceptionServices;
-using ElveZa.Exceptions;
 using System.Reflection;
 using System.Web;
 using System.Web.UI;
-using ElveZa.Lib.Collections;
 
 namespace SelteRo.Common.Actions
 {

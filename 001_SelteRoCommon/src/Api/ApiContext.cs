@@ -14,13 +14,11 @@ using System.Threading;
 using System.Web;
 using System.Xml;
 using System.Xml.Serialization;
-using SelteRo.Common.Models;
 using DotNetNuke.Entities.Portals;
 using DotNetNuke.Entities.Tabs;
 using DotNetNuke.Entities.Users;
 using DotNetNuke.Security.Permissions;
 using DotNetNuke.Services.Exceptions;
-using ElveZa.Exceptions;
 using DotNetNuke.Common;
 using DotNetNuke.Entities.Modules;
 
@@ -132,7 +130,7 @@ namespace SelteRo.Common.Api
         /// </summary>
         public void Load(AppInfo appInfo, HttpContext context)
         {
-            var portal = context.GetCurrentPortal();
+            var portal = PortalControllerEx.GetCurrentPortal(context);
 
             // The "tabid" query value wins. "_tabid" is only used when "tabid" is missing or
             // cannot be read as a number.
@@ -220,7 +218,7 @@ namespace SelteRo.Common.Api
             // The culture is set first so that parameter casts and serialization use the requested
             // language.
             this.SetLanguage(httpContext);
-            var portal = PortalSettings ?? httpContext.GetCurrentPortal();
+            var portal = PortalSettings ?? PortalControllerEx.GetCurrentPortal(httpContext);
             httpContext.Items["PortalSettings"] = portal;
             var user = UserController.Instance.GetCurrentUserInfo();
             // A missing method name becomes "", which matches no method and ends in the "Invalid

@@ -1,3 +1,4 @@
+using SelteRo.Common.CredentialStore;
 using SelteRo.Common.CredentialStore.ApiResponses;
 using ElveZa.Lib.Helpers.IO;
 using ElveZa.Lib.Helpers.Json;
@@ -8,7 +9,6 @@ using System.IO;
 using System.Linq;
 using System.Web;
 using ElveZa.Lib.Helpers.Types.Extensions;
-using SelteRo.Common.Attributes;
 using ElveZa.Ioc;
 using ElveZa.Connectors.Services;
 using ElveZa.Connectors.Models.Dto;

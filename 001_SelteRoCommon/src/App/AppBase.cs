@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using SelteRo.Common.EventRouting;
 using DotNetNuke.Services.Installer.Packages;
-using SelteRo.Common.Models;
 using PackageController = DotNetNuke.Services.Installer.Packages.PackageController;
 
 namespace SelteRo.Common.App

@@ -126,7 +126,7 @@ namespace SelteRo.Common.CredentialStore
             // selected.
             if(isExpression && !string.IsNullOrWhiteSpace(entry))
             {
-                var processedEntry = (context?.ApplyAllTokens(entry, (ModuleInfo)null, false) ?? entry);
+                var processedEntry = (context?.ApplyAllTokens(entry) ?? entry);
                 if(!Guid.TryParse(processedEntry, out var tmp))
                     throw new Exception("Invalid credential entry id expression. If tokenization is required, it is not supported in this situation.");
 

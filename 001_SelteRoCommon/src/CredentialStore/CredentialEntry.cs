@@ -135,7 +135,7 @@ namespace SelteRo.Common.CredentialStore
             {
                 Item = new object(),
                 Deps = new DNNCacheDependency(new string[] { }, new string[] {AppInfo.DnnMasterCacheKey})
-            }, throwIfNotFound: false);
+            });
             
             const string keyRoot = dnnCacheKey + ".CredentialEntry";
 
@@ -146,7 +146,7 @@ namespace SelteRo.Common.CredentialStore
                 {
                     Item = new Dictionary<string, IList<CredentialEntry>>(),
                     Deps = new DNNCacheDependency(new string[] { }, new[] {dnnCacheKey, "SelteRo.Common.CredentialStore.Group"})
-                }, throwIfNotFound: false);
+                });
             
             var queryKey = BuildCacheKey(orderBy, top, criteria);
             
@@ -168,7 +168,7 @@ namespace SelteRo.Common.CredentialStore
                 cacheItem.Item[queryKey] = items.ToList();
                 cacheItem.Deps = new DNNCacheDependency(new string[] { }, new[] { dnnCacheKey });
                 return cacheItem;
-            }, throwIfNotFound: false);            
+            });            
             
             return items;
         }

@@ -8,7 +8,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
-using static SelteRo.Common.Dnn.PerformanceStatic;
 
 namespace SelteRo.Common.CredentialStore
 {
@@ -54,7 +53,7 @@ namespace SelteRo.Common.CredentialStore
             {
                 Item = new object(),
                 Deps = new DNNCacheDependency(new string[] { }, new string[] { AppInfo.DnnMasterCacheKey })
-            }, throwIfNotFound: false);
+            });
 
             const string keyRoot = dnnCacheKey + ".CredentialType";
 
@@ -63,7 +62,7 @@ namespace SelteRo.Common.CredentialStore
                 {
                     Item = new Dictionary<string, IList<CredentialType>>(),
                     Deps = new DNNCacheDependency(new string[] { }, new[] { dnnCacheKey })
-                }, throwIfNotFound: false);
+                });
 
             var queryKey = BuildCacheKey(orderBy, top, criteria);
 
@@ -85,7 +84,7 @@ namespace SelteRo.Common.CredentialStore
                     cacheItem.AbsoluteExpiration = DateTimeOffset.Now.AddMinutes(1);
                 cacheItem.Deps = new DNNCacheDependency(new string[] { }, new[] { dnnCacheKey });
                 return cacheItem;
-            }, throwIfNotFound: false);
+            });
 
             return items;
         }

@@ -116,7 +116,7 @@ namespace SelteRo.Common.CredentialStore
             {
                 Item = new object(),
                 Deps = new DNNCacheDependency(new string[] { }, new string[] { AppInfo.DnnMasterCacheKey })
-            }, throwIfNotFound: false);
+            });
 
             const string keyRoot = dnnCacheKey + ".EntryData";
 
@@ -125,7 +125,7 @@ namespace SelteRo.Common.CredentialStore
                 {
                     Item = new Dictionary<string, IList<EntryData>>(),
                     Deps = new DNNCacheDependency(new string[] { }, new[] { dnnCacheKey, "SelteRo.Common.CredentialStore.CredentialEntry" })
-                }, throwIfNotFound: false);
+                });
 
             var queryKey = BuildCacheKey(orderBy, top, criteria);
 
@@ -143,7 +143,7 @@ namespace SelteRo.Common.CredentialStore
                 cacheItem.Item[queryKey] = items;
                 cacheItem.Deps = new DNNCacheDependency(new string[] { }, new[] { dnnCacheKey });
                 return cacheItem;
-            }, throwIfNotFound: false);
+            });
 
             return items;
         }

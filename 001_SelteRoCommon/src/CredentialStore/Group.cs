@@ -7,7 +7,6 @@ using DotNetNuke.Services.Cache;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
-using static SelteRo.Common.Dnn.PerformanceStatic;
 
 namespace SelteRo.Common.CredentialStore
 {
@@ -65,7 +64,7 @@ namespace SelteRo.Common.CredentialStore
             {
                 Item = new object(),
                 Deps = new DNNCacheDependency(new string[] { }, new string[] { AppInfo.DnnMasterCacheKey })
-            }, throwIfNotFound: false);
+            });
 
             const string keyRoot = dnnCacheKey + ".Group";
 
@@ -74,7 +73,7 @@ namespace SelteRo.Common.CredentialStore
                 {
                     Item = new Dictionary<string, IList<Group>>(),
                     Deps = new DNNCacheDependency(new string[] { }, new[] { dnnCacheKey, "SelteRo.Common.CredentialStore.CredentialType" })
-                }, throwIfNotFound: false);
+                });
 
             var queryKey = BuildCacheKey(orderBy, top, criteria);
 
@@ -93,7 +92,7 @@ namespace SelteRo.Common.CredentialStore
                 // Writes into the existing dictionary, which readers of this cache key share.
                 cacheItem.Item[queryKey] = items;
                 return cacheItem;
-            }, throwIfNotFound: false);
+            });
 
             return items;
         }

@@ -73,6 +73,7 @@ namespace SelteRo.Common.Dnn
     /// getValue callback on the same thread re-enter the lock for its own key.
     /// </summary>
     private static ConcurrentDictionary<string, ReaderWriterLockSlim> _lockers = new ConcurrentDictionary<string, ReaderWriterLockSlim>();
+    internal static ReaderWriterLockSlim LockerOf(string cacheKey) => _lockers.GetOrAdd(cacheKey, key => new ReaderWriterLockSlim(LockRecursionPolicy.SupportsRecursion));
     #endregion
 
     #region Public Helpers

@@ -20,9 +20,9 @@ namespace SelteRo.Common.Dnn
       try
       {
         Version = Globals.DataBaseVersion;
-        ConnStr = Config.GetConnectionString();
-        DbOwner = Config.GetDataBaseOwner();
-        ObjQualifier = Config.GetObjectQualifer();
+        ConnStr = DotNetNuke.Common.Utilities.Config.GetConnectionString();
+        DbOwner = DotNetNuke.Common.Utilities.Config.GetDataBaseOwner();
+        ObjQualifier = DotNetNuke.Common.Utilities.Config.GetObjectQualifer();
       }
       catch
       { }

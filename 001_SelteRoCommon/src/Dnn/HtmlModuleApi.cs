@@ -1,6 +1,4 @@
-using DotNetNuke.Entities.Content;
 using DotNetNuke.Entities.Modules;
-using DotNetNuke.Services.OutputCache;
 using System;
 using System.Collections.Generic;
 using System.Reflection;

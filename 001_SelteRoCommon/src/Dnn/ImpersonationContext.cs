@@ -9,7 +9,6 @@ using DotNetNuke.Security;
 using DotNetNuke.Security.Roles;
 using DotNetNuke.Services.FileSystem;
 using DotNetNuke.Services.Localization;
-using DotNetNuke.Services.Mail;
 using DotNetNuke.Services.Scheduling;
 using Environment = System.Environment;
 

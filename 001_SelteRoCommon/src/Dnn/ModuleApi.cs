@@ -5,6 +5,7 @@ using DotNetNuke.Framework;
 using DotNetNuke.Security.Permissions;
 using DotNetNuke.Security.Roles;
 using SelteRo.Common.Logging;
+using ElveZa.Logging;
 using System;
 using System.Collections.Generic;
 using System.Linq;

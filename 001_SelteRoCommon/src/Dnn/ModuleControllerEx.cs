@@ -1,6 +1,5 @@
 using System;
 
-using DotNetNuke.Entities.Content;
 using DotNetNuke.Entities.Modules;
 
 using DotNetNuke.Entities.Portals;

@@ -72,7 +72,7 @@ namespace SelteRo.Common.Dnn
 
                 if (perm != null)
                 {
-                    _fnLog(Logging.eLogLevel.Debug, "Found page permission {0}", perm.PermissionName);
+                    _fnLog(ElveZa.Logging.eLogLevel.Debug, "Found page permission {0}", perm.PermissionName);
 
                     // Remove all existing entries for this permission
                     var tabPermToDelete = tab.TabPermissions.Where(x => x != null && x.PermissionID == perm.PermissionID);
@@ -80,7 +80,7 @@ namespace SelteRo.Common.Dnn
                     {
                         foreach (var existingPerm in tabPermToDelete.ToList())
                         {
-                            _fnLog(Logging.eLogLevel.Debug, "Removing permission {0} because it will be readded", existingPerm.PermissionName);
+                            _fnLog(ElveZa.Logging.eLogLevel.Debug, "Removing permission {0} because it will be readded", existingPerm.PermissionName);
                             tab.TabPermissions.Remove(existingPerm);
                         }
                     }
@@ -88,7 +88,7 @@ namespace SelteRo.Common.Dnn
                     // Add new entries
                     foreach (RoleInfo role in RoleControllerEx.GetRoleList(permissions[perm_key], tab.PortalID))
                     {
-                        _fnLog(Logging.eLogLevel.Debug, "Adding permission {0} for role {1}", perm.PermissionName, role.RoleName);
+                        _fnLog(ElveZa.Logging.eLogLevel.Debug, "Adding permission {0} for role {1}", perm.PermissionName, role.RoleName);
                         tab.TabPermissions.Add(new TabPermissionInfo()
                         {
                             TabID = tab.TabID,
@@ -101,7 +101,7 @@ namespace SelteRo.Common.Dnn
 
                     foreach (TabPermissionInfo p in tab.TabPermissions)
                     {
-                        _fnLog(Logging.eLogLevel.Debug, "Final tab permission: permission {0} for role {1}", p.PermissionID, p.RoleID);
+                        _fnLog(ElveZa.Logging.eLogLevel.Debug, "Final tab permission: permission {0} for role {1}", p.PermissionID, p.RoleID);
                     }
                 }
             }

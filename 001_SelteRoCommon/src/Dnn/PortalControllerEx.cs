@@ -14,7 +14,6 @@ using System.Web;
 using System.Web.UI;
 using ElveZa.Lib.Helpers.Caching.Services;
 using ElveZa.Lib.Helpers.Types.Extensions;
-using DotNetNuke.Abstractions.Application;
 using SelteRo.Common.Extensions;
 
 namespace SelteRo.Common.Dnn

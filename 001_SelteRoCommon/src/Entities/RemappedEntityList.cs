@@ -54,8 +54,8 @@ namespace SelteRo.Common.Entities
             var propNames = _Mapping.Select(x => (x.Fields[MappingEntityTargetPropertyName].ValueObj)?.ToString());
 
             Properties = new List<ContextFieldDef>();
-            foreach (var mapping in propNames)
-                Properties.Add(new ContextFieldDef { Name = mapping });
+            foreach (var propName in propNames)
+                Properties.Add(new ContextFieldDef { Name = propName });
 
             // Add custom properties
             foreach (var item in AdditionalProperties.Keys)
@@ -99,7 +99,7 @@ namespace SelteRo.Common.Entities
                         {
                             Id = p.Key,
                             Name = p.Key,
-                            ValueObj = Context.ApplyAllTokens(p.Value, null, false)
+                            ValueObj = Context.ApplyAllTokens(p.Value)
                         };
                     }
                 }

@@ -69,7 +69,7 @@ namespace SelteRo.Common.IO
             // Create the destination directory
             CreateLargeNameDirectoryIfNotExist(destDirName);
             // Get the files in the source directory and copy to the destination directory
-            foreach (FileInfo file in dir.GetFiles())
+            foreach (System.IO.FileInfo file in dir.GetFiles())
             {
                 string temppath = Path.Combine(destDirName, file.Name);
                 CopyLargeNameFile(file, temppath, bOverwrite);
@@ -152,7 +152,7 @@ namespace SelteRo.Common.IO
             }
         }
 
-        public static void CopyLargeNameFile(FileInfo file, string temppath, bool bOverwrite)
+        public static void CopyLargeNameFile(System.IO.FileInfo file, string temppath, bool bOverwrite)
         {
             // A threshold of 250 characters applies here, different from the directory one. The
             // native call takes "fail if exists", the opposite of the overwrite flag.

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using ElveZa.Lists.Models;
 
 namespace SelteRo.Common.ItemDataSources
 {

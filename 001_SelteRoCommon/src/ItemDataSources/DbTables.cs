@@ -7,7 +7,6 @@ using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
 using System.Linq;
-using ElveZa.Lib.Orm.Db.Services;
 
 namespace SelteRo.Common.ItemDataSources
 {
@@ -62,10 +61,7 @@ namespace SelteRo.Common.ItemDataSources
 
             using (
                 var conn = new SqlConnection(
-                    ElveZa.Ioc.RootContainer.ServiceResolver.Invoke()
-                        .Resolve<IDbConnectionResolver>(false)
-                        .Resolve(connectionString, true)
-                        .ConnectionString)
+                    SqlUtil.GetConnectionString(connectionString, true))
                 )
             {
                 var cmd = conn.CreateCommand();

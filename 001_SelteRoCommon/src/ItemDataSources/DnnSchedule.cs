@@ -4,7 +4,6 @@ using SelteRo.Common.Actions;
 using SelteRo.Common.Dnn.Jobs;
 using DotNetNuke.Entities.Portals;
 using ElveZa.Lib.Helpers.Types;
-using ElveZa.Lib.Orm.ActiveTable;
 using ElveZa.Lists.Models;
 
 namespace SelteRo.Common.ItemDataSources

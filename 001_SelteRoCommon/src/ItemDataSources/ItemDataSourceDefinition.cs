@@ -1,11 +1,9 @@
 using SelteRo.Common.Actions;
 using Newtonsoft.Json;
-using ElveZa.Lib.Helpers.Reflection;
 using ElveZa.Lib.Helpers.Types;
 using ElveZa.Lib.Helpers.Types.Extensions;
 using ElveZa.Lists.Models;
 using ElveZa.Lists.Specs;
-using ElveZa.Parameters.Specs;
 using ElveZa.Parameters.Tokenizers;
 using ElveZa.Specs;
 using System;

@@ -25,7 +25,7 @@ namespace SelteRo.Common.ItemDataSources
         /// Items matching the parent id or path, or with no "/" in their path, become this level;
         /// the rest are passed down to build each item's children by its own path and id.
         /// </summary>
-        public List<ListItem> GetTreeStructure(IEnumerable<ListItem> allItems, string parentPath, string parentId)
+        public List<ListItem> GetTreeStructure(IEnumerable<ListItem> allItems, string parentPath = "", string parentId = "")
         {
             List<ListItem> newItems = new List<ListItem>();
 

@@ -14,6 +14,17 @@ namespace SelteRo.Common.ItemDataSources
 {
     public partial class Items : IItemDataSource, IItemDataSourceWithContext, IItemDataSourceSearchable, IListSource
     {
+        public IEnumerable<ListItem> GetData(AppInfo appInfo, PortalSettings portalSettings, ItemDataSourceDefinition dataSourceDefinition, SettingsDictionary settings = null)
+        {
+            return GetData(appInfo, portalSettings, dataSourceDefinition, null, settings);
+        }
+
+        public IEnumerable<ListItem> GetData(AppInfo appInfo, PortalSettings portalSettings, ItemDataSourceDefinition dataSourceDefinition, string searchText, SettingsDictionary settings = null)
+        {
+            var context = new ActionContext { AppInfo = appInfo, PortalSettings = portalSettings };
+            return GetItems(context, settings ?? new SettingsDictionary(), new SettingsDictionary(), searchText);
+        }
+
         public IEnumerable<ListItem> GetData(AppInfo appInfo, ActionContext context, ItemDataSourceDefinition dataSourceDefinition, SettingsDictionary dataSourceParameters, SettingsDictionary containerParameters)
         {
             return GetItems(context, dataSourceParameters, containerParameters);

@@ -2,7 +2,7 @@ using SelteRo.Common.Actions;
 using System.Collections.Generic;
 using System.Linq;
 using ElveZa.Lists.Models;
-using ElveZa.Lib.Helpers.IO.MimeUtils;
+using static SelteRo.Common.IO.FileUtils;
 using ElveZa.Lib.Helpers.Types;
 using DotNetNuke.Entities.Portals;
 

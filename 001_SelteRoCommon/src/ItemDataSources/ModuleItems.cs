@@ -1,7 +1,6 @@
 using SelteRo.Common.Serialization;
 using DotNetNuke.Entities.Modules;
 using DotNetNuke.Entities.Portals;
-using ElveZa.Lib.Helpers.Reflection;
 using ElveZa.Lib.Helpers.Types;
 using ElveZa.Lists.Models;
 using System.Collections.Generic;

@@ -15,33 +15,33 @@ namespace SelteRo.Common.ItemDataSources
     public class PortalFiles : IItemDataSource, IItemDataSourceWithContext, IItemDataSourceSearchable
     {
         ItemDataSourceDefinition DataSourceDefinition { get; set; }
-        ElveZa.Lib.Helpers.Types.SettingsDictionary Settings { get; set; }
+        SettingsDictionary Settings { get; set; }
         AppInfo AppInfo { get; set; }
 
         public IEnumerable<ListItem> GetData(AppInfo appInfo, PortalSettings portalSettings, ItemDataSourceDefinition dataSourceDefinition,
-            ElveZa.Lib.Helpers.Types.SettingsDictionary settings = null)
+            SettingsDictionary settings = null)
         {
             return GetItems(appInfo, portalSettings, dataSourceDefinition, settings, null);
         }
 
-        public IEnumerable<ListItem> GetData(AppInfo appInfo, ActionContext context, ItemDataSourceDefinition dataSourceDefinition, ElveZa.Lib.Helpers.Types.SettingsDictionary dataSourceParameters, ElveZa.Lib.Helpers.Types.SettingsDictionary containerParameters)
+        public IEnumerable<ListItem> GetData(AppInfo appInfo, ActionContext context, ItemDataSourceDefinition dataSourceDefinition, SettingsDictionary dataSourceParameters, SettingsDictionary containerParameters)
         {
             return GetData(appInfo, context.Portal, dataSourceDefinition, dataSourceParameters);
         }
 
         public IEnumerable<ListItem> GetData(AppInfo appInfo, PortalSettings portalSettings,
-            ItemDataSourceDefinition dataSourceDefinition, string searchText, ElveZa.Lib.Helpers.Types.SettingsDictionary settings = null)
+            ItemDataSourceDefinition dataSourceDefinition, string searchText, SettingsDictionary settings = null)
         {
             return GetItems(appInfo, portalSettings, dataSourceDefinition, settings, searchText);
         }
 
-        public IEnumerable<ListItem> GetData(AppInfo appInfo, ActionContext context, ItemDataSourceDefinition dataSourceDefinition, ElveZa.Lib.Helpers.Types.SettingsDictionary dataSourceParameters, ElveZa.Lib.Helpers.Types.SettingsDictionary containerParameters, string searchText)
+        public IEnumerable<ListItem> GetData(AppInfo appInfo, ActionContext context, ItemDataSourceDefinition dataSourceDefinition, SettingsDictionary dataSourceParameters, SettingsDictionary containerParameters, string searchText)
         {
             return GetData(appInfo, context.Portal, dataSourceDefinition, searchText, dataSourceParameters);
         }
 
         private IEnumerable<ListItem> GetItems(AppInfo appInfo, PortalSettings portalSettings, ItemDataSourceDefinition dataSourceDefinition,
-            ElveZa.Lib.Helpers.Types.SettingsDictionary settings, string searchText)
+            SettingsDictionary settings, string searchText)
         {
             DataSourceDefinition = dataSourceDefinition;
             AppInfo = appInfo;

@@ -13,21 +13,21 @@ namespace SelteRo.Common.ItemDataSources
     {
         #region IItemDataSource Members
 
-        public IEnumerable<ListItem> GetData(AppInfo appInfo, PortalSettings portalSettings, ItemDataSourceDefinition dataSourceDefinition, ElveZa.Lib.Helpers.Types.SettingsDictionary settings = null)
+        public IEnumerable<ListItem> GetData(AppInfo appInfo, PortalSettings portalSettings, ItemDataSourceDefinition dataSourceDefinition, SettingsDictionary settings = null)
         {
             return GetFolders(portalSettings, null, null);
         }
 
-        public IEnumerable<ListItem> GetData(AppInfo appInfo, ActionContext context, ItemDataSourceDefinition dataSourceDefinition, ElveZa.Lib.Helpers.Types.SettingsDictionary dataSourceParameters, ElveZa.Lib.Helpers.Types.SettingsDictionary containerParameters)
+        public IEnumerable<ListItem> GetData(AppInfo appInfo, ActionContext context, ItemDataSourceDefinition dataSourceDefinition, SettingsDictionary dataSourceParameters, SettingsDictionary containerParameters)
         {
             return GetData(appInfo, context.Portal, dataSourceDefinition, dataSourceParameters);
         }
-        public IEnumerable<ListItem> GetData(AppInfo appInfo, PortalSettings portalSettings, ItemDataSourceDefinition dataSourceDefinition, string searchText, ElveZa.Lib.Helpers.Types.SettingsDictionary settings = null)
+        public IEnumerable<ListItem> GetData(AppInfo appInfo, PortalSettings portalSettings, ItemDataSourceDefinition dataSourceDefinition, string searchText, SettingsDictionary settings = null)
         {
             return GetFolders(portalSettings, searchText, null);
         }
 
-        public IEnumerable<ListItem> GetData(AppInfo appInfo, ActionContext context, ItemDataSourceDefinition dataSourceDefinition, ElveZa.Lib.Helpers.Types.SettingsDictionary dataSourceParameters, ElveZa.Lib.Helpers.Types.SettingsDictionary containerParameters, string searchText)
+        public IEnumerable<ListItem> GetData(AppInfo appInfo, ActionContext context, ItemDataSourceDefinition dataSourceDefinition, SettingsDictionary dataSourceParameters, SettingsDictionary containerParameters, string searchText)
         {
             return GetFolders(context.Portal, searchText, null);
         }
@@ -36,17 +36,17 @@ namespace SelteRo.Common.ItemDataSources
 
         #region IItemDataSourceWithHierarchy Members
 
-        public override IEnumerable<ListItem> GetDescendents(AppInfo appInfo, PortalSettings portalSettings, ItemDataSourceDefinition dataSourceDefinition, string parentPath, string parentId, ElveZa.Lib.Helpers.Types.SettingsDictionary settings = null)
+        public override IEnumerable<ListItem> GetDescendents(AppInfo appInfo, PortalSettings portalSettings, ItemDataSourceDefinition dataSourceDefinition, string parentPath, string parentId, SettingsDictionary settings = null)
         {
             return GetFolders(portalSettings, null, parentPath);
         }
 
-        public override IEnumerable<ListItem> GetDescendents(AppInfo appInfo, ActionContext context, ItemDataSourceDefinition dataSourceDefinition, ElveZa.Lib.Helpers.Types.SettingsDictionary dataSourceParameters, ElveZa.Lib.Helpers.Types.SettingsDictionary containerParameters, string parentPath, string parentId)
+        public override IEnumerable<ListItem> GetDescendents(AppInfo appInfo, ActionContext context, ItemDataSourceDefinition dataSourceDefinition, SettingsDictionary dataSourceParameters, SettingsDictionary containerParameters, string parentPath, string parentId)
         {
             return GetDescendents(appInfo, context.Portal, dataSourceDefinition, parentPath, parentId, dataSourceParameters);
         }
 
-        public override IEnumerable<ListItem> GetInitiallySelected(AppInfo appInfo, PortalSettings portalSettings, ItemDataSourceDefinition dataSourceDefinition, string initiallySelectedValue, ElveZa.Lib.Helpers.Types.SettingsDictionary settings = null)
+        public override IEnumerable<ListItem> GetInitiallySelected(AppInfo appInfo, PortalSettings portalSettings, ItemDataSourceDefinition dataSourceDefinition, string initiallySelectedValue, SettingsDictionary settings = null)
         {
             var folders = GetFolders(portalSettings, null, null);
             if (initiallySelectedValue.IsNullOrEmpty()) return folders;
@@ -57,7 +57,7 @@ namespace SelteRo.Common.ItemDataSources
             return treeStructure;
         }
 
-        public override IEnumerable<ListItem> GetInitiallySelected(AppInfo appInfo, ActionContext context, ItemDataSourceDefinition dataSourceDefinition, ElveZa.Lib.Helpers.Types.SettingsDictionary dataSourceParameters, ElveZa.Lib.Helpers.Types.SettingsDictionary containerParameters, string initiallySelectedValue)
+        public override IEnumerable<ListItem> GetInitiallySelected(AppInfo appInfo, ActionContext context, ItemDataSourceDefinition dataSourceDefinition, SettingsDictionary dataSourceParameters, SettingsDictionary containerParameters, string initiallySelectedValue)
         {
             return GetInitiallySelected(appInfo, context.Portal, dataSourceDefinition, initiallySelectedValue, dataSourceParameters);
         }

@@ -10,13 +10,13 @@ namespace SelteRo.Common.ItemDataSources
 {
     public class PortalFolders : IItemDataSource, IItemDataSourceWithContext
     {
-        public IEnumerable<ListItem> GetData(AppInfo appInfo, PortalSettings portalSettings, ItemDataSourceDefinition dataSourceDefinition, ElveZa.Lib.Helpers.Types.SettingsDictionary settings = null)
+        public IEnumerable<ListItem> GetData(AppInfo appInfo, PortalSettings portalSettings, ItemDataSourceDefinition dataSourceDefinition, SettingsDictionary settings = null)
         {
             var folders = GetFolders(portalSettings);
             return new List<ListItem> { folders };
         }
 
-        public IEnumerable<ListItem> GetData(AppInfo appInfo, ActionContext context, ItemDataSourceDefinition dataSourceDefinition, ElveZa.Lib.Helpers.Types.SettingsDictionary dataSourceParameters, ElveZa.Lib.Helpers.Types.SettingsDictionary containerParameters)
+        public IEnumerable<ListItem> GetData(AppInfo appInfo, ActionContext context, ItemDataSourceDefinition dataSourceDefinition, SettingsDictionary dataSourceParameters, SettingsDictionary containerParameters)
         {
             return GetData(appInfo, context.Portal, dataSourceDefinition, dataSourceParameters);
         }

@@ -12,7 +12,7 @@ namespace SelteRo.Common.ItemDataSources
     public class PortalHosts : IItemDataSource, IItemDataSourceWithContext
     {
         public IEnumerable<ListItem> GetData(AppInfo appInfo, PortalSettings portalSettings, ItemDataSourceDefinition dataSourceDefinition,
-            ElveZa.Lib.Helpers.Types.SettingsDictionary settings = null)
+            SettingsDictionary settings = null)
         {
             return PortalAliasController.Instance.GetPortalAliases().Values.Cast<DotNetNuke.Abstractions.Portals.IPortalAliasInfo>()
                 .Select(alias => GetHost(alias.HttpAlias))
@@ -31,7 +31,7 @@ namespace SelteRo.Common.ItemDataSources
             return alias.Substring(0, alias.IndexOf('/'));
         }
 
-        public IEnumerable<ListItem> GetData(AppInfo appInfo, ActionContext context, ItemDataSourceDefinition dataSourceDefinition, ElveZa.Lib.Helpers.Types.SettingsDictionary dataSourceParameters, ElveZa.Lib.Helpers.Types.SettingsDictionary containerParameters)
+        public IEnumerable<ListItem> GetData(AppInfo appInfo, ActionContext context, ItemDataSourceDefinition dataSourceDefinition, SettingsDictionary dataSourceParameters, SettingsDictionary containerParameters)
         {
             return GetData(appInfo, context.Portal, dataSourceDefinition, dataSourceParameters);
         }

@@ -7,6 +7,7 @@ namespace SelteRo.Common.ItemDataSources
     using DotNetNuke.Framework;
     using DotNetNuke.Entities.Portals;
     using System;
+    using ElveZa.Lists.Models;
 
     /// <summary>
     /// Lists the portal's roles as selectable items, with Value and Path built from the role id, so

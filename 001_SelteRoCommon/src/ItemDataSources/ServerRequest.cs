@@ -24,7 +24,7 @@ namespace SelteRo.Common.ItemDataSources
         /// Only Url and the custom headers get tokens here; property names get them later, and the
         /// request body gets them when it is built for the chosen method.
         /// </summary>
-        public IEnumerable<ListItem> GetData(AppInfo appInfo, ActionContext context, ItemDataSourceDefinition dataSourceDefinition, ElveZa.Lib.Helpers.Types.SettingsDictionary dataSourceParameters, ElveZa.Lib.Helpers.Types.SettingsDictionary containerParameters)
+        public IEnumerable<ListItem> GetData(AppInfo appInfo, ActionContext context, ItemDataSourceDefinition dataSourceDefinition, SettingsDictionary dataSourceParameters, SettingsDictionary containerParameters)
         {
             var parameters = new RequestParameters()
             {

@@ -1,10 +1,7 @@
 using SelteRo.Common.Actions;
-using ElveZa.DataSources.Contracts;
 using ElveZa.Ioc;
 using ElveZa.Lib.Helpers.Types;
 using ElveZa.Lib.Helpers.Types.Extensions;
-using ElveZa.Lib.Orm.Utils;
-using ElveZa.Lists.Entities;
 using ElveZa.Lists.Models;
 using ElveZa.Lists.Services;
 using ElveZa.Logging.Services;
@@ -14,6 +11,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Data.Common;
 using System.Linq;
+using DotNetNuke.Entities.Portals;
 
 namespace SelteRo.Common.ItemDataSources
 {
@@ -23,6 +21,25 @@ namespace SelteRo.Common.ItemDataSources
     /// </summary>
     public class SqlQuery : ItemDataSourceWithHierarchy, IItemDataSource, IItemDataSourceWithContext, IItemDataSourceSearchable
     {
+        /// <summary>
+        /// Without a context, the settings are the data source's parameters and the portal's
+        /// tokens apply.
+        /// </summary>
+        private static ActionContext PortalContext(AppInfo appInfo, PortalSettings portalSettings)
+            => new ActionContext { AppInfo = appInfo, PortalSettings = portalSettings };
+
+        public IEnumerable<ListItem> GetData(AppInfo appInfo, PortalSettings portalSettings, ItemDataSourceDefinition dataSourceDefinition, SettingsDictionary settings = null)
+            => GetData(appInfo, PortalContext(appInfo, portalSettings), dataSourceDefinition, settings ?? new SettingsDictionary(), new SettingsDictionary());
+
+        public IEnumerable<ListItem> GetData(AppInfo appInfo, PortalSettings portalSettings, ItemDataSourceDefinition dataSourceDefinition, string searchText, SettingsDictionary settings = null)
+            => GetData(appInfo, PortalContext(appInfo, portalSettings), dataSourceDefinition, settings ?? new SettingsDictionary(), new SettingsDictionary(), searchText);
+
+        public override IEnumerable<ListItem> GetDescendents(AppInfo appInfo, PortalSettings portalSettings, ItemDataSourceDefinition dataSourceDefinition, string parentPath, string parentId, SettingsDictionary settings = null)
+            => GetDescendents(appInfo, PortalContext(appInfo, portalSettings), dataSourceDefinition, settings ?? new SettingsDictionary(), new SettingsDictionary(), parentPath, parentId);
+
+        public override IEnumerable<ListItem> GetInitiallySelected(AppInfo appInfo, PortalSettings portalSettings, ItemDataSourceDefinition dataSourceDefinition, string initiallySelectedValue, SettingsDictionary settings = null)
+            => GetInitiallySelected(appInfo, PortalContext(appInfo, portalSettings), dataSourceDefinition, settings ?? new SettingsDictionary(), new SettingsDictionary(), initiallySelectedValue);
+
         public IEnumerable<ListItem> GetData(AppInfo appInfo, ActionContext context, ItemDataSourceDefinition dataSourceDefinition, SettingsDictionary dataSourceParameters, SettingsDictionary containerParameters)
         {
             return GetItems(context, dataSourceParameters, containerParameters, null, null, null);
@@ -85,7 +102,7 @@ namespace SelteRo.Common.ItemDataSources
                 cmd.CommandText = sqlQuery;
                 var queryTimeout = dataSourceParameters.GetValue<string>("QueryTimeout", null);
                 queryTimeout = context.ApplyAllTokens(queryTimeout);
-                cmd.CommandTimeout = SqlUtilTimeout.ParseQueryTimeout(queryTimeout, context);
+                cmd.CommandTimeout = SqlUtil.ParseQueryTimeout(queryTimeout, context);
                 // Every query gets all three parameters. "-1" means no parent, which is the root
                 // level.
                 AddDbParameter(cmd, "@parentId", parentId ?? "-1");

@@ -1,6 +1,4 @@
-using ElveZa.DataSources.Contracts;
 using ElveZa.Lib.Helpers.Types;
-using ElveZa.Lists.Entities;
 using ElveZa.Lists.Models;
 using System;
 using System.Collections.Generic;

@@ -1,4 +1,5 @@
 using System;
+using ElveZa.Lib.Helpers.Json;
 
 namespace SelteRo.Common.Json
 {

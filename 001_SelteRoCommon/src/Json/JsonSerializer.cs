@@ -1,4 +1,5 @@
 using System;
+using ElveZa.Lib.Helpers.Json;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;

@@ -7,14 +7,14 @@ namespace SelteRo.Common.Serialization {
         /// <summary>
         /// Null settings are allowed on all three methods.
         /// </summary>
-        List<ListItem> GetItems(ElveZa.Lib.Helpers.Types.SettingsDictionary settings = null);
+        List<ListItem> GetItems(SettingsDictionary settings = null);
 
-        string Export(List<ListItem> itemsToExport, ElveZa.Lib.Helpers.Types.SettingsDictionary settings = null);
+        string Export(List<ListItem> itemsToExport, SettingsDictionary settings = null);
 
         /// <summary>
         /// replaceExisting decides whether the imported items replace current items or are added
         /// alongside them.
         /// </summary>
-        void Import(string serializedItems, bool replaceExisting, ElveZa.Lib.Helpers.Types.SettingsDictionary settings = null);
+        void Import(string serializedItems, bool replaceExisting, SettingsDictionary settings = null);
     }
 }

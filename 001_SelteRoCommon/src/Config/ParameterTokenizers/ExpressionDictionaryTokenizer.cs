@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using SelteRo.Common.Actions;
 using SelteRo.Common.Logging;
+using ElveZa.Logging;
 
 namespace SelteRo.Common.Config.ParameterTokenizers
 {

@@ -1,5 +1,4 @@
 using SelteRo.Common.Actions;
-using ElveZa.Actions.Models;
 using ElveZa.Lib.Helpers.Types;
 
 namespace SelteRo.Common.CredentialStore.Actions

@@ -1,4 +1,3 @@
-using ElveZa.Exceptions;
 using ElveZa.Lib.Helpers.Types.Extensions;
 using System;
 

@@ -14,7 +14,7 @@ namespace SelteRo.Common.CredentialStore.ApiResponses
             this.canInteract = canInteract;
         }
 
-        public ApiInteractiveErrorResponse(Exception ex, bool canInteract) : base(ex)
+        public ApiInteractiveErrorResponse(Exception ex, bool canInteract = false) : base(ex)
         {
             this.canInteract = canInteract;
         }

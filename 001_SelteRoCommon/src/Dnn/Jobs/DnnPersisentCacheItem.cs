@@ -1,8 +1,6 @@
 using System;
 using DotNetNuke.Entities.Host;
-using ElveZa.Lib.Helpers.Crypt;
-using ElveZa.Lib.Orm.ActiveTable;
-using ElveZa.Lib.Orm.ActiveTable.Attributes;
+using SelteRo.Common.Orm.ActiveTable;
 
 namespace SelteRo.Common.Dnn.Jobs
 {

@@ -1,5 +1,4 @@
-using ElveZa.Lib.Orm.ActiveTable;
-using ElveZa.Lib.Orm.ActiveTable.Attributes;
+using SelteRo.Common.Orm.ActiveTable;
 
 namespace SelteRo.Common.Dnn.Jobs
 {

@@ -1,4 +1,5 @@
 using System;
+using ElveZa.Lib.Helpers.Json;
 using System.Web.Script.Serialization;
 using System.Xml;
 using SelteRo.Common.Dnn;
@@ -73,8 +74,8 @@ namespace SelteRo.Common.Orm.ScaleConfig
             // through the serializer, so they are quoted and escaped.
             return string.Format(
                 "{{\"name\":{0},\"valueObj\":{1},\"inherit\":{2},\"canOverride\":{3}}}",
-                SelteRo.Common.Json.JsonUtil.Serialize(Name),
-                SelteRo.Common.Json.JsonUtil.Serialize(ValueObj),
+                SelteRo.Common.JsonUtil.Serialize(Name),
+                SelteRo.Common.JsonUtil.Serialize(ValueObj),
                 Inherit.ToString().ToLower(),
                 CanOverride.ToString().ToLower());
         }

@@ -115,7 +115,7 @@ namespace SelteRo.XmlAddon
                 }
             }
 
-            content = context.ApplyAllTokens(content, null, false);
+            content = context.ApplyAllTokens(content);
 
             // Revert change
             content = content.Replace('`', '[').Replace('~', ']');

@@ -81,13 +81,13 @@ namespace SelteRo.Common.Orm.ActiveTable.Relations
                     if (parentEntity == null)
                     {
                         var keyValue = parentTable.PrimaryKey.KeyFields[0].Property.GetValue(entityOfType, null);
-                        var propertyName = parentTable.PrimaryKey.KeyFields[0].Property.Name;
+                        var propertyName = parentTable.PrimaryKey.KeyFields[0].ColumnName;
 
                         var del = parentTable.GetType().GetMethod("GetAllByProperty", new[] { typeof(QuerySession), typeof(string), typeof(int?), typeof(IRestriction[]) })
                             .MakeGenericMethod(new[] { entityOfType.GetType() });
 
                         // Arguments are session, no order by, a limit of 1, and an equality on the
-                        // key property.
+                        // key column.
                         var invokeResult = del.Invoke(parentTable, new[]
                             {
                                 session, null, (object)1, new IRestriction[] { new Eq(propertyName, keyValue) }

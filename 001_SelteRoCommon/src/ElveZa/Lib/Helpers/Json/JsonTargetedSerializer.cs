@@ -8,6 +8,7 @@ using System.Threading;
 using System.Web.Script.Serialization;
 using Newtonsoft.Json;
 using ElveZa.Lib.Helpers.Types.Extensions;
+using SelteRo.Common.Json;
 
 namespace ElveZa.Lib.Helpers.Json {
 

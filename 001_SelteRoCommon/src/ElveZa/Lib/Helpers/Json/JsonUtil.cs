@@ -11,6 +11,7 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
 using Newtonsoft.Json.Serialization;
 using ElveZa.Lib.Helpers.Json.Converters;
+using SelteRo.Common;
 
 namespace ElveZa.Lib.Helpers.Json {
 
@@ -181,7 +182,7 @@ namespace ElveZa.Lib.Helpers.Json {
             };
         }
 
-        private static string StripCStyleComments(string input) {
+        internal static string StripCStyleComments(string input) {
             return regexComments.Replace(input, me => {
                 if (me.Value.StartsWith("/*") || me.Value.StartsWith("//")) {
                     // A line comment is replaced by a newline so the line break it consumed is

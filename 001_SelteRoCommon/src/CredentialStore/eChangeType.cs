@@ -1,0 +1,8 @@
+namespace SelteRo.Common.CredentialStore
+{
+    public enum eChangeType
+    {
+        Update,
+        Delete
+    }
+}

@@ -1,0 +1,7 @@
+namespace ElveZa.Tokens.Contracts
+{
+    public interface ITokenizer
+    {
+        string ApplyTokens(string content);
+    }
+}
