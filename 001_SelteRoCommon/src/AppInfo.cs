@@ -133,11 +133,19 @@ namespace SelteRo.Common {
         }
         string _masterCacheKey;
 
-        private static readonly AppInfo common = new AppInfo { Name = "SelteRo.Common", MasterCacheKey = "SelteRo.Common.MasterCacheKey" };
-
         /// <summary>
-        /// The master cache key of what the modules share, such as the credential store.
+        /// The library's own app: the common web service and what the modules share, such as
+        /// the credential store.
         /// </summary>
-        public static string DnnMasterCacheKey => common.MasterCacheKey;
+        public static AppInfo Common { get; } = CreateCommon();
+
+        private static AppInfo CreateCommon()
+        {
+            var common = new AppInfo { Name = "SelteRo.Common", Code = "Common", MasterCacheKey = "SelteRo.Common.MasterCacheKey" };
+            common.BasePath = common.CommonPath;
+            return common;
+        }
+
+        public static string DnnMasterCacheKey => Common.MasterCacheKey;
     }
 }

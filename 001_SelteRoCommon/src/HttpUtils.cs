@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Web;
 
@@ -46,6 +47,25 @@ namespace SelteRo.Common
             context.Response.StatusCode = 404;
             context.Response.End();
         }
+
+        /// <summary>
+        /// Whether the response has sent its headers. Runtimes without
+        /// HttpResponse.HeadersWritten (Mono) report false.
+        /// </summary>
+        public static bool HeadersWritten(HttpResponse response)
+        {
+            try
+            {
+                return ReadHeadersWritten(response);
+            }
+            catch (MissingMemberException)
+            {
+                return false;
+            }
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static bool ReadHeadersWritten(HttpResponse response) => response.HeadersWritten;
 
         public static string MapPah(string url)
         {

@@ -384,7 +384,7 @@ namespace SelteRo.Common.Services
         {
             // Once headers are sent, the status can no longer change, but the JSON body is still
             // written.
-            if (!httpContext.Response.HeadersWritten)
+            if (!HttpUtils.HeadersWritten(httpContext.Response))
             {
                 httpContext.Response.StatusCode = 500;
                 httpContext.Response.StatusDescription = "Internal Server Error";

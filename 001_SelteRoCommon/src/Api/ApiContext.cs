@@ -326,7 +326,7 @@ namespace SelteRo.Common.Api
                 }
                 httpContext.Response.Cache.SetNoStore();
                 // The status code can only be changed while the headers have not been sent.
-                if (!httpContext.Response.HeadersWritten)
+                if (!HttpUtils.HeadersWritten(httpContext.Response))
                 {
                     httpContext.Response.StatusCode = 500;
                     httpContext.Response.StatusDescription = "Internal Server Error";

@@ -53,7 +53,7 @@ namespace SelteRo.Common.Api
         protected override void Execute(HttpContext httpContext)
         {
             var apiContext = new ApiContext();
-            apiContext.Load(null, httpContext);
+            apiContext.Load(AppInfo.Common, httpContext);
 
             apiContext.AddProperty("itemDataSourceDefinition", () => itemDataSourceDefs.GetDefinitions());
 

@@ -1,8 +1,7 @@
 // Stand-in for DNN's DotNetNuke.Services.Exceptions: logged exceptions go to an in-memory event
-// log and to the trace.
+// log.
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using DotNetNuke.Entities.Modules;
 
 namespace DotNetNuke.Services.Exceptions
@@ -49,7 +48,6 @@ namespace DotNetNuke.Services.Exceptions
         {
             lock (log)
                 log.Add(exc);
-            Trace.TraceError(exc?.ToString());
         }
 
         public static void LogException(ModuleLoadException exc) => LogException((Exception) exc);

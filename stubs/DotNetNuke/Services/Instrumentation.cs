@@ -1,8 +1,6 @@
-// Stand-in for DNN's DotNetNuke.Instrumentation: the site log, written to the trace and kept in
-// memory.
+// Stand-in for DNN's DotNetNuke.Instrumentation: the site log, kept in memory.
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 
 namespace DotNetNuke.Instrumentation
 {
@@ -51,7 +49,6 @@ namespace DotNetNuke.Instrumentation
                 var line = level + " " + name + " " + message + (exception == null ? "" : " " + exception);
                 lock (entries)
                     entries.Add(line);
-                Trace.WriteLine(line);
             }
 
             public void Debug(object message) => Write("DEBUG", message);
