@@ -573,6 +573,9 @@ namespace SelteRo.Common
             while (reader.NodeType != XmlNodeType.EndElement)
             {
                 var key = reader.Name;
+                // WriteXml puts an underscore before a key that starts with a digit.
+                if (key.Length > 1 && key[0] == '_' && char.IsDigit(key[1]))
+                    key = key.Substring(1);
 
                 // Content is HTML-decoded before the IsExpression test, so encoded markup is
                 // parsed as nested elements.

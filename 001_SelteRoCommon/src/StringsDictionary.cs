@@ -58,9 +58,9 @@ namespace SelteRo.Common
                 }
                 if (reader.NodeType == XmlNodeType.Element)
                 {
-                    // The element name becomes the key, not a "key" attribute, so this reads a
-                    // different shape than WriteXml writes.
-                    var key = reader.Name;
+                    // The key is the "key" attribute WriteXml writes; elements without one are
+                    // keyed by their name.
+                    var key = reader.GetAttribute("key") ?? reader.Name;
 
                     string value = System.Web.HttpUtility.HtmlDecode(reader.ReadString());
 
