@@ -140,7 +140,9 @@ namespace SelteRo.Common
                         if (line.ToUpperInvariant().Trim() == "GO")
                         {
                             cmd.CommandText = sb.ToString();
-                            cmd.ExecuteNonQuery();
+                            // A script that already ends with GO leaves an empty batch.
+                            if (cmd.CommandText.Trim().Length > 0)
+                                cmd.ExecuteNonQuery();
                             sb = new StringBuilder();
                         }
                         else
@@ -497,7 +499,7 @@ namespace SelteRo.Common
         [Obsolete]
         public static string GetOdbcIdColumn(string tableName, bool throwNotFound, string connDbString = null)
         {
-            return GetOdbcIdColumns(tableName, throwNotFound, connDbString).FirstOrDefault()?.Name ?? "";
+            return GetOdbcIdColumns(tableName, throwNotFound, connDbString)?.FirstOrDefault()?.Name ?? "";
         }
 
         public static string GetOdbcIdColumn(DbConnection connection, string tableName, bool throwNotFound)
@@ -679,7 +681,7 @@ namespace SelteRo.Common
 
         public static bool ValidateTableExists(DbConnection connection, string tableName)
         {
-            if (ConvertUtils.IsNullOrWhitespace((GetOdbcIdColumn(connection, tableName, true))))
+            if (ConvertUtils.IsNullOrWhitespace((GetOdbcIdColumn(connection, tableName, false))))
                 return false;
             return true;
         }
@@ -946,7 +948,15 @@ namespace SelteRo.Common
             {
                 connection.Open();
                 options.Connection = connection;
-                return GenerateMergeSqlInternal(options);
+                try
+                {
+                    return GenerateMergeSqlInternal(options);
+                }
+                finally
+                {
+                    // The connection is closed after this call, so the options must not keep it.
+                    options.Connection = null;
+                }
             }
         }
         private static string GenerateMergeSqlInternal(SqlMergeOptions options)
@@ -996,7 +1006,7 @@ namespace SelteRo.Common
             {
                 var target = string.Join(",", options.ColumnNames.Select(c => c.SafeName));
                 var values = string.Join(",", options.ColumnNames.Select(c => "S." + c.SafeName));
-                sb.AppendFormat(" WHEN NOT MATCHED BY TARGET" + @"
+                sb.Append(" WHEN NOT MATCHED BY TARGET" + @"
                                         THEN INSERT(" + target + ") VALUES(" + values + @") ");
             }
 

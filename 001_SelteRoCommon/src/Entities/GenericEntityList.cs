@@ -7,8 +7,7 @@ using System.Linq;
 namespace SelteRo.Common.Entities
 {
     /// <summary>
-    /// Exposes raw dictionaries as entities. Filter ignores the criteria and returns the whole
-    /// list.
+    /// Exposes raw dictionaries as entities. Filter keeps the entries the criteria match.
     /// </summary>
     public class GenericEntityList : EntityCollection
     {
@@ -31,7 +30,7 @@ namespace SelteRo.Common.Entities
 
         public override EntityCollection Filter(ICriteria criteria)
         {
-            return this;
+            return new GenericEntityList(Entries.Where(entry => criteria.IsMatch(entry)).ToList(), IdColumnName);
         }
 
         public override IEnumerator<ContextEntity> GetEnumerator()

@@ -3,7 +3,7 @@ using System;
 
 namespace SelteRo.Common.Orm.ActiveTable
 {
-    public class NotEq : IRestriction
+    public class NotEq : IRestriction, IDataExpressionRestriction
     {
         public string Name { get; private set; }
 
@@ -54,7 +54,7 @@ namespace SelteRo.Common.Orm.ActiveTable
 
         private string CompareExpr(string left, string right)
         {
-            return left + " != " + right;
+            return left + " <> " + right;
         }
         
         private string IsNotNullExpr(string left)
