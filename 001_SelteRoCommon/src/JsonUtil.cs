@@ -154,7 +154,8 @@ namespace SelteRo.Common
 			{
 				// The surrounding quotes are removed so the text can go inside an existing quoted
 				// string.
-				return JsonConvert.ToString(s).Trim('"');
+				var quoted = JsonConvert.ToString(s);
+				return quoted.Substring(1, quoted.Length - 2);
 			}
 			else
 			{

@@ -80,9 +80,9 @@ namespace ElveZa.Lib.Helpers.Json {
         public static string JsonEncode(string s, bool appendDelimiters = false) {
             if (s == null) return "null";
 
-            // Trimming removes every leading and trailing quote character, after the serializer
-            // has escaped quotes inside.
-            if (!appendDelimiters) return JsonConvert.ToString(s).Trim('\"');
+            // Only the serializer's own surrounding quotes are removed, so escaped quotes at
+            // either end stay.
+            if (!appendDelimiters) return JsonConvert.ToString(s).Substring(1, JsonConvert.ToString(s).Length - 2);
             return JsonConvert.ToString(s);
         }
 
