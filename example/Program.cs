@@ -28,7 +28,7 @@ namespace Example
             }
 
             return args[0].Equals("api", StringComparison.OrdinalIgnoreCase)
-                ? Api(args.ElementAtOrDefault(1) ?? "", args.ElementAtOrDefault(2), args.Contains("anonymous"))
+                ? Api(args.ElementAtOrDefault(1) ?? "", args.Skip(2).FirstOrDefault(a => a != "anonymous"), args.Contains("anonymous"))
                 : Handlers(args[0], args.ElementAtOrDefault(1) ?? "");
         }
 
@@ -90,7 +90,7 @@ namespace Example
         /// </summary>
         private static int Api(string query, string body, bool anonymous)
         {
-            var host = new HostRequest(body == null ? "GET" : "POST", "/DesktopModules/SelteRo/Common/Api.ashx", query, body);
+            var host = new HostRequest(string.IsNullOrEmpty(body) ? "GET" : "POST", "/DesktopModules/SelteRo/Common/Api.ashx", query, body);
             var context = host.CreateContext();
             if (!anonymous)
                 context.Items["UserInfo"] = UserController.GetUserByName(0, "admin");

@@ -178,7 +178,11 @@ function loadCSS(href) {
 			if (path.IndexOf("~/") == 0) {
 				path = $"{HttpRuntime.AppDomainAppVirtualPath.TrimEnd('/')}{path.Substring(1)}";
 			}
-			var control = new HtmlGenericControl("script");
+			// The tag carries an ID from the key, so a second call for the same key adds no second
+			// tag to the header or placeholder.
+			var control = new HtmlGenericControl("script") { ID = "RegisterHeadJs" + id.GetHashCode().ToString("X") };
+			if (page.FindControl(control.ID) != null)
+				return;
 			control.Attributes.Add("type", "text/javascript");
 			control.Attributes.Add("src", $"{path}{(path.IndexOf('?') > 0 ? '&' : '?')}v={app.Build}");
 			// Placement order: the ClientDependencyHeadJs placeholder, then a writable page

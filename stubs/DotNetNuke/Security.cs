@@ -123,7 +123,7 @@ namespace DotNetNuke.Security.Permissions
 
         public void Remove(TabPermissionInfo value) => List.Remove(value);
 
-        public new IEnumerator<TabPermissionInfo> GetEnumerator() => List.Cast<TabPermissionInfo>().GetEnumerator();
+        public new IEnumerator<TabPermissionInfo> GetEnumerator() => InnerList.Cast<TabPermissionInfo>().GetEnumerator();
     }
 
     public class ModulePermissionCollection : CollectionBase, IEnumerable<ModulePermissionInfo>
@@ -138,7 +138,7 @@ namespace DotNetNuke.Security.Permissions
 
         public void Remove(ModulePermissionInfo value) => List.Remove(value);
 
-        public new IEnumerator<ModulePermissionInfo> GetEnumerator() => List.Cast<ModulePermissionInfo>().GetEnumerator();
+        public new IEnumerator<ModulePermissionInfo> GetEnumerator() => InnerList.Cast<ModulePermissionInfo>().GetEnumerator();
     }
 
     public class PermissionController

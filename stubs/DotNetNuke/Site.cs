@@ -72,6 +72,7 @@ namespace DotNetNuke
             AddModule(new ModuleInfo { ModuleID = 11, TabID = 2, PortalID = 0, ModuleTitle = "About", ModuleDefID = 1, DesktopModuleID = 1, UniqueId = new Guid("7b2f6d1f-3e7c-4d5a-8b1b-1b7b8a3a2d21") });
 
             Packages.Add(new PackageInfo { PackageID = 1, Name = "DotNetNuke.HTML", FriendlyName = "HTML", PackageType = "Module", Version = new Version(9, 10, 2) });
+            Packages.Add(new PackageInfo { PackageID = 2, Name = "garvidex.DnnApiEndpoint", FriendlyName = "garvidex.DnnApiEndpoint", PackageType = "Module", Version = new Version(2, 4, 0) });
 
             ListEntries.Add(new ListEntryInfo { EntryID = 1, ListName = "Country", Value = "US", Text = "United States", ParentKey = "" });
             ListEntries.Add(new ListEntryInfo { EntryID = 2, ListName = "Country", Value = "CA", Text = "Canada", ParentKey = "" });

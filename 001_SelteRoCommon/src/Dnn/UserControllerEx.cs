@@ -135,12 +135,12 @@ namespace SelteRo.Common.Dnn
             if (string.IsNullOrEmpty(userIp))
                 return "";
 
-            //Strip ports..
-            if (userIp.IndexOf(':') != -1)
+            //Strip ports.. (an IPv4 address has one colon before its port; IPv6 addresses have more)
+            if (userIp.IndexOf(':') != -1 && userIp.IndexOf(':') == userIp.LastIndexOf(':'))
                 userIp = userIp.Substring(0, userIp.IndexOf(':'));
 
             //IPv6 loopback
-            if (string.IsNullOrEmpty(userIp)) userIp = "127.0.0.1";
+            if (string.IsNullOrEmpty(userIp) || userIp == "::1") userIp = "127.0.0.1";
 
             HttpContext.Current.Items["UserIp"] = userIp;
             return userIp;
