@@ -459,7 +459,7 @@ namespace SelteRo.Common.Actions
                 }
                 if (parameterDef.Type.Equals("List", StringComparison.OrdinalIgnoreCase))
                 {
-                    var val = parameters.GetValue<List<object>>(parameterName, new List<object>());
+                    var val = parameters.GetListValue<object>(parameterName, new List<object>());
 
                     var list = val.Select(item => item.ToString()).ToList();
 

@@ -34,17 +34,18 @@ namespace SelteRo.Common.Actions
 		}
 
         /// <summary>
-        /// Position of the action whose Id equals the context's CurrentAction. Returns -1 when that
-        /// value is missing, unparsable, -1 or matches no action.
+        /// Position of the action whose Id equals the context's current action id (the
+        /// "_CurrentActionID" an executing action sets). Returns -1 when that value is missing,
+        /// unparsable, -1 or matches no action.
         /// </summary>
         public int IndexOfFirstActionToRun(ActionContext context)
         {
-            var currentActionStr = ConvertUtils.ToStringOrDefault(context["CurrentAction"], null);
+            var currentActionStr = ConvertUtils.ToStringOrDefault(context["_CurrentActionID"], null);
             if (string.IsNullOrEmpty(currentActionStr))
                 return -1;
 
             int currentAction = -1;
-            if (!int.TryParse(ConvertUtils.ToStringOrDefault(context["CurrentAction"], null), out currentAction))
+            if (!int.TryParse(ConvertUtils.ToStringOrDefault(context["_CurrentActionID"], null), out currentAction))
                 return -1;
 
             if (currentAction == -1)
