@@ -91,6 +91,11 @@ namespace DotNetNuke
             HostSettings["SMTPEnableSSL"] = "N";
             HostSettings["GUID"] = "4a8f9c2e-7d1b-4e3a-9f6c-2b5d8e1a7c3f";
             PortalSettings[0] = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase) { { "SMTPmode", "h" } };
+
+            // The portals' home folders and the host's folder are on the local disk.
+            foreach (var portal in Portals)
+                System.IO.Directory.CreateDirectory(portal.HomeDirectoryMapPath);
+            System.IO.Directory.CreateDirectory(Common.Globals.HostMapPath);
         }
 
         private static void AddTab(TabInfo tab, int viewRoleId)

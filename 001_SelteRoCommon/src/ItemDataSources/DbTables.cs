@@ -44,7 +44,7 @@ namespace SelteRo.Common.ItemDataSources
 
             // The text is wrapped in wildcards so LIKE matches it anywhere in the name: "ord"
             // becomes "%ord%". A null search text yields "%%", which matches every name.
-            return GetItems(dataSourceDefinition, sqlCommand, "", "%" + searchText + "%");
+            return GetItems(dataSourceDefinition, sqlCommand, settings?.GetValue("ConnectionString", String.Empty), "%" + searchText + "%");
         }
 
         public IEnumerable<ListItem> GetData(AppInfo appInfo, ActionContext context, ItemDataSourceDefinition dataSourceDefinition,

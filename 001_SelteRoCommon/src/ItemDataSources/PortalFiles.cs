@@ -134,10 +134,6 @@ namespace SelteRo.Common.ItemDataSources
                 else
                 {
                     string value = restrictFolder.Replace('\\', '/') + "/" + fileName;
-                    if (!string.IsNullOrEmpty(root))
-                    {
-                        value = value.Substring(root.Length + 1);
-                    }
                     item.Text = fileName;
                     item.Value = value;
                     item.Path = "/" + value.TrimStart('/');

@@ -142,11 +142,12 @@ namespace SelteRo.Common.ItemDataSources
 			}
 
 			// Only a positive id limits the list to that page's children. Zero, -1 or text that
-			// cannot be parsed all list every page of the portal.
+			// cannot be parsed all list every page of the portal: the top pages, whose children
+			// are added below them when children are included.
 			int byParent = -1;
 			int.TryParse(GetByParentId(settings), out byParent);
 			var tabs = ServiceLocator<ITabController, TabController>.Instance.GetTabsByPortal(portalSettings.PortalId);
-			var list = byParent > 0 ? tabs.WithParentId(byParent) : tabs.AsList();
+			var list = byParent > 0 ? tabs.WithParentId(byParent) : includeChildren ? tabs.WithParentId(-1) : tabs.AsList();
 
 			PopulatePages(items, list, "", includeChildren, parentPath, searchText, returnPath);
 

@@ -356,7 +356,7 @@ namespace SelteRo.Common.ItemDataSources
                 // "x" both become "/app/x".
                 uriBuilder = new UriBuilder(new Uri(new Uri("http://" + context.PortalSettings.DefaultPortalAlias), url));
                 uriBuilder.Path = Regex.Replace(uriBuilder.Path, $"^{HttpRuntime.AppDomainAppVirtualPath}", "").TrimStart('/');
-                uriBuilder.Path = Path.Combine(HttpRuntime.AppDomainAppVirtualPath, "/" + uriBuilder.Path);
+                uriBuilder.Path = Path.Combine(HttpRuntime.AppDomainAppVirtualPath, uriBuilder.Path);
             }
             else
             {
