@@ -166,7 +166,7 @@ namespace SelteRo.Common.CredentialStore
                 // Stores a copy of the list, so changes to the returned list do not reach the
                 // cache.
                 cacheItem.Item[queryKey] = items.ToList();
-                cacheItem.Deps = new DNNCacheDependency(new string[] { }, new[] { dnnCacheKey });
+                cacheItem.Deps = new DNNCacheDependency(new string[] { }, new[] { dnnCacheKey, "SelteRo.Common.CredentialStore.Group" });
                 return cacheItem;
             });            
             

@@ -141,7 +141,7 @@ namespace SelteRo.Common.CredentialStore
                     Item = old ?? new Dictionary<string, IList<EntryData>>()
                 };
                 cacheItem.Item[queryKey] = items;
-                cacheItem.Deps = new DNNCacheDependency(new string[] { }, new[] { dnnCacheKey });
+                cacheItem.Deps = new DNNCacheDependency(new string[] { }, new[] { dnnCacheKey, "SelteRo.Common.CredentialStore.CredentialEntry" });
                 return cacheItem;
             });
 

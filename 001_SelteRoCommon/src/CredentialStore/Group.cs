@@ -87,7 +87,7 @@ namespace SelteRo.Common.CredentialStore
                 var cacheItem = new CacheItem<IDictionary<string, IList<Group>>>
                 {
                     Item = old ?? new Dictionary<string, IList<Group>>(),
-                    Deps = new DNNCacheDependency(new string[] { }, new[] { dnnCacheKey })
+                    Deps = new DNNCacheDependency(new string[] { }, new[] { dnnCacheKey, "SelteRo.Common.CredentialStore.CredentialType" })
                 };
                 // Writes into the existing dictionary, which readers of this cache key share.
                 cacheItem.Item[queryKey] = items;

@@ -81,7 +81,7 @@ namespace SelteRo.Common.ItemDataSources
             {
                 // The design name is the text after the last backslash, so a folder path ending in
                 // "\Blue" gives "Blue".
-                var skinName = skinFolder.Substring(skinFolder.LastIndexOf("\\") + 1);
+                var skinName = Path.GetFileName(skinFolder);
 
                 var fileName = (isPortal ? "Site: " : "Host: ") +
                                FormatSkinName(skinName, Path.GetFileNameWithoutExtension(file));

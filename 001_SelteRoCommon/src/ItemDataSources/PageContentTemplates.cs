@@ -22,7 +22,7 @@ namespace SelteRo.Common.ItemDataSources
             var templates = new List<ListItem>();
 
             //Host Templates
-            var hostTemplatesFolder = Globals.ApplicationMapPath + "\\Portals\\_default\\Templates";
+            var hostTemplatesFolder = Path.Combine(Globals.ApplicationMapPath, "Portals", "_default", "Templates");
             var hostPath = Globals.ApplicationPath + "/Portals/_default/Templates";
             // Passing true marks host items with a "[G]" value prefix and the "Host" path; portal
             // items get "[L]" and "Portal".
@@ -67,7 +67,7 @@ namespace SelteRo.Common.ItemDataSources
                     // becomes the icon.
                     foreach (var mediaType in ImageFileTypes)
                     {
-                        if (File.Exists(folder + "\\" + item.Text + mediaType))
+                        if (File.Exists(Path.Combine(folder, item.Text + mediaType)))
                         {
                             item.Icon = relativePath + "/" + item.Text + mediaType;
                             break;
