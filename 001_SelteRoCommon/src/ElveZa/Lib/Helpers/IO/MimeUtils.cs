@@ -14,7 +14,7 @@ namespace ElveZa.Lib.Helpers.IO
             var value = (extensionOrContentType ?? "").Trim().TrimStart('.').ToLowerInvariant();
             if (value.Contains("/"))
                 return value;
-            return FileUtils.MimeType.TypesMap.FirstOrDefault(m => m.Extension == value)?.ContentType ?? "application/octet-stream";
+            return FileUtils.MimeType.TypesMap.FirstOrDefault(m => m.Extension == "." + value)?.ContentType ?? "application/octet-stream";
         }
     }
 }
