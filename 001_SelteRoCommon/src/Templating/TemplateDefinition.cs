@@ -47,6 +47,7 @@ namespace SelteRo.Common.Templating
             // Mixed slashes are normalised to backslashes and a leading one is dropped, so "/a/b"
             // and "a\b" both give BasePath\a\b.
             var path = appInfo.BasePath + "\\" + relativePath.Replace('/', '\\').TrimStart('\\');
+            path = path.Replace('\\', Path.DirectorySeparatorChar);
             var file = Path.Combine(path, MainConfig);
             if (!File.Exists(file))
                 throw new InternalException(string.Format("Template {0} does not exist", file), "Template does not exist");

@@ -86,6 +86,7 @@ namespace SelteRo.XmlAddon
                 xDoc.WriteTo(w);
             }
 
+            m.Position = 0;
             FileManager.Instance.AddFile(storageFolder, Path.GetFileNameWithoutExtension(FileName) + ".xml", m);
         }
 
@@ -273,7 +274,7 @@ namespace SelteRo.XmlAddon
             }
             else if (path.StartsWith("/"))
             {
-                GetFirstValidParent(xDoc, path.TrimStart('/'));
+                return GetFirstValidParent(xDoc, path.TrimStart('/'));
             }
 
             if (xDoc.XPathSelectElement(path) == null)

@@ -1,9 +1,14 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
 using System.Web.UI;
 
 namespace SelteRo.Common.Templating.Engines
 {
     /// <summary>
-    /// Both members are empty, so selecting this engine produces no output.
+    /// Renders the view's HTML file with its [Name] tokens replaced by the template parameters and
+    /// the model's properties.
     /// </summary>
     public class HtmlEngine : ITemplateEngine
     {
@@ -14,7 +19,14 @@ namespace SelteRo.Common.Templating.Engines
 
         public void Render(AppInfo app, Control container, string uniqueId, object model, TemplateDefinition template, TemplateView view, SettingsDictionary paremeters = null)
         {
-            
+            var values = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase) { ["UniqueId"] = uniqueId };
+            foreach (var property in model?.GetType().GetProperties() ?? Enumerable.Empty<System.Reflection.PropertyInfo>())
+                values[property.Name] = property.GetValue(model);
+            foreach (var parameter in paremeters ?? new SettingsDictionary())
+                values[parameter.Key] = parameter.Value;
+
+            var html = File.ReadAllText(Path.Combine(template.FolderPath, view.TemplateFile));
+            container.Controls.Add(new LiteralControl(TokenUtil.TokenizeWithCollection(html, values, TokenUtil.eTokenContext.Plain, false)));
         }
     }
 }
