@@ -270,6 +270,7 @@ namespace SelteRo.Common.Tests
         {
             Assert.Empty(Items("CredentialGroups"));
             Assert.ThrowsAny<System.Data.Common.DbException>(() => Items("CredentialTypes"));
+            Assert.ThrowsAny<System.Data.Common.DbException>(() => Items("CredentialEntries", new SettingsDictionary { ["GroupId"] = "1" }));
             Assert.ThrowsAny<System.Data.Common.DbException>(() => Items("CredentialGroups", new SettingsDictionary { ["TypeName"] = "Basic" }));
 
             var data = new EntryData { EntryId = Guid.NewGuid(), Key = "Password", Value = "secret", IsSecure = true };
