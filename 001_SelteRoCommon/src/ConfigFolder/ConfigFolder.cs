@@ -36,12 +36,15 @@ namespace SelteRo.Common.ConfigFolder
         /// </summary>
         public Dictionary<string, T> GetItems(eCommonConfigLoadOrder loadOrder, Func<T, bool> filter, string keyFields)
         {
-            var files = Directory.Exists(FolderPath) ? Directory.GetFiles(FolderPath, "*.json").OrderBy(f => f, StringComparer.Ordinal).ToArray() : new string[0];
-            var items = DnnCache.GetOrCreate("SelteRo.Common.ConfigFolder." + typeof(T).FullName + "." + FolderPath, () => new CacheItem<Dictionary<string, T>>
+            var items = DnnCache.GetOrCreate("SelteRo.Common.ConfigFolder." + typeof(T).FullName + "." + FolderPath, () =>
             {
-                Item = files.Select(f => new { File = f, Item = JsonUtil.DeserializeObject<T>(File.ReadAllText(f)) })
-                    .ToDictionary(x => KeyOf(x.Item, x.File, keyFields), x => x.Item, StringComparer.OrdinalIgnoreCase),
-                Deps = new DotNetNuke.Services.Cache.DNNCacheDependency(files.Concat(new[] { FolderPath }).ToArray(), MasterCacheKey == null ? new string[0] : new[] { MasterCacheKey })
+                var files = Directory.Exists(FolderPath) ? Directory.GetFiles(FolderPath, "*.json").OrderBy(f => f, StringComparer.Ordinal).ToArray() : new string[0];
+                return new CacheItem<Dictionary<string, T>>
+                {
+                    Item = files.Select(f => new { File = f, Item = JsonUtil.DeserializeObject<T>(File.ReadAllText(f)) })
+                        .ToDictionary(x => KeyOf(x.Item, x.File, keyFields), x => x.Item, StringComparer.OrdinalIgnoreCase),
+                    Deps = new DotNetNuke.Services.Cache.DNNCacheDependency(files.Concat(new[] { FolderPath }).ToArray(), MasterCacheKey == null ? new string[0] : new[] { MasterCacheKey })
+                };
             });
             return items.Where(x => filter == null || filter(x.Value)).ToDictionary(x => x.Key, x => x.Value, StringComparer.OrdinalIgnoreCase);
         }
