@@ -49,13 +49,14 @@ namespace SelteRo.Common.Tests
         }
 
         /// <summary>
-        /// A definition from the library's spec folder, or one a module's spec would hold.
+        /// A definition from the library's spec folder (shared, so left as it is), or one with its
+        /// settings that a module's spec would hold.
         /// </summary>
         private static ItemDataSourceDefinition Definition(string id, string type = null, params (string Key, string Value)[] settings)
         {
-            var definition = type == null
-                ? RootContainer.ServiceResolver().Resolve<ISpecsService<ItemDataSourceDefinition, CommonConfigLocator>>().GetDefinitions()[id]
-                : new ItemDataSourceDefinition { Id = id, TypeStr = "SelteRo.Common.ItemDataSources." + type + ", SelteRo.Common" };
+            if (type == null)
+                return RootContainer.ServiceResolver().Resolve<ISpecsService<ItemDataSourceDefinition, CommonConfigLocator>>().GetDefinitions()[id];
+            var definition = new ItemDataSourceDefinition { Id = id, TypeStr = "SelteRo.Common.ItemDataSources." + type + ", SelteRo.Common" };
             foreach (var setting in settings)
                 definition.Settings[setting.Key] = setting.Value;
             return definition;
@@ -93,7 +94,7 @@ namespace SelteRo.Common.Tests
             var selected = Items(Definition("PortalPages"), selected: "2");
             Assert.True(ItemDataSourceWithHierarchy.ExpandTreeStructure(selected).Single(i => i.Value.ToString() == "2").Selected);
             Assert.Equal(new[] { "About Us" }, Texts(Items(Definition("PortalPages"), parentPath: "http://localhost/Home")));
-            Assert.Throws<UnauthorizedAccessException>(() => Items(Definition("PortalPages", null, ("host", "true"))));
+            Assert.Throws<UnauthorizedAccessException>(() => Items(Definition("HostPages", "PortalPages", ("host", "true"))));
         }
 
         [Fact]
