@@ -34,6 +34,8 @@ namespace SelteRo.Common
 
         private static string Encode(string value, eTokenContext context)
         {
+            if (value == null)
+                return null;
             switch (context)
             {
                 case eTokenContext.Sql:

@@ -90,6 +90,18 @@ namespace SelteRo.Common.Tests
         }
 
         [Fact]
+        public void TokenUtil_EncodesOnlyResolvedTokens_LeavingTheRestToLaterResolvers()
+        {
+            SiteRequest.Start(userName: "admin");
+            var context = new ActionContext();
+            context["Name"] = "O'Hara";
+            Assert.Equal("U=2 P=0 K='anon' N='O''Hara'", context.ApplyAllTokensEncodeSql("U=[User:UserID] P=[Portal:PortalId] K='[Nick=anon]' N='[Name]'"));
+            // As the SqlQuery source tokenizes: no portal or user given, so the request's are used.
+            Assert.Equal("0 2", context.ApplyAllTokens("[Portal:PortalId] [User:UserID]", new TokenParameters { Context = TokenUtil.eTokenContext.Sql }));
+            Assert.Equal("{\"p\":\"My Website\"}", context.ApplyAllTokens("{\"p\":\"[Portal:PortalName]\"}", new TokenParameters(context) { Context = TokenUtil.eTokenContext.Json }));
+        }
+
+        [Fact]
         public void TokenUtil_ReadsTokenizedTextAsBool()
         {
             var context = new ActionContext();

@@ -62,7 +62,7 @@ namespace DotNetNuke.Services.Tokens
     /// <summary>
     /// Replaces the tokens of the environment: User, Portal, Tab and Module, and any source added
     /// to PropertySource, by object name ignoring case. Unknown sources and properties stay as
-    /// they are.
+    /// they are. Without portal settings or user, those of the current request are used.
     /// </summary>
     public class TokenReplace
     {
@@ -72,9 +72,9 @@ namespace DotNetNuke.Services.Tokens
         {
             AccessLevel = accessLevel;
             Language = language;
-            PortalSettings = portalSettings;
-            User = user;
-            AccessingUser = user;
+            PortalSettings = portalSettings ?? PortalSettings.Current;
+            User = user ?? UserController.Instance.GetCurrentUserInfo();
+            AccessingUser = User;
             ModuleInfo = module;
         }
 
