@@ -150,6 +150,17 @@ namespace SelteRo.Common.Tests
         }
 
         [Fact]
+        public void Conditions_OfDefinitionsReadThroughAConfigFolder()
+        {
+            var folder = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "cond-" + Guid.NewGuid().ToString("N"));
+            System.IO.Directory.CreateDirectory(folder);
+            System.IO.File.WriteAllText(System.IO.Path.Combine(folder, "P.json"), "{'Id':'P','Conditions':[{'TypeStr':'SelteRo.Common.Conditions.IsForModule, SelteRo.Common','Settings':{'AppCodes':['AFORM']}}]}");
+            var condition = new ConfigFolder.ConfigFolder<Config.ParameterDefinition>(folder, null).GetItems(ConfigFolder.eCommonConfigLoadOrder.DontLoad, null, "Id")["P"].Conditions[0];
+            Assert.False(DefaultConditionsFactory.Get(new AppInfo { Code = "BARS" }).GetEvaluator(condition).Evaluate());
+            Assert.True(DefaultConditionsFactory.Get(new AppInfo { Code = "AFORM" }).GetEvaluator(condition).Evaluate());
+        }
+
+        [Fact]
         public void AppBase_LooksUpProductCodes()
         {
             Assert.Equal("garvidex.DnnApiEndpoint", AppBase.GetPackageByAppCode(-1, "dnnapis").FriendlyName);

@@ -41,7 +41,7 @@ namespace SelteRo.Common.ConfigFolder
                 var files = Directory.Exists(FolderPath) ? Directory.GetFiles(FolderPath, "*.json").OrderBy(f => f, StringComparer.Ordinal).ToArray() : new string[0];
                 return new CacheItem<Dictionary<string, T>>
                 {
-                    Item = files.Select(f => new { File = f, Item = JsonUtil.DeserializeObject<T>(File.ReadAllText(f)) })
+                    Item = files.Select(f => new { File = f, Item = JsonUtil.DeserializeObject<T>(File.ReadAllText(f), new DeserializationOptions { ObjectToSettingsDictionary = true, ObjectToArray = true }) })
                         .ToDictionary(x => KeyOf(x.Item, x.File, keyFields), x => x.Item, StringComparer.OrdinalIgnoreCase),
                     Deps = new DotNetNuke.Services.Cache.DNNCacheDependency(files.Concat(new[] { FolderPath }).ToArray(), MasterCacheKey == null ? new string[0] : new[] { MasterCacheKey })
                 };
