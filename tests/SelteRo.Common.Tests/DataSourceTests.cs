@@ -123,6 +123,14 @@ namespace SelteRo.Common.Tests
         }
 
         [Fact]
+        public void FolderList_InitiallySelectedFolder()
+        {
+            var tree = ItemDataSourceWithHierarchy.ExpandTreeStructure(Items(Definition("PortalFolderList"), selected: "/Images/Icons"));
+            Assert.True(tree.Single(i => i.Path == "/Images/Icons").Selected);
+            Assert.Contains(Items(Definition("PortalFolderList"), selected: "/Nope"), i => i.Path == "/Images");
+        }
+
+        [Fact]
         public void Files_InAFolderAndUnderThePortal()
         {
             var images = FolderManager.Instance.GetFolder(0, "Images");
@@ -264,6 +272,13 @@ namespace SelteRo.Common.Tests
             public List<ListItem> GetItems(SettingsDictionary settings = null) => new List<ListItem> { new ListItem(settings.GetValue("Category", ""), "1") };
             public string Export(List<ListItem> itemsToExport, SettingsDictionary settings = null) => throw new NotSupportedException();
             public void Import(string serializedItems, bool replaceExisting, SettingsDictionary settings = null) => throw new NotSupportedException();
+        }
+
+        [Fact]
+        public void CredentialStore_FindsItsTypeDefinitions()
+        {
+            Assert.NotNull(CredentialController.GetCredentialTypeDef("Basic"));
+            Assert.Null(CredentialController.GetCredentialTypeDef("Nope"));
         }
 
         [Fact]

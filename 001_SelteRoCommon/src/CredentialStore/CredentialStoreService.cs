@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using DotNetNuke.Entities.Portals;
+using DotNetNuke.Entities.Users;
 using ElveZa.Connectors.Models;
 using ElveZa.Connectors.Services;
 using SelteRo.Common.Orm.ActiveTable;
@@ -70,7 +71,9 @@ namespace SelteRo.Common.CredentialStore
         public ConnectorInfo SaveEntry(ConnectorInfo info, SettingsDictionary data)
         {
             var entryId = info.Id == Guid.Empty ? null : info.Id.ToString();
-            var result = CredentialController.SaveEntry(PortalController.Instance.GetCurrentSettings(), data, info.Group?.Id.ToString(), info.Title, entryId, null, null, null);
+            // The current user is recorded as creator, as CredentialController does; anonymous is null.
+            var userId = UserController.Instance.GetCurrentUserInfo()?.UserID;
+            var result = CredentialController.SaveEntry(PortalController.Instance.GetCurrentSettings(), data, info.Group?.Id.ToString(), info.Title, entryId, null, userId > 0 ? userId : null, null);
             return ToConnector(CredentialController.GetEntryInfo(result.entryId), true);
         }
 

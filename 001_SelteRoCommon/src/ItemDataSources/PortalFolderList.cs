@@ -50,7 +50,7 @@ namespace SelteRo.Common.ItemDataSources
         {
             var folders = GetFolders(portalSettings, null, null);
             if (initiallySelectedValue.IsNullOrEmpty()) return folders;
-            var treeStructure = GetTreeStructure(folders.ToList(), null, null);
+            var treeStructure = GetTreeStructure(folders.ToList());
             var ret = GetInitialValue(treeStructure.ToList(), initiallySelectedValue);
 
             if (ret.Count() > 0) return ret;
