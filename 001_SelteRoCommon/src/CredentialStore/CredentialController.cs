@@ -105,12 +105,16 @@ namespace SelteRo.Common.CredentialStore {
                 ObjectToSettingsDictionary = true,
                 ObjectToArray = true
             });
-            // The current user is recorded as creator; anonymous DNN users have an id below 1,
-            // which is stored as null.
+            return SaveEntry(portalSettings, objModel, groupId, entryName, entryId, userId, CurrentCreator(), tokenParams);
+        }
+
+        // The current user is recorded as creator; anonymous DNN users have an id below 1,
+        // which is stored as null.
+        internal static int? CurrentCreator() {
             var userInfo = ServiceLocator<IUserController, UserController>.Instance.GetCurrentUserInfo();
             int? createdBy = userInfo?.UserID;
             if (createdBy.HasValue && createdBy.Value < 1) createdBy = null;
-            return SaveEntry(portalSettings, objModel, groupId, entryName, entryId, userId, createdBy, tokenParams);
+            return createdBy;
         }
 
         [Obsolete("Use overload with IPortalSettings parameter. Not in use in 1.23.")]

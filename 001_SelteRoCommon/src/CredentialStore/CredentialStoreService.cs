@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using DotNetNuke.Entities.Portals;
-using DotNetNuke.Entities.Users;
 using ElveZa.Connectors.Models;
 using ElveZa.Connectors.Services;
 using SelteRo.Common.Orm.ActiveTable;
@@ -71,9 +70,7 @@ namespace SelteRo.Common.CredentialStore
         public ConnectorInfo SaveEntry(ConnectorInfo info, SettingsDictionary data)
         {
             var entryId = info.Id == Guid.Empty ? null : info.Id.ToString();
-            // The current user is recorded as creator, as CredentialController does; anonymous is null.
-            var userId = UserController.Instance.GetCurrentUserInfo()?.UserID;
-            var result = CredentialController.SaveEntry(PortalController.Instance.GetCurrentSettings(), data, info.Group?.Id.ToString(), info.Title, entryId, null, userId > 0 ? userId : null, null);
+            var result = CredentialController.SaveEntry(PortalController.Instance.GetCurrentSettings(), data, info.Group?.Id.ToString(), info.Title, entryId, null, CredentialController.CurrentCreator(), null);
             return ToConnector(CredentialController.GetEntryInfo(result.entryId), true);
         }
 
