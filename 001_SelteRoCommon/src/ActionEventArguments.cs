@@ -98,13 +98,13 @@ namespace SelteRo.Common
 		}
 
 		public Dictionary<string, object> GetConvertedDataStore() {
-			// JSON token values become a ContextField, or else a dictionary. If conversion fails
-			// or yields null, the raw value is kept.
+			// JSON token values with a ValueObj become a ContextField, other objects a dictionary.
+			// If conversion fails or yields null, the raw value is kept.
 			return Data.ToDictionary(kvp => kvp.Key, kvp => {
 				JToken token = kvp.Value as JToken;
 				if (token != null) {
 					try {
-						object objRet = token.ToObject<ContextField>();
+						object objRet = token["ValueObj"] != null ? token.ToObject<ContextField>() : null;
 						if (objRet == null) {
 							objRet = token.ToObject<Dictionary<string, object>>();
 						}

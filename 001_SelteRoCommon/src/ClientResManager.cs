@@ -195,7 +195,7 @@ function loadCSS(href) {
 				page.Header.Controls.Add(control);
 				return;
 			}
-			page.ClientScript.RegisterClientScriptInclude(page.GetType(), "RegisterHeadJsScript", path);
+			page.ClientScript.RegisterClientScriptInclude(id, control.Attributes["src"]);
 		}
 		public static void RegisterJsScript(Page page, AppInfo app, string id, string script) {
 			if (page.ClientScript.IsClientScriptBlockRegistered(id))

@@ -491,21 +491,22 @@ namespace SelteRo.Common
                 return obj;
             if (targetType == typeof (DateTimeOffset) && obj.GetType() == typeof (DateTime))
             {
-                // The DateTime is read as UTC by appending a zero offset, whatever its Kind.
-                string date = ((DateTime) obj).ToString("o") + " +00:00";
+                // The DateTime is read as UTC by appending a zero offset, whatever its Kind, so its
+                // own offset is left out of the text.
+                string date = DateTime.SpecifyKind((DateTime) obj, DateTimeKind.Unspecified).ToString("o") + " +00:00";
 
                 return DateTimeOffset.Parse(date);
             }
 
-            if (type.BaseType.Equals(typeof(System.Enum)))
+            if (targetType.IsEnum)
             {
                 if (obj is int)
                 {
-                    return Enum.ToObject(type, (int)obj);
+                    return Enum.ToObject(targetType, (int)obj);
                 }
                 else
                 {
-                    return Enum.Parse(type, obj.ToString());
+                    return Enum.Parse(targetType, obj.ToString());
                 }
             }
 

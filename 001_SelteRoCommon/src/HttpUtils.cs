@@ -82,6 +82,7 @@ namespace SelteRo.Common
 
             var appPath = HttpRuntime.AppDomainAppPath;
             var vPath = HttpRuntime.AppDomainAppVirtualPath.TrimStart('/');
+            url = url.TrimStart('/', '\\');
             if (vPath != "" && url.StartsWith(vPath, StringComparison.OrdinalIgnoreCase))
             {
                 url = url.Substring(vPath.Length);

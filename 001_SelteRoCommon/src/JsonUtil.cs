@@ -7,6 +7,7 @@ using System.Net;
 using System.Web.Script.Serialization;
 using System.Net.Http;
 using System.Text;
+using System.Globalization;
 using SelteRo.Common.Strings;
 using ElveZa.Lib.Helpers.Json.Converters;
 using Newtonsoft.Json;
@@ -116,12 +117,13 @@ namespace SelteRo.Common
 					return "null";
 				int num;
 				// Int is tried first so "42" stays an integer. Both parse and print use the
-				// current culture, and " 42" comes out as "42".
-				if (int.TryParse(s, out num))
-					return num.ToString();
-				double cents;
-				if (double.TryParse(s, out cents))
-					return cents.ToString();
+				// invariant culture, as JSON does, and " 42" comes out as "42". A decimal keeps
+				// every digit of a long number.
+				if (int.TryParse(s, NumberStyles.Integer, CultureInfo.InvariantCulture, out num))
+					return num.ToString(CultureInfo.InvariantCulture);
+				decimal cents;
+				if (decimal.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out cents))
+					return cents.ToString(CultureInfo.InvariantCulture);
 			}
 
 			return JsonEncode(s, appendDelimiters);

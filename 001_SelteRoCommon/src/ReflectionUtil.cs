@@ -39,10 +39,9 @@ namespace SelteRo.Common
                     objecttype = Type.GetType(strDataType);
                     if (objecttype == null)
                     {
-                        // Fallback keeps the type name up to and including the first comma and
-                        // appends T's assembly. With no comma, IndexOf gives -1, so the whole name
-                        // is dropped and only the assembly name is tried.
-                        objecttype = Type.GetType(strDataType.Substring(0, strDataType.IndexOf(",") + 1) +
+                        // Fallback keeps the type name up to and including the first comma, or the
+                        // whole name and a comma when it has none, and appends T's assembly.
+                        objecttype = Type.GetType((strDataType.Contains(",") ? strDataType.Substring(0, strDataType.IndexOf(",") + 1) : strDataType + ",") +
                                                   typeof(T).Assembly);
                     }
 

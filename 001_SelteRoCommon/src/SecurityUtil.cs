@@ -23,6 +23,13 @@ namespace SelteRo.Common
             {
                 filePath = filePath.Replace("..\\", "");
             }
+            // A closing ".." segment goes too, and a drive or root is dropped, so the path stays
+            // relative to the folder it is joined to.
+            if (filePath.Length > 1 && filePath[1] == ':')
+                filePath = filePath.Substring(2);
+            if (filePath == ".." || filePath.EndsWith("\\.."))
+                filePath = filePath.Substring(0, filePath.Length - 2);
+            filePath = filePath.TrimStart('\\');
 
             return filePath;
         }

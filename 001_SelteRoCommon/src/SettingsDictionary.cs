@@ -267,7 +267,7 @@ namespace SelteRo.Common
 
             setting["Date"] = dateTime.ToUniversalTime().Date.ToString("o");
             // The format string writes a 12-hour clock with an AM/PM marker, e.g. "02:30:00PM".
-            setting["Time"] = dateTime.ToUniversalTime().ToString("hh:mm:sstt");
+            setting["Time"] = dateTime.ToUniversalTime().ToString("hh:mm:sstt", System.Globalization.CultureInfo.InvariantCulture);
 
             this[name] = setting;
         }
@@ -567,7 +567,10 @@ namespace SelteRo.Common
         public void ReadXml(XmlReader reader)
         {
             if (reader.IsEmptyElement)
+            {
+                reader.Read();
                 return;
+            }
 
             reader.ReadStartElement();
             while (reader.NodeType != XmlNodeType.EndElement)
@@ -577,9 +580,12 @@ namespace SelteRo.Common
                 if (key.Length > 1 && key[0] == '_' && char.IsDigit(key[1]))
                     key = key.Substring(1);
 
-                // Content is HTML-decoded before the IsExpression test, so encoded markup is
-                // parsed as nested elements.
-                var val = System.Web.HttpUtility.HtmlDecode(reader.ReadInnerXml());
+                // Content without elements is HTML-decoded before the IsExpression test, so encoded
+                // markup is parsed as nested elements. Nested elements keep their encoded text for
+                // the XML parser, which decodes it.
+                var val = reader.ReadInnerXml();
+                if (!val.Contains("<"))
+                    val = System.Web.HttpUtility.HtmlDecode(val);
 
                 // check if node is a value or a dictionary
                 if (val.Contains("IsExpression"))
@@ -660,7 +666,9 @@ namespace SelteRo.Common
             var settingsDict = new SettingsDictionary();
             foreach (var option in root.Elements())
             {
-                settingsDict.Add(option.Name.LocalName, option.Value);
+                // ToXmlStr puts an underscore before a key that starts with a digit.
+                var key = option.Name.LocalName;
+                settingsDict.Add(key.Length > 1 && key[0] == '_' && char.IsDigit(key[1]) ? key.Substring(1) : key, option.Value);
             }
             return settingsDict;
         }
@@ -676,7 +684,8 @@ namespace SelteRo.Common
 
         public string ToXmlStr(string rootNodeName)
         {
-            return new XElement(rootNodeName, this.Select(keyValue => new XElement(keyValue.Key, keyValue.Value))).ToString();
+            // XML element names cannot start with a digit, so such keys get a leading underscore.
+            return new XElement(rootNodeName, this.Select(keyValue => new XElement(char.IsDigit(keyValue.Key[0]) ? "_" + keyValue.Key : keyValue.Key, keyValue.Value))).ToString();
         }
 
         /// <summary>

@@ -223,9 +223,9 @@ namespace SelteRo.Common
                 return data.ToString();
             }
             if (t == typeof(double))
-                return data.ToString();
+                return ((double)data).ToString("R", CultureInfo.InvariantCulture);
             if (t == typeof(decimal))
-                return data.ToString();
+                return ((decimal)data).ToString(CultureInfo.InvariantCulture);
             if (t == typeof(bool))
             {
                 if ((bool)data == false)
@@ -589,7 +589,7 @@ namespace SelteRo.Common
                     var cmd = conn.CreateCommand();
                     conn.Open();
                     cmd.CommandText = sql;
-                    retVal = (string)cmd.ExecuteScalar();
+                    retVal = cmd.ExecuteScalar()?.ToString();
                 }
                 finally
                 {

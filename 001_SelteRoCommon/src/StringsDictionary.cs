@@ -41,10 +41,13 @@ namespace SelteRo.Common
         /// <param name="reader"><see cref="XmlReader"/> stream from which the object is deserialized</param>
         public void ReadXml(XmlReader reader)
         {
-            // A self-closing root has no end tag to read, so returning here leaves the dictionary
-            // empty and the reader in place.
+            // A self-closing root has no end tag to read, so the dictionary stays empty and the
+            // reader moves past the element.
             if (reader.IsEmptyElement)
+            {
+                reader.Read();
                 return;
+            }
             // The root name is kept so the loop stops at this element's own end tag and not at a
             // nested one.
             string rootName = reader.Name;

@@ -660,7 +660,7 @@ namespace SelteRo.Common.Tokens
                     // replaced by the default value, or by "" when there is none.
                     if (result != null && result != tokenDefinition.Content)
                     {
-                        return fnWrap(result.Length == 0 ? string.Format(tokenDefinition.DefaultValue ?? "", "") : result);
+                        return fnWrap(result.Length == 0 ? tokenDefinition.DefaultValue ?? "" : result);
                     }
                 }
 

@@ -8,6 +8,7 @@ using DotNetNuke.Entities.Modules;
 using DotNetNuke.Entities.Tabs;
 using DotNetNuke.Entities.Users;
 using DotNetNuke.Framework;
+using DotNetNuke.Services.FileSystem;
 
 namespace DotNetNuke.Security.Roles
 {
@@ -157,6 +158,16 @@ namespace DotNetNuke.Security.Permissions
 
         public static TabPermissionCollection GetTabPermissions(int tabId, int portalId)
             => Site.Tabs.FirstOrDefault(t => t.TabID == tabId)?.TabPermissions ?? new TabPermissionCollection();
+    }
+
+    public class FolderPermissionController
+    {
+        /// <summary>
+        /// Folders are viewable by all users, as the portal template sets them, except the Users
+        /// tree that holds the users' own folders: only administrators view those here.
+        /// </summary>
+        public static bool CanViewFolder(FolderInfo folder) => folder != null
+            && (!folder.FolderPath.StartsWith("Users/", StringComparison.OrdinalIgnoreCase) || Site.HasPermission(Enumerable.Empty<PermissionInfoBase>(), "READ", folder.PortalID));
     }
 
     public class ModulePermissionController

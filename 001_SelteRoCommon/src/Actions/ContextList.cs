@@ -51,13 +51,13 @@ namespace SelteRo.Common.Actions
 
         /// <summary>
         /// Each entity's fields become a case-insensitive name-to-value map for the criteria. The
-        /// result holds the same entity instances, not clones, and its Properties list starts
-        /// empty.
+        /// result holds the same entity instances, not clones, and a copy of the Properties list.
         /// </summary>
         public override ContextCollection Filter(ICriteria criteria)
         {
             return new ContextList()
             {
+                Properties = Properties.ToList(),
                 Entities = Entities
                     .Where(x => criteria.IsMatch(x.Fields.ToDictionary(
                             entry => entry.Key,

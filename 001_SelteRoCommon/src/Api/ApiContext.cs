@@ -142,9 +142,8 @@ namespace SelteRo.Common.Api
             // Makes the requested tab the portal's active tab and republishes the settings.
             // Removing the key first prevents Items.Add from throwing on a key that already
             // exists.
-            if (tabId > 0)
+            if (tabId > 0 && portal != null)
             {
-                // This dereferences the portal before the null check on the next lines.
                 portal.ActiveTab = TabController.Instance.GetTab(tabId, portal.PortalId, false);
                 context.Items.Remove("PortalSettings");
                 context.Items.Add("PortalSettings", portal);

@@ -207,8 +207,12 @@ namespace SelteRo.Common.Api
             fileCheck = fileCheck == "True" ? "attachment;" : "";
 
             HttpContext.Current.Response.Clear();
+            // The posted content is the sender's own: the browser neither guesses its type nor
+            // runs it as the site, and the posted headers set no cookie of the site.
+            HttpContext.Current.Response.AddHeader("X-Content-Type-Options", "nosniff");
+            HttpContext.Current.Response.AddHeader("Content-Security-Policy", "sandbox");
             HttpContext.Current.Response.AddHeader("Content-Disposition", $"{fileCheck}filename=\"{fileName}\"");
-            foreach (var pair in pairs)
+            foreach (var pair in pairs.Where(p => !p.Key.Equals("Set-Cookie", StringComparison.OrdinalIgnoreCase)))
             {
                 HttpContext.Current.Response.AddHeader(pair.Key, pair.Value);
             }

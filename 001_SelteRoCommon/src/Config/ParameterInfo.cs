@@ -85,9 +85,9 @@ namespace SelteRo.Common.Config
 
 		public override void Save()
 		{
-			// Stores ToString, not the assembly-qualified name, so types outside core assemblies
-			// may not resolve again on load.
-			this.TypeStr = (this.Value == null ? typeof(object).ToString() : this.Value.GetType().ToString());
+			// Stores the assembly-qualified name, so types outside core assemblies resolve again on
+			// load.
+			this.TypeStr = (this.Value == null ? typeof(object).AssemblyQualifiedName : this.Value.GetType().AssemblyQualifiedName);
 			base.Save();
 		}
 	}

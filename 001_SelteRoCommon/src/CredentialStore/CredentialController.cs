@@ -144,14 +144,12 @@ namespace SelteRo.Common.CredentialStore {
             } else {
                 entry = GetEntryInfo(entryId);
                 // Entries in a group with no portal are global and can be saved from any portal;
-                // those bound to another portal are reported as not found.
-                if (entry != null && entry.Group.PortalId.HasValue && entry.Group.PortalId.Value != portalSettings.PortalId) {
+                // those bound to another portal are reported as not found, as is an unknown id.
+                if (entry == null || entry.Group.PortalId.HasValue && entry.Group.PortalId.Value != portalSettings.PortalId) {
                     throw new Exception(string.Format("Credential entry (id: {0}) not found on portal '{1}'", entryId, portalSettings.PortalId));
                 }
             }
 
-            // For an update, entry is null when the id is unknown or unparsable, and this line
-            // then throws a NullReferenceException rather than the not-found message.
             var typeDef = GetCredentialTypeDef(entry.Type.Name);
             if (typeDef == null) {
                 throw new Exception("Could not find CredentialType definition for '" + entry.Type.Name + "'");

@@ -144,14 +144,15 @@ namespace SelteRo.Common.CredentialStore
             var cachedItems = DnnCache.GetOrCreate(keyRoot,
                 () => new CacheItem<IDictionary<string, IList<CredentialEntry>>>
                 {
-                    Item = new Dictionary<string, IList<CredentialEntry>>(),
+                    Item = new ConcurrentDictionary<string, IList<CredentialEntry>>(),
                     Deps = new DNNCacheDependency(new string[] { }, new[] {dnnCacheKey, "SelteRo.Common.CredentialStore.Group"})
                 });
             
             var queryKey = BuildCacheKey(orderBy, top, criteria);
             
-            if (cachedItems.ContainsKey(queryKey))
-                return cachedItems[queryKey];
+            // A hit returns a copy, so changes to the returned list do not reach the cache.
+            if (cachedItems.TryGetValue(queryKey, out var cached))
+                return cached.ToList();
             
             var items = ActiveTableBase<CredentialEntry>.GetAllByProperty(orderBy, top, criteria);
 
@@ -161,7 +162,7 @@ namespace SelteRo.Common.CredentialStore
             {
                 var cacheItem = new CacheItem<IDictionary<string, IList<CredentialEntry>>>
                 {
-                    Item = old ?? new Dictionary<string, IList<CredentialEntry>>()
+                    Item = old ?? new ConcurrentDictionary<string, IList<CredentialEntry>>()
                 };
                 // Stores a copy of the list, so changes to the returned list do not reach the
                 // cache.
@@ -193,9 +194,9 @@ namespace SelteRo.Common.CredentialStore
                 observers.TryGetValue(entryId, out var listeners);
                 
                 // TryUpdate succeeds only while the stored chain still equals the one read.
-                // Otherwise the chain is read again and the combine is retried.
-                while (!observers.TryUpdate(entryId, listeners + handler, listeners))
-                    observers.TryGetValue(entryId, out listeners);
+                // Otherwise, or when the key was removed meanwhile, the call is retried.
+                if (!observers.TryUpdate(entryId, listeners + handler, listeners))
+                    ObserveChanges(entryId, handler);
             } else if (!observers.TryAdd(entryId, handler))
             {
                 ObserveChanges(entryId, handler);
@@ -208,15 +209,17 @@ namespace SelteRo.Common.CredentialStore
             {
                 // Removing the last handler leaves a null chain. The key is then removed, so empty
                 // entries do not pile up. If the handler is not in the chain, subtraction leaves
-                // the chain unchanged.
+                // the chain unchanged. The key is removed, or the chain replaced, only while it
+                // still holds the chain read; otherwise the call is retried on the current one.
                 if (listeners - handler == null)
                 {
-                    while (!observers.TryRemove(entryId, out listeners));
+                    if (!((ICollection<KeyValuePair<Guid, EntryChangeEventHandler>>)observers).Remove(new KeyValuePair<Guid, EntryChangeEventHandler>(entryId, listeners)))
+                        CancelObserveChanges(entryId, handler);
                     return;
                 }
                 
-                while (!observers.TryUpdate(entryId, listeners - handler, listeners))
-                    observers.TryGetValue(entryId, out listeners);
+                if (!observers.TryUpdate(entryId, listeners - handler, listeners))
+                    CancelObserveChanges(entryId, handler);
             }
         }
 
@@ -229,8 +232,8 @@ namespace SelteRo.Common.CredentialStore
             {
                 groupObservers.TryGetValue(groupId, out var listeners);
                 
-                while (!groupObservers.TryUpdate(groupId, listeners + handler, listeners))
-                    groupObservers.TryGetValue(groupId, out listeners);
+                if (!groupObservers.TryUpdate(groupId, listeners + handler, listeners))
+                    ObserveGroupChanges(groupId, handler);
             } else if (!groupObservers.TryAdd(groupId, handler))
             {
                 ObserveGroupChanges(groupId, handler);
@@ -246,12 +249,13 @@ namespace SelteRo.Common.CredentialStore
             {
                 if (listeners - handler == null)
                 {
-                    while (!groupObservers.TryRemove(groupId, out listeners));
+                    if (!((ICollection<KeyValuePair<int, GroupChangeEventHandler>>)groupObservers).Remove(new KeyValuePair<int, GroupChangeEventHandler>(groupId, listeners)))
+                        CancelObserveGroupChanges(groupId, handler);
                     return;
                 }
                 
-                while (!groupObservers.TryUpdate(groupId, listeners - handler, listeners))
-                    groupObservers.TryGetValue(groupId, out listeners);
+                if (!groupObservers.TryUpdate(groupId, listeners - handler, listeners))
+                    CancelObserveGroupChanges(groupId, handler);
             }
         }
 
@@ -304,17 +308,19 @@ namespace SelteRo.Common.CredentialStore
 
         public override bool Equals(object obj)
         {
-            if (!(obj is CredentialEntry))
+            var other = obj as CredentialEntry;
+            if (other == null)
                 return false;
 
-            return GetHashCode() == obj.GetHashCode();
+            // The data rows are compared by their hash codes.
+            return Id == other.Id && GroupId == other.GroupId && Title == other.Title && UserId == other.UserId && GetHashCode() == other.GetHashCode();
         }
 
         public override int GetHashCode()
         {
             // Combines GroupId, Title and UserId with a multiplier of 23, then folds in each data
             // row in list order. Computing it loads Data.
-            var hash = (((((GroupId.GetHashCode() * 23) + Title?.GetHashCode()) ?? 0) * 23) + UserId?.GetHashCode()) ?? 0;
+            var hash = (((GroupId.GetHashCode() * 23) + (Title?.GetHashCode() ?? 0)) * 23) + (UserId?.GetHashCode() ?? 0);
             
             hash = Data.Aggregate(hash, (accumulator, current) => (accumulator * 23) +  current.GetHashCode());
             

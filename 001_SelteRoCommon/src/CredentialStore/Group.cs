@@ -5,6 +5,7 @@ using DotNetNuke.Entities.Users;
 using DotNetNuke.Instrumentation;
 using DotNetNuke.Services.Cache;
 using System.Collections;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 
@@ -71,7 +72,7 @@ namespace SelteRo.Common.CredentialStore
             var cachedItems = DnnCache.GetOrCreate(keyRoot,
                 () => new CacheItem<IDictionary<string, IList<Group>>>
                 {
-                    Item = new Dictionary<string, IList<Group>>(),
+                    Item = new ConcurrentDictionary<string, IList<Group>>(),
                     Deps = new DNNCacheDependency(new string[] { }, new[] { dnnCacheKey, "SelteRo.Common.CredentialStore.CredentialType" })
                 });
 
@@ -86,10 +87,11 @@ namespace SelteRo.Common.CredentialStore
             {
                 var cacheItem = new CacheItem<IDictionary<string, IList<Group>>>
                 {
-                    Item = old ?? new Dictionary<string, IList<Group>>(),
+                    Item = old ?? new ConcurrentDictionary<string, IList<Group>>(),
                     Deps = new DNNCacheDependency(new string[] { }, new[] { dnnCacheKey, "SelteRo.Common.CredentialStore.CredentialType" })
                 };
-                // Writes into the existing dictionary, which readers of this cache key share.
+                // Writes into the existing dictionary, which readers of this cache key share, so it
+                // is a concurrent one.
                 cacheItem.Item[queryKey] = items;
                 return cacheItem;
             });

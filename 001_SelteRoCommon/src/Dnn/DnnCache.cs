@@ -52,8 +52,9 @@ namespace SelteRo.Common.Dnn
     public CacheItemRemovedCallback OnRemoveCallback { get; set; } = delegate (string key, object value, CacheItemRemovedReason reason)
     {
       // This runs for whatever reason the cache reports a removal, including expiry. A caller
-      // still holding the value may then find it disposed.
-      if (value != null && value is IDisposable v)
+      // still holding the value may then find it disposed. A value that is cached again under
+      // the key, as when an update returns the same instance, is kept.
+      if (value != null && value is IDisposable v && !ReferenceEquals(CachingProvider.Instance().GetItem(key), value))
         v.Dispose();
     };
   }
@@ -109,8 +110,7 @@ namespace SelteRo.Common.Dnn
       using (new WriteLock(locker))
       {
         var item = Provider.GetItem(cacheKey);
-        // When the item is no longer in memory, nothing is removed, and that includes the
-        // persisted row.
+        // When the item is no longer in memory, only the persisted row is removed.
         if (item != null)
         {
           // If the item was stored with the default OnRemoveCallback, Remove disposes it again.
@@ -119,10 +119,10 @@ namespace SelteRo.Common.Dnn
           if (disp) ((IDisposable)item).Dispose();
 
           Provider.Remove(cacheKey);
-
-          if (removePersistent)
-            DeletePersistedItem(cacheKey);
         }
+
+        if (removePersistent)
+          DeletePersistedItem(cacheKey);
       }
     }
 

@@ -21,10 +21,8 @@ namespace SelteRo.Common.Dnn
         private static object GetHtmlContentObj(ModuleInfo mod, int userId = -1)
         {
             var htmlControlType = Type.GetType("DotNetNuke.Modules.Html.HtmlTextController, DotNetNuke.Modules.Html");
-            var htmlTextController = Activator.CreateInstance(htmlControlType);
+            var htmlTextController = htmlControlType == null ? null : Activator.CreateInstance(htmlControlType);
 
-            // Activator.CreateInstance throws when the type is null, so this check is reached only
-            // with a loaded type.
             if (htmlTextController == null) // DNN < 8 has no Html Module
                 return null;
 
@@ -50,14 +48,14 @@ namespace SelteRo.Common.Dnn
         {
             var htmlText = GetHtmlContentObj(mod);
 
-            // Throws when the lookup returned null, for example when no content exists.
-            return (string)htmlText.GetType().GetProperty("Content").GetValue(htmlText, null);
+            // Null when there is no HTML module or the lookup found no content.
+            return htmlText == null ? null : (string)htmlText.GetType().GetProperty("Content").GetValue(htmlText, null);
         }
 
         public static void UpdateHtmlContent(ModuleInfo mod, string content)
         {
             var htmlControlType = Type.GetType("DotNetNuke.Modules.Html.HtmlTextController, DotNetNuke.Modules.Html");
-            var htmlTextController = Activator.CreateInstance(htmlControlType);
+            var htmlTextController = htmlControlType == null ? null : Activator.CreateInstance(htmlControlType);
 
             if (htmlTextController == null) // DNN < 8 has no Html Module
                 return;

@@ -19,7 +19,8 @@ namespace SelteRo.Common.Dnn
                 language = portalSettings.CultureCode ?? "";
 
             var httpAlias = portalSettings.GetPortalAlias()?.HttpAlias ?? "";
-            httpAlias = Regex.Replace(httpAlias, Regex.Escape("/" + language), "", RegexOptions.IgnoreCase);
+            if (language.Length > 0)
+                httpAlias = Regex.Replace(httpAlias, Regex.Escape("/" + language), "", RegexOptions.IgnoreCase);
 
             fullUrl = "http" + (tabInfo.IsSecure ? "s" : "") + "://" + httpAlias.TrimEnd('/') + "/" + fullUrl.TrimStart('/');
             return new Uri(fullUrl);

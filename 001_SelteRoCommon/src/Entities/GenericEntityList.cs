@@ -45,9 +45,9 @@ namespace SelteRo.Common.Entities
                 // The name comes from IdColumnName, or else "id". An entry with neither throws,
                 // which ends the enumeration at that entry.
                 if (entry.ContainsKey(IdColumnName))
-                    name = entry[IdColumnName].ToString();
+                    name = entry[IdColumnName]?.ToString();
                 if (name == null && entry.ContainsKey("id"))
-                    name = entry["id"].ToString();
+                    name = entry["id"]?.ToString();
 
                 if (name == null)
                 {
@@ -57,11 +57,11 @@ namespace SelteRo.Common.Entities
                 var context = new ActionContext();
                 foreach (var field in entry.Keys)
                 {
-                    // Each value is stored as its ToString text, so a null value throws here.
+                    // Each value is stored as its ToString text; a null value stays null.
                     fields.Add(field, new ContextField()
                     {
                         Name = field,
-                        ValueObj = entry[field].ToString(),
+                        ValueObj = entry[field]?.ToString(),
                         Id = field
                     });
                 }

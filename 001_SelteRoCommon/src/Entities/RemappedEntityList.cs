@@ -87,7 +87,7 @@ namespace SelteRo.Common.Entities
                         {
                             Id = tgtProp,
                             Name = tgtProp,
-                            ValueObj = entity.Fields[sourceProp]
+                            ValueObj = entity.Fields[sourceProp].ValueObj
                         };
                     }
 

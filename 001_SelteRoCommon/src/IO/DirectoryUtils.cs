@@ -18,8 +18,7 @@ namespace SelteRo.Common.IO
     {
         /// <summary>
         /// Tries the copy up to retryCount times, sleeping between attempts but not after the last
-        /// one. The last error is swallowed, so a caller cannot tell whether the copy succeeded,
-        /// and a retryCount of zero or less copies nothing.
+        /// one. The last attempt's error is thrown, and a retryCount of zero or less copies nothing.
         /// </summary>
         public static void Copy(string sourceDirName, string destDirName, bool copySubDirs, bool bOverwrite, int retryCount, int retryIntervalMs)
         {
@@ -43,6 +42,8 @@ namespace SelteRo.Common.IO
                         // on those same files.
                         Thread.Sleep(retryIntervalMs);
                     }
+                    else
+                        System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(err).Throw();
                     continue;
                 }
 
@@ -296,8 +297,8 @@ namespace SelteRo.Common.IO
     }
 
     /// <summary>
-    /// These wrappers add the \\?\ prefix so Win32 accepts long paths. Native return values are
-    /// ignored, so failures are silent.
+    /// These wrappers add the \\?\ prefix so Win32 accepts long paths. A failed copy throws; the
+    /// other native return values are ignored, so those failures are silent.
     /// </summary>
     public static class DirectoryUtilsKernel32
     {
@@ -316,7 +317,8 @@ namespace SelteRo.Common.IO
             string New;
             Old = AppendLongNamePrefix(ExistingFileName);
             New = AppendLongNamePrefix(NewFileName);
-            NativeMethods.CopyFile(Old, New, bFailIfExists);
+            if (!NativeMethods.CopyFile(Old, New, bFailIfExists))
+                throw new IOException(new System.ComponentModel.Win32Exception().Message + " " + NewFileName);
         }
 
         public static void CreateDirectory(string path)
@@ -330,15 +332,15 @@ namespace SelteRo.Common.IO
             // Split path into its components
             string[] pathComponents = path.Split(new[] { '\\', '/' }, StringSplitOptions.RemoveEmptyEntries);
             string subPath = pathComponents[0];
-            // if path is network 
-            if (subPath.StartsWith(@"\\"))
+            // if path is network (the split dropped its leading separators)
+            if (path.StartsWith(@"\\"))
             {
                 // server and share name should be present
                 if (pathComponents.Length < 3)
                 {
                     throw new ArgumentException(@"Invalid path specified: " + path);
                 }
-                subPath = Path.Combine(subPath, pathComponents[1]);
+                subPath = Path.Combine(@"\\" + subPath, pathComponents[1]);
                 startIndex = 2;
             }
             // if drive spec is there add \ to make it valid
@@ -374,8 +376,8 @@ namespace SelteRo.Common.IO
             if (!path.StartsWith(@"\\?\"))
             {
                 // Paths that are already prefixed are left unchanged, so the prefix is never
-                // doubled.
-                return path = @"\\?\" + path;
+                // doubled. A network path takes the prefix's UNC form.
+                return path = path.StartsWith(@"\\") ? @"\\?\UNC\" + path.Substring(2) : @"\\?\" + path;
             }
             return path;
         }

@@ -197,14 +197,12 @@ namespace SelteRo.Common.IO
                 var type = matches.Groups["type"].Value;
                 var subType = matches.Groups["subType"].Value;
 
-                // Matching is case-sensitive against the map, although the regex ignores case, so
-                // "Image/PNG" returns null.
                 return Get(type, subType)
                     ?.WithParameters(matches.Groups["kvpairs"].Value);
             }
 
             public static MimeType Get(string type, string subType)
-                => TypesMap.FirstOrDefault(mime => mime.Type == type && mime.SubType == subType);
+                => TypesMap.FirstOrDefault(mime => string.Equals(mime.Type, type, StringComparison.OrdinalIgnoreCase) && string.Equals(mime.SubType, subType, StringComparison.OrdinalIgnoreCase));
 
             public static MimeType CreateUnknown(string contentType, string fallbackExtension)
             {

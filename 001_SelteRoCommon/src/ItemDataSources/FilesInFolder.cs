@@ -4,6 +4,7 @@ using System.Linq;
 using System.Web;
 using SelteRo.Common.Actions;
 using DotNetNuke.Entities.Portals;
+using DotNetNuke.Security.Permissions;
 using DotNetNuke.Services.FileSystem;
 using ElveZa.Lib.Helpers.Types;
 using ElveZa.Lib.Helpers.Types.Extensions;
@@ -73,6 +74,11 @@ namespace SelteRo.Common.ItemDataSources
             var dataSource = new List<ListItem>();
 
             var folder = FolderManager.Instance.GetFolder(intId);
+            // Only a folder the current user may view is listed.
+            if (folder == null || !FolderPermissionController.CanViewFolder((FolderInfo)folder))
+            {
+                return dataSource;
+            }
             var files = FolderManager.Instance.GetFiles(folder);
             if (!searchText.IsNullOrEmpty())
             {

@@ -35,9 +35,9 @@ namespace SelteRo.Common.ItemDataSources
             {
                 result.Add(new ListItem
                 {
-                    Text = item["Text"].InnerXml,
-                    Value = item["Value"].InnerXml,
-                    Path = "/" + item["Value"].InnerXml
+                    Text = item["Text"].InnerText,
+                    Value = item["Value"].InnerText,
+                    Path = "/" + item["Value"].InnerText
                 });
             }
 

@@ -97,7 +97,8 @@ namespace SelteRo.Common.ItemDataSources
 
             foreach (ListItem item in allItems)
             {
-                newItems.AddRange(ExpandTreeStructure(item.Children));
+                // A copy is expanded, so each node's Children keeps only its own children.
+                newItems.AddRange(ExpandTreeStructure(item.Children.ToList()));
             }
 
             allItems.AddRange(newItems);

@@ -28,7 +28,7 @@ namespace SelteRo.Common.ItemDataSources
 
             // moduleType and exceptModuleType are lists separated by ',' or ';', for example
             // "HTML;Blog".
-            var moduleTypeList = (moduleType ?? string.Empty).Split(new[] { ',', ';' }, StringSplitOptions.RemoveEmptyEntries);
+            var moduleTypeList = (moduleType ?? string.Empty).SplitAndTrim(new[] { ',', ';' }, StringSplitOptions.RemoveEmptyEntries);
             var exceptModuleTypeList = (exceptModuleType ?? string.Empty).SplitAndTrim(new[] { ',', ';' }, StringSplitOptions.RemoveEmptyEntries);
             var moduleController = ServiceLocator<IModuleController, ModuleController>.Instance;
 

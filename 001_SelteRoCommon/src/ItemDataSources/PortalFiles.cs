@@ -91,6 +91,14 @@ namespace SelteRo.Common.ItemDataSources
                 return;
             }
 
+            // A restrict folder that only the request names stays inside the portal's home.
+            var fromRequest = Settings?.ContainsKey("RestrictFolder") != true && DataSourceDefinition?.Settings.ContainsKey("RestrictFolder") != true;
+            if (!string.IsNullOrEmpty(restrictFolder) && fromRequest
+                && !(Path.GetFullPath(folder) + Path.DirectorySeparatorChar).StartsWith(Path.GetFullPath(portalSettings.HomeDirectoryMapPath), StringComparison.OrdinalIgnoreCase))
+            {
+                return;
+            }
+
             if (string.IsNullOrEmpty(restrictFolder))
             {
                 foreach (var dir in Directory.GetDirectories(folder))
@@ -106,7 +114,7 @@ namespace SelteRo.Common.ItemDataSources
 
             if (!String.IsNullOrEmpty(searchText))
             {
-                filesInFolder = filesInFolder.Where(x => x.IndexOf(searchText, StringComparison.OrdinalIgnoreCase) > -1).ToArray();
+                filesInFolder = filesInFolder.Where(x => Path.GetFileName(x).IndexOf(searchText, StringComparison.OrdinalIgnoreCase) > -1).ToArray();
             }
 
             foreach (string filePath in filesInFolder)

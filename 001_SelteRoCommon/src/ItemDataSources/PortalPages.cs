@@ -7,6 +7,7 @@ using DotNetNuke.Entities.Portals;
 using DotNetNuke.Entities.Tabs;
 using DotNetNuke.Entities.Users;
 using DotNetNuke.Framework;
+using DotNetNuke.Security.Permissions;
 using ElveZa.Lib.Helpers.Types;
 using ElveZa.Lib.Helpers.Types.Extensions;
 using ElveZa.Lists.Models;
@@ -183,7 +184,8 @@ namespace SelteRo.Common.ItemDataSources
 				}
 			}
 
-			foreach (var tab in tabs.Where(x => x.IsDeleted == false))
+			// Only pages the current user may view are listed.
+			foreach (var tab in tabs.Where(x => x.IsDeleted == false && TabPermissionController.CanViewPage(x)))
 			{
 				var item = new ListItem()
 				{

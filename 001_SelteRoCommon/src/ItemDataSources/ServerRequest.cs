@@ -122,8 +122,8 @@ namespace SelteRo.Common.ItemDataSources
         }
 
         /// <summary>
-        /// Integer tokens are read as int, so a number beyond the int range throws here. Float
-        /// tokens lose precision as float.
+        /// Integer tokens are read as int, or as long beyond the int range. Float tokens lose
+        /// precision as float.
         /// </summary>
         private object ConvertValue(JToken value)
         {
@@ -133,7 +133,7 @@ namespace SelteRo.Common.ItemDataSources
                 case JTokenType.Date: return value.Value<DateTime>();
                 case JTokenType.Float: return value.Value<float>();
                 case JTokenType.Guid: return value.Value<Guid>();
-                case JTokenType.Integer: return value.Value<int>();
+                case JTokenType.Integer: return value.Value<long>() is long l && l >= int.MinValue && l <= int.MaxValue ? (object)(int)l : l;
                 default: return value.ToString();
             }
         }
@@ -309,7 +309,8 @@ namespace SelteRo.Common.ItemDataSources
 
             foreach (var additionalParam in ProcessAdditionalParams(context, parameters.RequestBody, new TokenParameters(context)))
             {
-                queryData[additionalParam.Key] = additionalParam.Value;
+                // The query collection encodes the value itself, so it gets the unescaped text.
+                queryData[additionalParam.Key] = Uri.UnescapeDataString(additionalParam.Value);
             }
 
             uri = new UriBuilder(uri)

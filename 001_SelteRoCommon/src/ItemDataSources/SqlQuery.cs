@@ -132,9 +132,7 @@ namespace SelteRo.Common.ItemDataSources
                                 //Legacy List DataSource with only Text and Value columns
                                 item.Text =  tokenizeText ? context.ApplyAllTokens(GetValue(dr, columnNames, "Text", 0)) : GetValue(dr, columnNames, "Text", 0);
                                 item.Value = GetValue(dr, columnNames, "Value", 1);
-                                // The path is built from the raw second column, even when the
-                                // Value is taken from a column named "Value".
-                                item.Path = "/" + dr[1].ToString();
+                                item.Path = "/" + item.Value;
                                 items.Add(item);
                                 break;
                             default:

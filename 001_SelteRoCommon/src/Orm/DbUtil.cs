@@ -51,9 +51,9 @@ namespace SelteRo.Common.Orm
 
         public static string GetTableName(string query)
         {
-            // Parenthesised text is removed greedily, from the first "(" to the last ")", so
-            // subqueries and function calls don't supply a FROM clause.
-            query = Regex.Replace(query, @"\(.*\)", "", RegexOptions.Singleline);
+            // Each balanced parenthesised span is removed, so subqueries and function calls don't
+            // supply a FROM clause.
+            query = Regex.Replace(query, @"\((?>[^()]+|\((?<d>)|\)(?<-d>))*(?(d)(?!))\)", "", RegexOptions.Singleline);
             // The name is everything up to the next space, e.g. "SELECT a FROM dbo.T WHERE x"
             // gives "dbo.T"; with no FROM, an empty string is returned.
             var res = Regex.Match(query, @"FROM\s+([^ ]+)", RegexOptions.IgnoreCase);

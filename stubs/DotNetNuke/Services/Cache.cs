@@ -94,7 +94,6 @@ namespace DotNetNuke.Services.Cache
 
         public override void Insert(string cacheKey, object itemToCache, DNNCacheDependency dependency, DateTime absoluteExpiration, TimeSpan slidingExpiration, CacheItemPriority priority, CacheItemRemovedCallback onRemoveCallback)
         {
-            RemoveWithReason(cacheKey, CacheItemRemovedReason.Removed);
             var entry = new Entry
             {
                 Value = itemToCache,
@@ -105,8 +104,15 @@ namespace DotNetNuke.Services.Cache
                 OnRemove = onRemoveCallback
             };
             entry.FileStamps = entry.Dependency.FileNames.Distinct().ToDictionary(f => f, Stamp);
+            // As ASP.NET does, the new item is in place before the replaced one is reported removed.
+            Entry replaced;
             lock (entries)
+            {
+                entries.TryGetValue(cacheKey, out replaced);
                 entries[cacheKey] = entry;
+            }
+            if (replaced != null)
+                Removed(cacheKey, replaced, CacheItemRemovedReason.Removed);
         }
 
         public override void Remove(string cacheKey) => RemoveWithReason(cacheKey, CacheItemRemovedReason.Removed);
@@ -117,14 +123,20 @@ namespace DotNetNuke.Services.Cache
         private void RemoveWithReason(string cacheKey, CacheItemRemovedReason reason)
         {
             Entry entry;
-            List<string> dependents;
             lock (entries)
             {
                 if (cacheKey == null || !entries.TryGetValue(cacheKey, out entry))
                     return;
                 entries.Remove(cacheKey);
-                dependents = entries.Where(e => e.Value.Dependency.CacheKeys.Contains(cacheKey)).Select(e => e.Key).ToList();
             }
+            Removed(cacheKey, entry, reason);
+        }
+
+        private void Removed(string cacheKey, Entry entry, CacheItemRemovedReason reason)
+        {
+            List<string> dependents;
+            lock (entries)
+                dependents = entries.Where(e => e.Value.Dependency.CacheKeys.Contains(cacheKey)).Select(e => e.Key).ToList();
 
             entry.OnRemove?.Invoke(cacheKey, entry.Value, reason);
             foreach (var dependent in dependents)

@@ -17,9 +17,9 @@ namespace SelteRo.Common.Config.ParameterTokenizers
 
 		public object Tokenize(ActionContext context, object value)
 		{
-			// With ApplyTokens off, the original value is returned as is, even if it is a plain
-			// string.
-			if (!definition.Settings.GetValue("ApplyTokens", true))
+			// With ApplyTokens off, or no value, the original value is returned as is, even if it
+			// is a plain string.
+			if (value == null || !definition.Settings.GetValue("ApplyTokens", true))
 			{
 				return value;
 			}

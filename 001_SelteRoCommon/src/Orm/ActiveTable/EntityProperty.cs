@@ -186,14 +186,14 @@ namespace SelteRo.Common.Orm.ActiveTable
 
         public override bool CanInsert
         {
-            // Writable only when neither the table key nor this attribute is identity. For
-            // composite keys the table key is never identity, so the attribute decides.
-            get { return !primaryKey.IsIdentity && !Attr.IsIdentity; }
+            // Writable unless the table key is identity. The attribute's identity flag counts only
+            // for a single int or Guid key, and PrimaryKey has already weighed it.
+            get { return !primaryKey.IsIdentity; }
         }
 
         public override bool CanUpdate
         {
-            get { return !primaryKey.IsIdentity && !Attr.IsIdentity; }
+            get { return !primaryKey.IsIdentity; }
         }
 
         #endregion

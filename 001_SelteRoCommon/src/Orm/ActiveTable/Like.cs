@@ -80,7 +80,8 @@ namespace SelteRo.Common.Orm.ActiveTable
                 
             // The parameter name is the value's index in the shared list, so it must be read after
             // the Add, e.g. a third value becomes @2.
-            sqlParameters.Add("%" + EscapeSpecialCharacters(Table.EncodeSql(Val, false, eSqlContext.Tsql)) + "%");
+            // A text value goes in as it is: a parameter needs no quote escaping.
+            sqlParameters.Add("%" + EscapeSpecialCharacters(Val as string ?? Table.EncodeSql(Val, false, eSqlContext.Tsql)) + "%");
             return LikeExpr("[" + Name + "]", string.Format("@{0}", sqlParameters.Count - 1));
         }
 

@@ -229,7 +229,8 @@ namespace SelteRo.Common.Orm.ActiveTable
                 case eSqlContext.OdbcSql:
                     return "CAST(" + columnName + " AS VARCHAR)";
                 default:
-                    return columnName;
+                    // Cast, so a number or date column is not compared as 0 or the base date.
+                    return "CAST(" + columnName + " AS NVARCHAR(MAX))";
             }
         }
 

@@ -43,7 +43,7 @@ namespace SelteRo.Common.Orm.ScaleConfig
             // The empty namespace set stops XmlSerializer from adding xmlns:xsi and xmlns:xsd to
             // every item element.
             var ns = new System.Xml.Serialization.XmlSerializerNamespaces(new[] { System.Xml.XmlQualifiedName.Empty });
-            foreach (var item in List)
+            foreach (var item in List ?? new List<T>())
                 xmlSerialize.Serialize(Writer, item, ns);
             Writer.WriteEndElement();
         }

@@ -92,8 +92,9 @@ namespace SelteRo.XmlAddon
 
 
         /// <summary>
-        /// Marks every bracketed span that contains '=' by swapping its brackets for '`' and '~',
-        /// so token replacement leaves it alone, then turns those characters back into brackets.
+        /// Marks every bracketed span that contains '=' by swapping its brackets for two control
+        /// characters, which no text holds, so token replacement leaves it alone, then turns those
+        /// characters back into brackets.
         /// </summary>
         public static string FakeTokenize(ActionContext context, string content)
         {
@@ -109,8 +110,8 @@ namespace SelteRo.XmlAddon
                     var sb = new StringBuilder(content);
                     // Only the two bracket characters are replaced, so the string length and every
                     // later index in the loop stay valid.
-                    sb[tokenStart] = '`';
-                    sb[tokenEnd] = '~';
+                    sb[tokenStart] = '\u0001';
+                    sb[tokenEnd] = '\u0002';
 
                     content = sb.ToString();
                 }
@@ -119,7 +120,7 @@ namespace SelteRo.XmlAddon
             content = context.ApplyAllTokens(content);
 
             // Revert change
-            content = content.Replace('`', '[').Replace('~', ']');
+            content = content.Replace('\u0001', '[').Replace('\u0002', ']');
 
             return content;
         }

@@ -23,8 +23,7 @@ namespace SelteRo.Common.Orm.ActiveTable.Relations
 
         public string Name
         {
-            // Falls back to the property name when no column name is given, but Load reads the
-            // reader by Attr.ColumnName directly.
+            // Falls back to the property name when no column name is given.
             get { return string.IsNullOrEmpty(Attr.ColumnName) ? Property.Name : Attr.ColumnName; }
         }
 
@@ -54,11 +53,15 @@ namespace SelteRo.Common.Orm.ActiveTable.Relations
         /// </summary>
         public override void Load(QuerySession session, object obj, IDataReader fromDataReader)
         {
+            // A NULL key means no parent, and the property stays null.
+            if (fromDataReader[Name] is DBNull)
+                return;
+
             // get the foreign key value instance
             var other = Activator.CreateInstance(Property.PropertyType);
             (ParentTableProp.GetValue(null, null) as Table).PrimaryKey.KeyFields[0]
                 .Property
-                .SetValue(other, fromDataReader[Attr.ColumnName], null);
+                .SetValue(other, fromDataReader[Name], null);
 
             Property.SetValue(obj, other, null);
         }

@@ -8,18 +8,19 @@ using System.Reflection;
 namespace SelteRo.Common.Orm.ActiveTable.Relations
 {
     /// <summary>
-    /// Hashable wrapper for int or Guid keys; any other key type leaves both fields null, so all
-    /// such keys compare equal.
+    /// Hashable wrapper for int or Guid keys; a key of any other type is kept as it is.
     /// </summary>
     internal struct PKey
     {
         private readonly int? intKey;
         private readonly Guid? guidKey;
+        private readonly object otherKey;
 
         public PKey(object key)
         {
             intKey = null;
             guidKey = null;
+            otherKey = null;
 
             if (key is Guid || key is Guid?)
             {
@@ -29,11 +30,15 @@ namespace SelteRo.Common.Orm.ActiveTable.Relations
             {
                 intKey = key as int?;
             }
+            else
+            {
+                otherKey = key;
+            }
         }
 
         public object Key
         {
-            get { return guidKey.HasValue ? guidKey : intKey as object; }
+            get { return guidKey.HasValue ? guidKey : intKey as object ?? otherKey; }
         }
     }
 

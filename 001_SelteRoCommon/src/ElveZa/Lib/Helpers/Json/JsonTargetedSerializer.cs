@@ -74,6 +74,9 @@ namespace ElveZa.Lib.Helpers.Json {
             if (attrs != null && attrs.Ignore) {
                 return "";
             }
+            if (o is string) {
+                return ElveZa.Lib.Helpers.Json.JsonUtil.SerializeObject(o);
+            }
             if (!(o is IEnumerable)) {
                 return SerializeSingleItem(o, targetName, attrs, serializationContext);
             }
@@ -169,9 +172,8 @@ namespace ElveZa.Lib.Helpers.Json {
                         retVal.AppendFormat("{0},", ElveZa.Lib.Helpers.Json.JsonUtil.SerializeObject(value.ToString()));
                     }
                     else {
-                        // Casting the boxed enum to int throws for enums whose underlying type is
-                        // not int.
-                        retVal.AppendFormat("{0},", ((int)value).ToString());
+                        // Written as its number, whatever the enum's underlying type.
+                        retVal.AppendFormat("{0},", ((Enum)value).ToString("D"));
                     }
                 }
                 else {
@@ -203,8 +205,9 @@ namespace ElveZa.Lib.Helpers.Json {
             }
             if (!((o is string) || o.GetType().IsValueType)) {
                // Reference types without a target or ToJson are serialized by all public
-               // properties, honouring ScriptIgnore and JsonIgnore.
-               return Serialize(o, "*", attrs, serializationContext);
+               // properties, honouring ScriptIgnore and JsonIgnore. A collection keeps the target
+               // name, so its items are serialized by their own targets.
+               return Serialize(o, o is IEnumerable ? targetName : "*", attrs, serializationContext);
             }
             return ElveZa.Lib.Helpers.Json.JsonUtil.SerializeObject(o);
         }
