@@ -209,6 +209,9 @@ namespace SelteRo.Common.Tests
             Assert.Equal(7, target["_CurrentActionID"]);
             Assert.Equal(10, target.Module.ModuleID);
             Assert.Equal("admin", target.User.Username);
+
+            received.Data["Row"] = Newtonsoft.Json.Linq.JObject.Parse("{\"k\":\"v\"}");
+            Assert.Equal("v", ((Dictionary<string, object>) received.GetConvertedDataStore()["Row"])["k"]);
         }
 
         [Fact]
@@ -236,6 +239,7 @@ namespace SelteRo.Common.Tests
             var select = (SettingsDictionary) Tokenize("Select", new Dictionary<string, object> { { "IsExpression", true }, { "Expression", "[Who]" } });
             Assert.Equal("Ann", select["Expression"]);
             Assert.Equal("v", ((SettingsDictionary) Tokenize("Select", "v"))["Value"]);
+            Assert.Null(Tokenize("Select", null));
 
             var grid = (ListOfItems) Tokenize("Grid", new ArrayList { new Dictionary<string, object> { { "Col", "[Who]" } } },
                 new SettingsDictionary { { "Columns", new ArrayList { new Dictionary<string, object> { { "Id", "Col" }, { "Type", "Text" } } } } });

@@ -78,6 +78,7 @@ namespace SelteRo.Common.Tests
             var (status, contentType, body) = Call("method=FileResponse",
                 "content=a,b&contentType=.csv&fileName=list.csv&fileCheck=True&stringHeaders=" + Uri.EscapeDataString("{\"X-Export\":\"1\"}"));
             Assert.Equal((200, "text/csv", "a,b"), (status, contentType, body));
+            Assert.Equal(("nosniff", "sandbox"), (System.Web.HttpContext.Current.Response.Headers["X-Content-Type-Options"], System.Web.HttpContext.Current.Response.Headers["Content-Security-Policy"]));
         }
 
         [Fact]

@@ -31,6 +31,7 @@ namespace SelteRo.Common.Tests
             Write(Path.Combine(home, "Images", "Logo.png"), "png");
             Write(Path.Combine(home, "Images", "Icons", "Star.gif"), "gif");
             Write(Path.Combine(home, "Documents", "Terms.pdf"), "pdf");
+            Write(Path.Combine(home, "Users", "Notes.txt"), "txt");
             Write(Path.Combine(home, "Containers", "Blue", "Title.ascx"), "");
             Write(Path.Combine(Globals.HostMapPath, "Containers", "Plain", "Container.ascx"), "");
             Write(Path.Combine(home, "Templates", "Landing.page.template"), "<tabs/>");
@@ -95,6 +96,7 @@ namespace SelteRo.Common.Tests
             Assert.True(ItemDataSourceWithHierarchy.ExpandTreeStructure(selected).Single(i => i.Value.ToString() == "2").Selected);
             Assert.Equal(new[] { "About Us" }, Texts(Items(Definition("PortalPages"), parentPath: "http://localhost/Home")));
             Assert.Throws<UnauthorizedAccessException>(() => Items(Definition("HostPages", "PortalPages", ("host", "true"))));
+            Assert.Equal(new[] { "Home", "....About Us" }, Texts(Items(Definition("PortalPages"), user: "user")));
         }
 
         [Fact]
@@ -110,6 +112,7 @@ namespace SelteRo.Common.Tests
         {
             var roles = new SettingsDictionary { ["Roles"] = new Dictionary<string, object> { ["0"] = true, ["1"] = "true" } };
             Assert.Equal(new[] { "Administrator Account", "Registered User" }, Texts(Items(Definition("Users", "DnnUsers"), roles)));
+            Assert.Empty(Items(Definition("Users", "DnnUsers"), new SettingsDictionary { ["Roles"] = new Dictionary<string, object> { ["99"] = true } }));
         }
 
         [Fact]
@@ -117,6 +120,8 @@ namespace SelteRo.Common.Tests
         {
             var root = Assert.Single(Items("PortalFolders"));
             Assert.Contains("Icons", Texts(root.Children.Single(c => c.Text == "Images").Children));
+            ItemDataSourceWithHierarchy.ExpandTreeStructure(new List<ListItem> { root });
+            Assert.DoesNotContain("Icons", Texts(root.Children));
             Assert.Contains(Items("PortalFolderList"), i => i.Path == "/Images/Icons");
             Assert.Equal(new[] { "/Images/Icons" }, Texts(Items(Definition("PortalFolderList"), parentPath: "/Images")));
             Assert.Equal(new[] { "/Images/Icons" }, Texts(Items("PortalFolderList", search: "icon")));
@@ -136,6 +141,9 @@ namespace SelteRo.Common.Tests
             var images = FolderManager.Instance.GetFolder(0, "Images");
             Assert.Equal(new[] { "Logo.png" }, Texts(Items(Definition("FilesInFolder"), query: "FolderId=" + images.FolderID)));
             Assert.Empty(Items(Definition("FilesInFolder"), query: "FolderId=x"));
+            var users = FolderManager.Instance.GetFolder(0, "Users");
+            Assert.Equal(new[] { "Notes.txt" }, Texts(Items(Definition("FilesInFolder"), query: "FolderId=" + users.FolderID)));
+            Assert.Empty(Items(Definition("FilesInFolder"), query: "FolderId=" + users.FolderID, user: "user"));
 
             var all = Texts(Items("PortalFiles"));
             Assert.Contains("Images/Icons/Star.gif", all);
@@ -144,6 +152,9 @@ namespace SelteRo.Common.Tests
             var restricted = Assert.Single(Items("PortalFiles", new SettingsDictionary { ["RestrictFolder"] = "~/Portals/0/Documents" }));
             Assert.Equal(("Terms.pdf", "~/Portals/0/Documents/Terms.pdf"), (restricted.Text, restricted.Value.ToString()));
             Assert.Equal(new[] { "Documents/Terms.pdf" }, Texts(Items("PortalFiles", search: "terms")));
+            Assert.Empty(Items("PortalFiles", search: "Portals"));
+            Assert.Equal(new[] { "Terms.pdf" }, Texts(Items(Definition("PortalFiles"), query: "RestrictFolder=~/Portals/0/Documents")));
+            Assert.Empty(Items(Definition("PortalFiles"), query: "RestrictFolder=~/App_GlobalResources"));
         }
 
         [Fact]
@@ -198,7 +209,7 @@ namespace SelteRo.Common.Tests
                         var call = listener.GetContext();
                         var found = call.Request.Url.AbsolutePath == "/items";
                         call.Response.StatusCode = found ? 200 : 404;
-                        var body = Encoding.UTF8.GetBytes(found ? "{\"data\":[{\"name\":\"A\",\"id\":1},{\"name\":\"B\",\"id\":2}]}" : "no such list");
+                        var body = Encoding.UTF8.GetBytes(found ? "{\"data\":[{\"name\":\"" + call.Request.QueryString["q"] + "\",\"id\":1},{\"name\":\"B\",\"id\":3000000000}]}" : "no such list");
                         call.Response.OutputStream.Write(body, 0, body.Length);
                         call.Response.Close();
                     }
@@ -206,11 +217,13 @@ namespace SelteRo.Common.Tests
                 var definition = Definition("Remote", "ServerRequest");
                 SettingsDictionary Request(string path) => new SettingsDictionary
                 {
-                    ["Url"] = $"http://localhost:{port}/{path}", ["HttpMethod"] = "GET", ["JsonPath"] = "data", ["TextProperty"] = "name", ["ValueProperty"] = "id"
+                    ["Url"] = $"http://localhost:{port}/{path}", ["HttpMethod"] = "GET", ["JsonPath"] = "data", ["TextProperty"] = "name", ["ValueProperty"] = "id",
+                    ["RequestBody"] = "q=A b"
                 };
                 var items = Items(definition, Request("items"));
-                Assert.Equal(new[] { "A", "B" }, Texts(items));
-                Assert.Equal(2, items[1].Value);
+                Assert.Equal(new[] { "A b", "B" }, Texts(items));
+                Assert.Equal(1, items[0].Value);
+                Assert.Equal(3000000000L, items[1].Value);
                 var error = Assert.Throws<Exception>(() => Items(definition, Request("missing")));
                 Assert.StartsWith("no such list", error.Message);
                 served.Wait(5000);

@@ -104,6 +104,10 @@ namespace SelteRo.Common.Tests
             Assert.Equal(2, pages.GetEffectiveTabId("//Home//AboutUs", new Actions.ActionContext { PortalSettings = new PortalSettings(0) }));
             Assert.Equal(3, pages.GetEffectiveTabId("Admin", new Actions.ActionContext { PortalSettings = new PortalSettings(0) }));
             Assert.Equal(11, ModuleApi.GetEffectiveModule(2, "About").ModuleID);
+
+            var welcome = ModuleController.Instance.GetModule(10, 1, false);
+            HtmlModuleApi.UpdateHtmlContent(welcome, "x");
+            Assert.Null(HtmlModuleApi.GetHtmlContent(welcome));
         }
 
         [Fact]
@@ -195,6 +199,11 @@ namespace SelteRo.Common.Tests
             Assert.Equal("/angular.js?v=7", ((System.Web.UI.HtmlControls.HtmlGenericControl) head.Controls[0]).Attributes["src"]);
             ClientResManager.RegisterJs(page, app, "b", "/b.js?x=1");
             Assert.True(page.ClientScript.IsClientScriptIncludeRegistered(typeof(Page), "b"));
+
+            var plain = new Page();
+            ClientResManager.RegisterHeadJs(plain, app, "first", "/first.js");
+            ClientResManager.RegisterHeadJs(plain, app, "second", "/second.js");
+            Assert.True(plain.ClientScript.IsClientScriptIncludeRegistered("second"));
         }
 
         [Fact]

@@ -34,6 +34,36 @@ namespace SelteRo.Common.Tests
             public string NotInTarget { get; set; }
         }
 
+        public enum Level : byte { Low, High }
+
+        public class Sized
+        {
+            public Level Level { get; set; }
+        }
+
+        [ElveZa.Lib.Helpers.Json.JsonTarget("row")]
+        public class Row
+        {
+            [JsonTargetedProperty]
+            public string Title { get; set; }
+
+            public string Other { get; set; }
+        }
+
+        internal static T InCulture<T>(string name, Func<T> read)
+        {
+            var culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+            System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo(name);
+            try
+            {
+                return read();
+            }
+            finally
+            {
+                System.Threading.Thread.CurrentThread.CurrentCulture = culture;
+            }
+        }
+
         public class Plain
         {
             public string Name { get; set; }
@@ -64,6 +94,8 @@ namespace SelteRo.Common.Tests
             Assert.Equal(0, typeof(int).New());
             Assert.Null(typeof(IList).New());
             Assert.True("1".ToBool());
+            Assert.Equal(new DateTimeOffset(2024, 1, 2, 3, 4, 5, TimeSpan.Zero), ConvertUtils.To(new DateTime(2024, 1, 2, 3, 4, 5, DateTimeKind.Utc), typeof(DateTimeOffset)));
+            Assert.Equal(Color.DarkBlue, ConvertUtils.To(1, typeof(Color?)));
         }
 
         [Fact]
@@ -74,6 +106,8 @@ namespace SelteRo.Common.Tests
             Assert.Equal("{\"name\":\"n\",\"color\":\"darkBlue\",\"missing\":null,\"loose\":null}", JsonUtil.SerializeObject(plain, true));
             Assert.Equal("{\"Name\":\"n\",\"Color\":1}", JsonUtil.SerializeObject(plain, new SerializationOptions { EnumAsString = false, IgnoreNullValues = true }));
             Assert.Contains("\"Color\":1", ElveZa.Lib.Helpers.Json.JsonUtil.SerializeObject(plain, new SerializationOptions { DisableEnumAsString = true }));
+            Assert.Equal("1.5", InCulture("de-DE", () => JsonUtil.Encode("1.5", false, true)));
+            Assert.Equal("12345678901234567890", JsonUtil.Encode("12345678901234567890", false, true));
         }
 
         [Fact]
@@ -103,6 +137,10 @@ namespace SelteRo.Common.Tests
             Assert.Throws<ArgumentException>(() => new JsonSerializer().Serialize(card, "other"));
             Assert.Equal("{\"title\":\"T\",\"color\":1,\"hint\":\"h\",\"notInTarget\":\"x\"}",
                 new JsonTargetedSerializer().Serialize(card, "*", new JsonTargetedPropertyAttribute { LowercaseNames = true }));
+            Assert.Equal("[\"a\",\"b\"]", new JsonTargetedSerializer().SerializeArray(new[] { "a", "b" }, "row"));
+            Assert.Equal("{\"Level\":1}", new JsonTargetedSerializer().Serialize(new Sized { Level = Level.High }, "*"));
+            Assert.Equal("{\"rows\":[{\"Title\":\"T\"}]}",
+                new JsonTargetedSerializer().Serialize(new Dictionary<string, object> { ["rows"] = new List<Row> { new Row { Title = "T", Other = "x" } } }, "row"));
         }
 
         [Fact]
@@ -123,21 +161,42 @@ namespace SelteRo.Common.Tests
             Assert.True(settings.IsExpression("Expr"));
             Assert.Equal("[Name]", settings.GetValue<string>("Expr"));
             Assert.Equal(5, settings.GetDictionary<int>("Pairs")["k"]);
+
+            settings["When"] = new Dictionary<string, object>();
+            Assert.Equal(14, InCulture("st-ZA", () =>
+            {
+                settings.SetDateTime("When", new DateTime(2020, 5, 1, 14, 30, 0, DateTimeKind.Utc));
+                return settings.GetDateTime("When").Hour;
+            }));
         }
 
         [Fact]
         public void Dictionaries_RoundTripThroughXml()
         {
             var settings = new SettingsDictionary { { "Name", "a & b" }, { "1st", "x" } };
+            settings["Expr"] = new Dictionary<string, object> { { "IsExpression", true }, { "Expression", "a < b" } };
             var readSettings = RoundTrip(settings);
             Assert.Equal("a & b", readSettings["name"]);
             Assert.Equal("x", readSettings["1st"]);
+            Assert.Equal("a < b", readSettings.GetValue<string>("Expr"));
+            Assert.Equal("x", SettingsDictionary.FromXml(settings.ToXmlStr("root"))["1st"]);
 
             var strings = new StringsDictionary { { "Title", "Hello" }, { "Other", "World" } };
             var readStrings = RoundTrip(strings);
             Assert.Equal("Hello", readStrings["Title"]);
             Assert.Equal("World", readStrings["Other"]);
             Assert.Equal(2, readStrings.GetValue("Missing", 2));
+
+            var reader = XmlReader.Create(new StringReader("<r><s/><t/><a>x</a></r>"));
+            reader.ReadStartElement("r");
+            new SettingsDictionary().ReadXml(reader);
+            new StringsDictionary().ReadXml(reader);
+            Assert.Equal("a", reader.Name);
+
+            var written = new StringWriter();
+            using (var writer = XmlWriter.Create(written, new XmlWriterSettings { OmitXmlDeclaration = true }))
+                new Orm.ScaleConfig.ObjectList<string> { Name = "L" }.SerializeIn(writer);
+            Assert.Equal("<L />", written.ToString());
         }
 
         private static T RoundTrip<T>(T value)

@@ -45,6 +45,16 @@ namespace SelteRo.Common.Tests
             public string Text { get; set; }
         }
 
+        [Table("Links")]
+        public class Link : ActiveTableBase<Link>
+        {
+            [PrimaryKey]
+            public int A { get; set; }
+
+            [PrimaryKey]
+            public int B { get; set; }
+        }
+
         [Fact]
         public void EncodeSql_WritesLiteralsPerContext()
         {
@@ -60,6 +70,8 @@ namespace SelteRo.Common.Tests
             Assert.Equal("N'a=1&b=x+y'", SqlUtil.EncodeSql(new NameValueCollection { { "a", "1" }, { "b", "x y" } }));
             Assert.Throws<Exception>(() => SqlUtil.EncodeSql(new object()));
             Assert.Equal("dbo.[Items]", SqlUtil.ReplaceDbOwnerAndPrefix("{databaseOwner}[{objectQualifier}Items]"));
+            Assert.Equal("1.5", FoundationTests.InCulture("de-DE", () => SqlUtil.EncodeSql(1.5)));
+            Assert.Equal("dbo.T", Orm.DbUtil.GetTableName("SELECT COUNT(*) FROM dbo.T WHERE (a = 1)"));
         }
 
         [Fact]
@@ -121,6 +133,9 @@ namespace SelteRo.Common.Tests
             var pairSql = ActiveTableBase<Pair>.TableAccess.BuildSaveSql(new Pair { Code = "a", Text = "b" }, parameters);
             Assert.Equal("IF EXISTS (SELECT 1 FROM [dbo].[Pairs] WHERE [Code] = @0) UPDATE [dbo].[Pairs] SET [Code] = @1, [Text] = @2 WHERE [Code] = @3 ELSE INSERT INTO [dbo].[Pairs] ([Code], [Text]) VALUES (@4, @5)", pairSql);
             Assert.Throws<ArgumentException>(() => new Table(typeof(string)));
+
+            parameters.Clear();
+            Assert.Contains("INSERT INTO dbo.[Links] ([A], [B])", ActiveTableBase<Link>.TableAccess.BuildSaveSql(new Link { A = 1, B = 2 }, parameters));
         }
 
         [Fact]
@@ -133,10 +148,13 @@ namespace SelteRo.Common.Tests
             Assert.Equal("", new NotIn("Id", new int[0]).ToSql(eSqlContext.Tsql));
             Assert.Equal("[Title] LIKE N'%50[%]%'", new Like("Title", "50%").ToSql(eSqlContext.Tsql));
             Assert.Equal("(N IS NULL OR CAST(N AS VARCHAR) = '')", new IsNullOrEmpty("N").ToSql(eSqlContext.OdbcSql));
+            Assert.Equal("([N] IS NULL OR CAST([N] AS NVARCHAR(MAX)) = '')", new IsNullOrEmpty("N").ToSql(eSqlContext.Tsql));
 
             var parameters = new List<object>();
             Assert.Equal("([A] = @0 AND [Title] LIKE @1)", new And(new Eq("A", "x"), new Like("Title", "y")).ToParametrizedSql(eSqlContext.Tsql, parameters));
             Assert.Equal(new object[] { "x", "%y%" }, parameters);
+            new Like("Title", "O'Hara").ToParametrizedSql(eSqlContext.Tsql, parameters);
+            Assert.Equal("%O'Hara%", parameters.Last());
 
             var table = new DataTable();
             table.Columns.Add("Id", typeof(int));
@@ -167,6 +185,14 @@ namespace SelteRo.Common.Tests
             }, "id");
             Assert.Equal(new object[] { "2" }, list.Filter(new CriteriaEq("Kind", "y")).Select(e => e.Id));
             Assert.Equal(2, list.GetCount());
+
+            var rows = new Actions.ContextList { Properties = { new Actions.ContextFieldDef { Name = "A" } }, Entities = { new Actions.ContextEntity { Fields = { ["A"] = new Actions.ContextField { ValueObj = 1 } } } } };
+            Assert.Equal("A", rows.Filter(new CriteriaEq("A", 1)).Properties.Single().Name);
+
+            var sparse = new GenericEntityList(new List<Dictionary<string, object>> { new Dictionary<string, object> { { "id", "1" }, { "Kind", null } } }, "id");
+            Assert.Null(sparse.Single().Fields["Kind"].ValueObj);
+            var mapping = new GenericEntityList(new List<Dictionary<string, object>> { new Dictionary<string, object> { { "id", "m" }, { "Source", "Kind" }, { "Target", "Type" } } }, "id");
+            Assert.Equal("x", new RemappedEntityList(new Actions.ActionContext(), list, mapping, "Source", "Target", new Dictionary<string, string>()).First().Fields["Type"].ValueObj);
         }
 
         [Fact]
@@ -193,6 +219,10 @@ namespace SelteRo.Common.Tests
             DnnCache.ClearItem(DnnCache.LockerOf("test.a"), "test.a", true, false);
             Assert.Null(service.GetOrCreateDictionaryCache<string, int>("test.dict", () => null));
             Assert.Equal("v2", DnnCache.GetOrCreate("test.a", create));
+
+            var stream = DnnCache.CreateOrUpdateItem<System.IO.MemoryStream>("test.stream", old => new CacheItem<System.IO.MemoryStream> { Item = old ?? new System.IO.MemoryStream() });
+            DnnCache.CreateOrUpdateItem<System.IO.MemoryStream>("test.stream", old => new CacheItem<System.IO.MemoryStream> { Item = old ?? new System.IO.MemoryStream() });
+            Assert.True(stream.CanRead);
         }
 
         [Fact]

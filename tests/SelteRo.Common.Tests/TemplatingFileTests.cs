@@ -92,6 +92,7 @@ namespace SelteRo.Common.Tests
             Assert.Equal("orders/order", XMLUtils.RemoveLastFilter("orders/order/total[@x='1']"));
             Assert.Contains("Xml/orders.xml", XMLUtils.GetXmlFileList(0, "Xml/orders.xml"));
             Assert.Equal("File not found", Assert.Throws<Exception>(() => XMLUtils.GetStreamFromFile(context, "Xml", "none.xml")).Message);
+            Assert.Equal("~/x[@a=1]", XMLUtils.FakeTokenize(context, "~/x[@a=1]"));
         }
 
         [Fact]
@@ -108,6 +109,7 @@ namespace SelteRo.Common.Tests
             Assert.Equal("3", File.ReadAllText(Path.Combine(target, "sub", "c.txt")));
             Assert.Throws<IOException>(() => DirectoryUtils.Copy(source, target, true, false));
             DirectoryUtils.Copy(source, target, true, true);
+            Assert.Throws<IOException>(() => DirectoryUtils.Copy(source, target, true, false, 2, 1));
 
             var deps = new System.Collections.Generic.List<string>();
             DirectoryUtils.FillFileDeps(deps, target);

@@ -60,6 +60,7 @@ namespace SelteRo.Common.Tests
             Assert.Equal("Hi Ann!", context.ApplyAllTokens("Hi [Name]!"));
             Assert.Equal("Hello Ann!", context.ApplyAllTokens("[Greeting_[Name]]!"));
             Assert.Equal("x=guest y=none", context.ApplyAllTokens("x=[Missing='guest'] y=[Empty=none]"));
+            Assert.Equal("{x}", context.ApplyAllTokens("[Empty={x}]"));
             Assert.Equal("[Portal:Unknown] [ leave]", context.ApplyAllTokens("[Portal:Unknown] [ leave]"));
             Assert.Equal("a{b}Ann", context.ApplyAllTokens("a{b}[Name]"));
         }

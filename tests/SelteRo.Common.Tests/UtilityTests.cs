@@ -49,6 +49,8 @@ namespace SelteRo.Common.Tests
         {
             Assert.Equal("a\\b.txt", SecurityUtil.SecureFilePath("../a/..../b.txt".Replace("....", "..")));
             Assert.Equal("", SecurityUtil.SecureFilePath(""));
+            Assert.Equal("a\\", SecurityUtil.SecureFilePath("a/.."));
+            Assert.Equal("Windows\\x", SecurityUtil.SecureFilePath("C:\\Windows\\x"));
         }
 
         [Fact]
@@ -58,6 +60,7 @@ namespace SelteRo.Common.Tests
             Assert.Null(ReflectionUtil.CreateInstance<IDisposable>("System.Text.StringBuilder"));
             Assert.Null(ReflectionUtil.CreateInstance<object>(""));
             Assert.Throws<Exception>(() => ReflectionUtil.CreateInstance<object>("No.Such.Type"));
+            Assert.IsType<UtilityTests>(ReflectionUtil.CreateInstance<UtilityTests>("SelteRo.Common.Tests.UtilityTests"));
             Assert.Equal("IsNullOrEmpty", ReflectionUtil.GetMethod("System.String", "IsNullOrEmpty").Name);
             Assert.True(ReflectionUtil.IsAssemblyPresent("mscorlib"));
         }

@@ -29,6 +29,9 @@ namespace SelteRo.Common.ItemDataSources
                     int.TryParse(roleSetting.Key, out int roleId);
 
                     var role = ServiceLocator<IRoleController, RoleController>.Instance.GetRoleById(portalSettings.PortalId, roleId);
+                    // A role that no longer exists has no users.
+                    if (role == null)
+                        continue;
                     foreach (var user in ServiceLocator<IRoleController, RoleController>.Instance.GetUsersByRole(portalSettings.PortalId, role.RoleName))
                     {
                         if (!user.IsSuperUser)
