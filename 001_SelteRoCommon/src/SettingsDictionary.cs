@@ -575,10 +575,7 @@ namespace SelteRo.Common
             reader.ReadStartElement();
             while (reader.NodeType != XmlNodeType.EndElement)
             {
-                var key = reader.Name;
-                // WriteXml puts an underscore before a key that starts with a digit.
-                if (key.Length > 1 && key[0] == '_' && char.IsDigit(key[1]))
-                    key = key.Substring(1);
+                var key = KeyOfXmlName(reader.Name);
 
                 // Content without elements is HTML-decoded before the IsExpression test, so encoded
                 // markup is parsed as nested elements. Nested elements keep their encoded text for
@@ -632,13 +629,7 @@ namespace SelteRo.Common
                 if (string.IsNullOrEmpty(key))
                     continue;
 
-                var data = key;
-                // XML element names cannot start with a digit, so such keys get a leading
-                // underscore.
-                if (char.IsDigit(data[0]))
-                    data = "_" + data;
-
-                writer.WriteStartElement(data);
+                writer.WriteStartElement(XmlName(key));
                 if (base[key] is Dictionary<string, object>)
                 {
                     var values = new SettingsDictionary((Dictionary<string, object>)base[key]);
@@ -666,9 +657,7 @@ namespace SelteRo.Common
             var settingsDict = new SettingsDictionary();
             foreach (var option in root.Elements())
             {
-                // ToXmlStr puts an underscore before a key that starts with a digit.
-                var key = option.Name.LocalName;
-                settingsDict.Add(key.Length > 1 && key[0] == '_' && char.IsDigit(key[1]) ? key.Substring(1) : key, option.Value);
+                settingsDict.Add(KeyOfXmlName(option.Name.LocalName), option.Value);
             }
             return settingsDict;
         }
@@ -684,9 +673,18 @@ namespace SelteRo.Common
 
         public string ToXmlStr(string rootNodeName)
         {
-            // XML element names cannot start with a digit, so such keys get a leading underscore.
-            return new XElement(rootNodeName, this.Select(keyValue => new XElement(char.IsDigit(keyValue.Key[0]) ? "_" + keyValue.Key : keyValue.Key, keyValue.Value))).ToString();
+            return new XElement(rootNodeName, this.Select(keyValue => new XElement(XmlName(keyValue.Key), keyValue.Value))).ToString();
         }
+
+        /// <summary>
+        /// XML element names cannot start with a digit, so such keys get a leading underscore.
+        /// </summary>
+        private static string XmlName(string key) => char.IsDigit(key[0]) ? "_" + key : key;
+
+        /// <summary>
+        /// The key an element name written by <see cref="XmlName"/> stands for.
+        /// </summary>
+        private static string KeyOfXmlName(string name) => name.Length > 1 && name[0] == '_' && char.IsDigit(name[1]) ? name.Substring(1) : name;
 
         /// <summary>
         /// Cancles all actions in the actionlists which has been marked for deletion from the UI so they do not run.
