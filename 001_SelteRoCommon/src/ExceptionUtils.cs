@@ -126,10 +126,10 @@ namespace SelteRo.Common
             {
                 foreach (var fail in onError)
                 {
-                    var rez = fail.Execute(context);
-                    if (rez != null)
+                    var result = fail.Execute(context);
+                    if (result != null)
                     {
-                        return rez;
+                        return result;
                     }
                 }
             }

@@ -121,9 +121,9 @@ namespace SelteRo.Common
 				// every digit of a long number.
 				if (int.TryParse(s, NumberStyles.Integer, CultureInfo.InvariantCulture, out num))
 					return num.ToString(CultureInfo.InvariantCulture);
-				decimal cents;
-				if (decimal.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out cents))
-					return cents.ToString(CultureInfo.InvariantCulture);
+				decimal number;
+				if (decimal.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out number))
+					return number.ToString(CultureInfo.InvariantCulture);
 			}
 
 			return JsonEncode(s, appendDelimiters);
@@ -255,21 +255,21 @@ namespace SelteRo.Common
 		{
 			// Base settings are built first, and the deserialization-only parts go on top. Options
 			// must not be null here, because their members are read directly.
-			var converter = GetJsonSerializerSettings((SerializationOptions)options);
-			converter.Converters = converter.Converters ?? new List<JsonConverter>();
-			converter.Converters.Add(new ObjectConverter() { Options = options });
+			var settings = GetJsonSerializerSettings((SerializationOptions)options);
+			settings.Converters = settings.Converters ?? new List<JsonConverter>();
+			settings.Converters.Add(new ObjectConverter() { Options = options });
 
 			// This must come before the non-public flag below, so that the flag lands on the
 			// resolver that is actually used. That resolver must derive from
 			// DefaultContractResolver or AddNonPublicFlag throws.
 			if (options.ContractResolver != null)
-				converter.ContractResolver = options.ContractResolver;
+				settings.ContractResolver = options.ContractResolver;
 
 			if (options.AddNonPublic)
-				AddNonPublicFlag(converter);
+				AddNonPublicFlag(settings);
 
-			converter.DateParseHandling = options.DateParseHandling;
-			return converter;
+			settings.DateParseHandling = options.DateParseHandling;
+			return settings;
 		}
 
 		private static JsonSerializerSettings GetJsonSerializerSettings(SerializationOptions options = null)

@@ -107,22 +107,22 @@ namespace SelteRo.Common
             try
             {
                 _lockMethodCache.EnterWriteLock();
-                var tt = Type.GetType(typeStr);
-                if (tt == null)
+                var type = Type.GetType(typeStr);
+                if (type == null)
                 {
                     return null;
                 }
 
                 // Throws on overloaded names; the catch turns that, like unknown types or methods,
                 // into null without caching.
-                var ding = tt.GetMethod(method);
-                if (ding == null)
+                var methodInfo = type.GetMethod(method);
+                if (methodInfo == null)
                 {
                     return null;
                 }
 
-                methodCache[method + ":" + typeStr] = ding;
-                return ding;
+                methodCache[method + ":" + typeStr] = methodInfo;
+                return methodInfo;
             }
             catch
             {

@@ -996,10 +996,10 @@ namespace SelteRo.Common
 
             if (options.UpdateExistingValues)
             {
-                var descAssignements = string.Join(",", allowUpdateColumns.Select(c => "T." + c.SafeName + " = S." + c.SafeName));
+                var updateAssignments = string.Join(",", allowUpdateColumns.Select(c => "T." + c.SafeName + " = S." + c.SafeName));
                 sb.Append(@"
                     WHEN MATCHED
-                                THEN UPDATE SET " + descAssignements + @" ");
+                                THEN UPDATE SET " + updateAssignments + @" ");
             }
 
             if (options.InsertNewValues)

@@ -223,13 +223,13 @@ namespace SelteRo.Common.Actions
                     * PortalAliasInfo bound to the browser request url portal.  Instead the 
                     * portal alias needs to be reloaded contrained to the portal id.
                     */
-                var psett = new PortalSettings(args.PortalId);
-                if (psett.PortalAlias == null)
+                var portalSettings = new PortalSettings(args.PortalId);
+                if (portalSettings.PortalAlias == null)
                 {
-                    psett.PortalAlias = PortalControllerEx.GetCurrentPortalAliasInfo(psett.PortalId);
+                    portalSettings.PortalAlias = PortalControllerEx.GetCurrentPortalAliasInfo(portalSettings.PortalId);
                 }
                 // Needs a current HTTP request; HttpContext.Current is null outside one.
-                HttpContext.Current.Items["PortalSettings"] = psett;
+                HttpContext.Current.Items["PortalSettings"] = portalSettings;
             }
         }
 

@@ -451,11 +451,11 @@ namespace SelteRo.Common.Actions
                     // Credentials class has it's own parsing strategy, so we will get the value from the parameter definition.
 
                     var parameterDict = parameters.GetValue<Dictionary<string, object>>(parameterName, null);
-                    var creds = ServiceResolver.Invoke().Resolve<IActionCredentialsFactory>(false);
+                    var credentialsFactory = ServiceResolver.Invoke().Resolve<IActionCredentialsFactory>(false);
                     // A missing credentials dictionary gives null, not an empty ActionCredentials,
                     // even though the factory was already resolved.
                     if (parameterDict == null) return null;
-                    return creds.LoadFromDictionary(context, parameterDict);
+                    return credentialsFactory.LoadFromDictionary(context, parameterDict);
                 }
                 if (parameterDef.Type.Equals("List", StringComparison.OrdinalIgnoreCase))
                 {
@@ -738,10 +738,10 @@ namespace SelteRo.Common.Actions
                 {
                     //old Code, will still work, but these are later deleted 
 
-                    if (actions[i] is IActionInfoBase action1)
+                    if (actions[i] is IActionInfoBase actionInfo)
                     {
                         //set deleted actions to null
-                        if (action1.IsDeleted)
+                        if (actionInfo.IsDeleted)
                             actions[i] = null;
 
                         continue;

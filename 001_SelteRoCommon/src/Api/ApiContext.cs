@@ -343,9 +343,9 @@ namespace SelteRo.Common.Api
                     exRef = exRef.InnerException;
                 }
 
-                if (exRef is SqlException sqlExx)
+                if (exRef is SqlException sqlException)
                 {
-                    var msg = BeautifySqlErrorMessage(sqlExx);
+                    var msg = BeautifySqlErrorMessage(sqlException);
                     if (exRef != null && msg != "")
                     {
                         httpContext.Response.Write($"{{ \"error\": {JsonUtil.Serialize(msg)} }}");
@@ -564,8 +564,8 @@ namespace SelteRo.Common.Api
                 case eResponseType.Xml:
                     var xmlSerializer = new XmlSerializer(result.GetType());
                     StringBuilder str = new StringBuilder();
-                    XmlWriter xtw = XmlWriter.Create(str);
-                    xmlSerializer.Serialize(xtw, result);
+                    XmlWriter xmlWriter = XmlWriter.Create(str);
+                    xmlSerializer.Serialize(xmlWriter, result);
                     httpContext.Response.Write(str.ToString());
                     return;
             }

@@ -127,13 +127,13 @@ namespace SelteRo.Common.CredentialStore
             if(isExpression && !string.IsNullOrWhiteSpace(entry))
             {
                 var processedEntry = (context?.ApplyAllTokens(entry) ?? entry);
-                if(!Guid.TryParse(processedEntry, out var tmp))
+                if(!Guid.TryParse(processedEntry, out _))
                     throw new Exception("Invalid credential entry id expression. If tokenization is required, it is not supported in this situation.");
 
-                var ce = CredentialEntry.GetOneByProperty(null, new Eq("Id", processedEntry));
+                var credentialEntry = CredentialEntry.GetOneByProperty(null, new Eq("Id", processedEntry));
                 // An unknown id leaves entry and group null, so the check below returns null.
-                entry = ce?.Id.ToString();
-                group = ce?.GroupId.ToString();
+                entry = credentialEntry?.Id.ToString();
+                group = credentialEntry?.GroupId.ToString();
                 entireGroup = false;
             }
 
@@ -146,7 +146,7 @@ namespace SelteRo.Common.CredentialStore
 
 
 
-            var ac = new ActionCredentials()
+            var credentials = new ActionCredentials()
             {
                 Type = type,
                 PortalId = portalId,
@@ -157,10 +157,10 @@ namespace SelteRo.Common.CredentialStore
 
             // An entire group may have no entries and is still returned; a single-entry selection
             // needs a match.
-            if (ac.TypeEntry == null || ac.GroupEntry == null || ac.Entries == null || !ac.EntireGroup && !ac.Entries.Any())
+            if (credentials.TypeEntry == null || credentials.GroupEntry == null || credentials.Entries == null || !credentials.EntireGroup && !credentials.Entries.Any())
                 return null;
 
-            return ac;
+            return credentials;
         }
     }
 }

@@ -322,13 +322,13 @@ namespace SelteRo.Common.CredentialStore {
             if (Group.GetOneByProperty(null, new Eq("TypeId", type.Id), new Or(new IsNull("PortalId"), new Eq("PortalId", portalId)), new Eq("Name", groupName)) != null) {
                 throw new Exception("A group of the provided credential type, with the same name, exists in the provided portal or in the global scope (no portal).");
             }
-            var toRet = new Group() {
+            var group = new Group() {
                 Name = groupName,
                 TypeId = type.Id,
                 PortalId = portalId
             };
-            toRet.Save();
-            return toRet;
+            group.Save();
+            return group;
         }
     }
 

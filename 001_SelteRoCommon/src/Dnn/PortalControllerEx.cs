@@ -154,16 +154,16 @@ namespace SelteRo.Common.Dnn
                 // alias.
                 var aliasLookup = new Dictionary<string, PortalAliasInfo>(StringComparer.OrdinalIgnoreCase);
 
-                foreach (IPortalAliasInfo aliasval in PortalAliasController.Instance.GetPortalAliases().Values)
+                foreach (IPortalAliasInfo alias in PortalAliasController.Instance.GetPortalAliases().Values)
                 {
-                    var portalAlias = aliasval as PortalAliasInfo;
+                    var portalAlias = alias as PortalAliasInfo;
                     // Trailing slashes are trimmed so lookups built from host plus path match with
                     // or without one.
-                    aliasLookup[aliasval.HttpAlias.TrimEnd('/')] = portalAlias;
+                    aliasLookup[alias.HttpAlias.TrimEnd('/')] = portalAlias;
 
-                    var wwwAlias = aliasval.HttpAlias.StartsWith("www.", StringComparison.OrdinalIgnoreCase) ?
-                                            aliasval.HttpAlias.Substring(4).TrimEnd('/') :
-                                            "www." + aliasval.HttpAlias.TrimEnd('/');
+                    var wwwAlias = alias.HttpAlias.StartsWith("www.", StringComparison.OrdinalIgnoreCase) ?
+                                            alias.HttpAlias.Substring(4).TrimEnd('/') :
+                                            "www." + alias.HttpAlias.TrimEnd('/');
                     // The www or non-www twin is only added when no real alias already claims that
                     // key, so a configured alias always wins over a derived one.
                     if (!aliasLookup.ContainsKey(wwwAlias))

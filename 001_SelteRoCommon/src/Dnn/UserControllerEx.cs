@@ -69,18 +69,18 @@ namespace SelteRo.Common.Dnn
                 return UserController.GetUserById(portalId, userid);
             }
 
-            int ret = -1;
+            int totalRecords = -1;
             ArrayList users;
             if (userToken.IndexOf('@') != -1)
             {
-                users = UserController.GetUsersByEmail(portalId, userToken, 0, 1, ref ret);
+                users = UserController.GetUsersByEmail(portalId, userToken, 0, 1, ref totalRecords);
                 if (users != null && users.Count > 0)
                 {
                     return users[0] as UserInfo;
                 }
             }
 
-            users = UserController.GetUsersByUserName(portalId, userToken, 0, 1, ref ret);
+            users = UserController.GetUsersByUserName(portalId, userToken, 0, 1, ref totalRecords);
             if (users != null && users.Count > 0)
             {
                 return users[0] as UserInfo;
@@ -299,8 +299,8 @@ namespace SelteRo.Common.Dnn
 
         private static bool UserWasCreated(UserCreateStatus createStatus, UserInfo user)
         {
-            var ret = 0;
-            return createStatus == UserCreateStatus.Success || (createStatus == UserCreateStatus.UnexpectedError && UserController.GetUsersByUserName(-1, user.Username, 0, 1, ref ret).Count > 0);
+            var totalRecords = 0;
+            return createStatus == UserCreateStatus.Success || (createStatus == UserCreateStatus.UnexpectedError && UserController.GetUsersByUserName(-1, user.Username, 0, 1, ref totalRecords).Count > 0);
         }
 
         private static void AddTheStateToQueryString(string stateValue)

@@ -77,16 +77,16 @@ namespace SelteRo.Common.Entities
                 foreach (var mapping in _Mapping)
                 {
                     var sourceProp = ((mapping.Fields[MappingEntitySourcePropertyName].ValueObj))?.ToString();
-                    var tgtProp = ((mapping.Fields[MappingEntityTargetPropertyName].ValueObj))?.ToString();
+                    var targetProp = ((mapping.Fields[MappingEntityTargetPropertyName].ValueObj))?.ToString();
 
                     // Mapping entries whose source field the entity lacks are skipped. When two
                     // entries share a target, the later one wins.
                     if (entity.Fields.ContainsKey(sourceProp))
                     {
-                        newEntity.Fields[tgtProp] = new ContextField()
+                        newEntity.Fields[targetProp] = new ContextField()
                         {
-                            Id = tgtProp,
-                            Name = tgtProp,
+                            Id = targetProp,
+                            Name = targetProp,
                             ValueObj = entity.Fields[sourceProp].ValueObj
                         };
                     }

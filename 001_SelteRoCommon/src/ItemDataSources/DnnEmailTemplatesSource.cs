@@ -34,17 +34,17 @@ namespace SelteRo.Common.ItemDataSources
                     .Select(el => el.Attribute("name").Value).
                     ToList();
 
-                foreach (var temp in templateList)
+                foreach (var templateKey in templateList)
                 {
-                    var subject = Localization.GetString(temp, Localization.GlobalResourceFile);
-                    var body = Localization.GetString(temp.Replace("_SUBJECT", "_BODY"), Localization.GlobalResourceFile);
+                    var subject = Localization.GetString(templateKey, Localization.GlobalResourceFile);
+                    var body = Localization.GetString(templateKey.Replace("_SUBJECT", "_BODY"), Localization.GlobalResourceFile);
 
                     // Only keys whose subject resolves through localization are offered.
                     if (subject != null)
                     {
                         // Value keeps the raw key. "EMAIL_NEW_USER_SUBJECT.Text" is shown as "New
                         // User".
-                        items.Add(new ListItem { Text = FormatTemplateNice(temp), Value = temp, Path = $"/{temp}" });
+                        items.Add(new ListItem { Text = FormatTemplateNice(templateKey), Value = templateKey, Path = $"/{templateKey}" });
                     }
                 }
             }

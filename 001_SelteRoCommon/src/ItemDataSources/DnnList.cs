@@ -45,9 +45,9 @@ namespace SelteRo.Common.ItemDataSources
         private IEnumerable<ListItem> GetItems(ItemDataSourceDefinition dataSourceDefinition, string searchText)
         {
             var qsListId = HttpContext.Current.Request.Params["ListId"];
-            var allowNoParentString = dataSourceDefinition.Settings.TryGetValue("AllowNoParent", out var anp) ? anp : "";
+            var allowNoParentString = dataSourceDefinition.Settings.TryGetValue("AllowNoParent", out var allowNoParentSetting) ? allowNoParentSetting : "";
             var allowNoParent = allowNoParentString?.ToLowerInvariant() == "true";
-            var parentName = dataSourceDefinition.Settings.TryGetValue("BaseKey", out string p) ? p : "";
+            var parentName = dataSourceDefinition.Settings.TryGetValue("BaseKey", out string baseKey) ? baseKey : "";
 
             // With no ListId, nothing is returned unless AllowNoParent is "true"
             // (case-insensitive). A missing ListName setting always gives an empty result.

@@ -50,7 +50,7 @@ namespace SelteRo.Common.ItemDataSources
 
             IEnumerable<ListItem> data = null;
 
-            var ps = new SettingsDictionary();
+            var tokenizedParameters = new SettingsDictionary();
 
             // Left outer join: a parameter with no matching definition is still kept, with a null
             // Definition handed to the tokenizer factory.
@@ -65,34 +65,34 @@ namespace SelteRo.Common.ItemDataSources
                                 };
             // Lazy, so the tokenizer factory is only resolved when there is at least one
             // parameter.
-            var instance = new Lazy<IParameterTokenizerFactory>(() => ElveZa.Ioc.RootContainer.ServiceResolver.Invoke().Resolve<IParameterTokenizerFactory>(false));
+            var tokenizerFactory = new Lazy<IParameterTokenizerFactory>(() => ElveZa.Ioc.RootContainer.ServiceResolver.Invoke().Resolve<IParameterTokenizerFactory>(false));
             foreach (var p in allParameters)
             {
-                var pt = instance.Value.GetTokenizer(p.Definition);
-                ps.Add(p.Key, pt.Tokenize(context, p.Value));
+                var tokenizer = tokenizerFactory.Value.GetTokenizer(p.Definition);
+                tokenizedParameters.Add(p.Key, tokenizer.Tokenize(context, p.Value));
             }
 
             if (DataSourceSearchable != null && !searchText.IsNullOrEmpty())
             {
-                data = DataSourceSearchable.GetData(appInfo, context, this, ps, containerParameters, searchText);
+                data = DataSourceSearchable.GetData(appInfo, context, this, tokenizedParameters, containerParameters, searchText);
             }
             else if (DataSourceWithHierarchy != null && !initiallySelected.IsNullOrEmpty())
             {
                 // The initially selected value is checked before parentPath, so a request that
                 // sends both gets the selection path, not the children.
-                data = DataSourceWithHierarchy.GetInitiallySelected(appInfo, context, this, ps, containerParameters, initiallySelected);
+                data = DataSourceWithHierarchy.GetInitiallySelected(appInfo, context, this, tokenizedParameters, containerParameters, initiallySelected);
             }
             else if (DataSourceWithHierarchy != null && !parentPath.IsNullOrEmpty())
             {
-                data = DataSourceWithHierarchy.GetDescendents(appInfo, context, this, ps, containerParameters, parentPath, parentId);
+                data = DataSourceWithHierarchy.GetDescendents(appInfo, context, this, tokenizedParameters, containerParameters, parentPath, parentId);
             }
             else if (DataSourceWithContext != null)
             {
-                data = DataSourceWithContext.GetData(appInfo, context, this, ps, containerParameters);
+                data = DataSourceWithContext.GetData(appInfo, context, this, tokenizedParameters, containerParameters);
             }
             else if (DataSource != null)
             {
-                data = DataSource.GetData(appInfo, context.Portal, this, ps);
+                data = DataSource.GetData(appInfo, context.Portal, this, tokenizedParameters);
             }
             else
             {

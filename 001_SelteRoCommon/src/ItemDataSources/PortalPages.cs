@@ -166,7 +166,7 @@ namespace SelteRo.Common.ItemDataSources
 		/// children. Each level adds "...." to the name prefix, so a grandchild is shown as
 		/// "........Name".
 		/// </summary>
-		private void PopulatePages(List<ListItem> items, List<TabInfo> tabs, string ident, bool includeChildren, string parentPath, string searchText, bool returnPath)
+		private void PopulatePages(List<ListItem> items, List<TabInfo> tabs, string indent, bool includeChildren, string parentPath, string searchText, bool returnPath)
 		{
 			// Taken from the first tab, so an empty list gives -1 here.
 			var contextPortalId = tabs.FirstOrDefault()?.PortalID ?? -1;
@@ -176,11 +176,11 @@ namespace SelteRo.Common.ItemDataSources
 			if (!parentPath.IsNullOrEmpty())
 			{
 				var allTabs = TabController.GetTabsBySortOrder(contextPortalId);
-				var ci = allTabs.FirstOrDefault(x => x.FullUrl == parentPath);
+				var parentTab = allTabs.FirstOrDefault(x => x.FullUrl == parentPath);
 				includeChildren = false;
-				if (ci != null)
+				if (parentTab != null)
 				{
-					tabs = ServiceLocator<ITabController, TabController>.Instance.GetTabsByPortal(ci.PortalID).WithParentId(ci.TabID);
+					tabs = ServiceLocator<ITabController, TabController>.Instance.GetTabsByPortal(parentTab.PortalID).WithParentId(parentTab.TabID);
 				}
 			}
 
@@ -189,7 +189,7 @@ namespace SelteRo.Common.ItemDataSources
 			{
 				var item = new ListItem()
 				{
-					Text = ident + tab.TabName,
+					Text = indent + tab.TabName,
 					Value = tab.TabID,
 					Path = GetPath(tab, returnPath),
 					ParentPath = GetParentPath(tab),
@@ -221,7 +221,7 @@ namespace SelteRo.Common.ItemDataSources
 				{
 					// With no search text, children go into the same flat list under their parent.
 					// With a search they nest in item.Children so the tree can be cut down later.
-					PopulatePages(searchText.IsNullOrEmpty() ? items : item.Children, ServiceLocator<ITabController, TabController>.Instance.GetTabsByPortal(tab.PortalID).WithParentId(tab.TabID), ident + "....", includeChildren, parentPath, searchText, returnPath);
+					PopulatePages(searchText.IsNullOrEmpty() ? items : item.Children, ServiceLocator<ITabController, TabController>.Instance.GetTabsByPortal(tab.PortalID).WithParentId(tab.TabID), indent + "....", includeChildren, parentPath, searchText, returnPath);
 
 					if (item.Children.Count > 0)
 					{
@@ -236,8 +236,8 @@ namespace SelteRo.Common.ItemDataSources
 			try
 			{
 				var url = tab.DisableLink ? "" : new Uri(tab.FullUrl + "/../").ToString();
-				var ppp = new Uri(tab.FullUrl + "/../../").ToString();
-				var wrongParent = (ppp == url);
+				var grandParentUrl = new Uri(tab.FullUrl + "/../../").ToString();
+				var wrongParent = (grandParentUrl == url);
 				return (url == tab.FullUrl || wrongParent) ? "" : url.Trim('/');
 			}
 			catch

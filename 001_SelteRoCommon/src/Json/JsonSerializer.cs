@@ -89,15 +89,15 @@ namespace SelteRo.Common.Json
 
                 foreach (var key in dict.Keys)
                 {
-                    var k2 = key.ToString();
+                    var keyName = key.ToString();
                     // Null or empty keys are dropped silently.
-                    if (string.IsNullOrEmpty(k2))
+                    if (string.IsNullOrEmpty(keyName))
                         continue;
                     
                     if (lower)
-                        k2 = k2[0].ToString().ToLowerInvariant() + k2.Substring(1);
+                        keyName = keyName[0].ToString().ToLowerInvariant() + keyName.Substring(1);
 
-                    sb.AppendFormat("{0}:{1},", JsonUtil.Serialize(k2), SerializeObject(dict[key], targetName, attrs, serializationContext));
+                    sb.AppendFormat("{0}:{1},", JsonUtil.Serialize(keyName), SerializeObject(dict[key], targetName, attrs, serializationContext));
                 }
                 if (sb[sb.Length - 1] == ',')
                     sb.Remove(sb.Length - 1, 1);

@@ -34,12 +34,12 @@ namespace SelteRo.Common.Templating
         public void Render(Control container, string uniqueId, object model,
             SettingsDictionary templateParameters = null)
         {
-            var tv = Views[0];
+            var view = Views[0];
             // Engine-wide scripts are registered before the view's own includes, so view scripts
             // can rely on them being on the page.
-            tv.RenderEngineImpl.RegisterIncludes(AppInfo, container.Page);
-            tv.RegisterIncludes(container.Page);
-            tv.RenderEngineImpl.Render(AppInfo, container, uniqueId, model, this, tv, templateParameters);
+            view.RenderEngineImpl.RegisterIncludes(AppInfo, container.Page);
+            view.RegisterIncludes(container.Page);
+            view.RenderEngineImpl.Render(AppInfo, container, uniqueId, model, this, view, templateParameters);
         }
 
         public static TemplateDefinition Load(AppInfo appInfo, string relativePath)
@@ -54,25 +54,25 @@ namespace SelteRo.Common.Templating
 
             // FolderPath, Url and AppInfo are set after deserialisation, overriding anything the
             // config file holds for them.
-            var td = JsonUtil.Deserialize<TemplateDefinition>(File.ReadAllText(file));
-            td.AppInfo = appInfo;
-            td.FolderPath = path;
+            var definition = JsonUtil.Deserialize<TemplateDefinition>(File.ReadAllText(file));
+            definition.AppInfo = appInfo;
+            definition.FolderPath = path;
             // The same relative path is turned into forward slashes for the URL, e.g. "a\b" gives
             // BaseUrl/a/b.
-            td.Url = appInfo.BaseUrl + "/" + relativePath.Replace('\\', '/').TrimStart('/');
+            definition.Url = appInfo.BaseUrl + "/" + relativePath.Replace('\\', '/').TrimStart('/');
             // Views need the back references set here before RegisterIncludes or Render can
             // resolve URLs.
-            if (td.Views != null)
-                foreach (var tv in td.Views)
+            if (definition.Views != null)
+                foreach (var view in definition.Views)
                 {
-                    tv.AppInfo = appInfo;
-                    tv.TemplateDefinition = td;
+                    view.AppInfo = appInfo;
+                    view.TemplateDefinition = definition;
                 }
 
             // Without a name in the config, the folder name serves as the template name.
-            if (string.IsNullOrEmpty(td.Name)) td.Name = Path.GetFileName(path);
+            if (string.IsNullOrEmpty(definition.Name)) definition.Name = Path.GetFileName(path);
 
-            return td;
+            return definition;
         }
     }
 }

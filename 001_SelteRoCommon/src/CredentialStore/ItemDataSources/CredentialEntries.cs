@@ -33,8 +33,8 @@ namespace SelteRo.Common.CredentialStore.ItemDataSources
             var groupId = settings?.GetValue<string>("GroupId", "");
             // A missing or non-numeric GroupId becomes -1, so an unknown group gives an empty list
             // instead of an error.
-            var typeExists = this.connectorStoreService.TryGetGroup(groupId.Cast<int>(-1), out var credentialGroup);
-            if (!typeExists)
+            var groupExists = this.connectorStoreService.TryGetGroup(groupId.Cast<int>(-1), out var credentialGroup);
+            if (!groupExists)
                 return Enumerable.Empty<ListItem>();
 
             var connectors = this.connectorStoreService.GetGroupConnectors(credentialGroup.Id, false);

@@ -94,12 +94,12 @@ namespace SelteRo.Common.Orm.TypeSettings
 
         public override void Save()
         {
-            var currentUser = UserController.Instance.GetCurrentUserInfo().UserID;
+            var currentUserId = UserController.Instance.GetCurrentUserInfo().UserID;
             // A request without a logged-in user (UserID -1) is stored as null rather than -1.
-            if (currentUser == -1)
+            if (currentUserId == -1)
                 LastModifiedBy = null;
             else
-                LastModifiedBy = currentUser;
+                LastModifiedBy = currentUserId;
 
             LastModifiedDate = DateTimeOffset.Now;
 

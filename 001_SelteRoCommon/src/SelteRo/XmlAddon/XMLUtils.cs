@@ -129,12 +129,12 @@ namespace SelteRo.XmlAddon
         /// Scans left from the position for an unmatched '[' and right for an unmatched ']'; nested
         /// pairs are skipped by counting. For "a[b=c]" at the '=' it gives start 1, end 5.
         /// </summary>
-        static bool IsInToken(int poz, string content, out int start, out int end)
+        static bool IsInToken(int position, string content, out int start, out int end)
         {
             start = -1;
             end = -1;
             int crtBalance = 0;
-            for (int i = poz; i >= 0; i--)
+            for (int i = position; i >= 0; i--)
             {
                 if (content[i] == ']')
                 {
@@ -154,7 +154,7 @@ namespace SelteRo.XmlAddon
 
             // The balance is carried over from the left scan rather than reset, so the right scan
             // starts from whatever count the left one ended with.
-            for (int i = poz; i < content.Length; i++)
+            for (int i = position; i < content.Length; i++)
             {
                 if (content[i] == '[')
                 {
@@ -448,11 +448,11 @@ namespace SelteRo.XmlAddon
             xmlFilePattern = WildcardToRegex(xmlFilePattern);
             // Only ".xml" files are kept, compared case-insensitively; a file directly in the root
             // gets a leading '/'.
-            var files2 = from file in GetFilesByFolder(portalId, "").Cast<DotNetNuke.Services.FileSystem.FileInfo>()
+            var xmlFiles = from file in GetFilesByFolder(portalId, "").Cast<DotNetNuke.Services.FileSystem.FileInfo>()
                 where file.Extension.ToLower() == "xml" && System.Text.RegularExpressions.Regex.IsMatch(file.FileName, xmlFilePattern)
                 select file.RelativePath == file.FileName ? "/" + file.RelativePath : file.RelativePath;
 
-            return files2;
+            return xmlFiles;
         }
 
         public static IEnumerable<IFileInfo> GetFilesByFolder(int portalId, string folderPath )

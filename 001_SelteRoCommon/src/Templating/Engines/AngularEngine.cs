@@ -17,7 +17,7 @@ namespace SelteRo.Common.Templating.Engines
                 "var seltero = angular.module('seltero', []);");
         }
 
-        public void Render(AppInfo app, Control container, string uniqueId, object model, TemplateDefinition template, TemplateView view, SettingsDictionary paremeters = null)
+        public void Render(AppInfo app, Control container, string uniqueId, object model, TemplateDefinition template, TemplateView view, SettingsDictionary parameters = null)
         {
             var ctl = new HtmlGenericControl("div");
 

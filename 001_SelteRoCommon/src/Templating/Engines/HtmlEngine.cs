@@ -17,12 +17,12 @@ namespace SelteRo.Common.Templating.Engines
             
         }
 
-        public void Render(AppInfo app, Control container, string uniqueId, object model, TemplateDefinition template, TemplateView view, SettingsDictionary paremeters = null)
+        public void Render(AppInfo app, Control container, string uniqueId, object model, TemplateDefinition template, TemplateView view, SettingsDictionary parameters = null)
         {
             var values = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase) { ["UniqueId"] = uniqueId };
             foreach (var property in model?.GetType().GetProperties() ?? Enumerable.Empty<System.Reflection.PropertyInfo>())
                 values[property.Name] = property.GetValue(model);
-            foreach (var parameter in paremeters ?? new SettingsDictionary())
+            foreach (var parameter in parameters ?? new SettingsDictionary())
                 values[parameter.Key] = parameter.Value;
 
             var html = File.ReadAllText(Path.Combine(template.FolderPath, view.TemplateFile));

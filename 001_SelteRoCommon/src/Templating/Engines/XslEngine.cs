@@ -18,7 +18,7 @@ namespace SelteRo.Common.Templating.Engines
         }
 
         public void Render(AppInfo app, Control container, string uniqueId, object model, TemplateDefinition template,
-            TemplateView view, SettingsDictionary paremeters = null)
+            TemplateView view, SettingsDictionary parameters = null)
         {
             var xslFile = Path.Combine(template.FolderPath, view.TemplateFile);
             var args = new XsltArgumentList();

@@ -86,12 +86,12 @@ namespace SelteRo.Common.Orm.ActiveTable.Relations
                         var keyValue = parentTable.PrimaryKey.KeyFields[0].Property.GetValue(entityOfType, null);
                         var propertyName = parentTable.PrimaryKey.KeyFields[0].ColumnName;
 
-                        var del = parentTable.GetType().GetMethod("GetAllByProperty", new[] { typeof(QuerySession), typeof(string), typeof(int?), typeof(IRestriction[]) })
+                        var getAllByProperty = parentTable.GetType().GetMethod("GetAllByProperty", new[] { typeof(QuerySession), typeof(string), typeof(int?), typeof(IRestriction[]) })
                             .MakeGenericMethod(new[] { entityOfType.GetType() });
 
                         // Arguments are session, no order by, a limit of 1, and an equality on the
                         // key column.
-                        var invokeResult = del.Invoke(parentTable, new[]
+                        var invokeResult = getAllByProperty.Invoke(parentTable, new[]
                             {
                                 session, null, (object)1, new IRestriction[] { new Eq(propertyName, keyValue) }
                             })

@@ -131,9 +131,9 @@ namespace SelteRo.Common.Orm.ActiveTable.Relations
                 return;
 
             // foreign keys
-            var fTable = ChildTableProp.GetValue(null, null) as Table;
+            var childTable = ChildTableProp.GetValue(null, null) as Table;
 
-            var del = fTable.GetType().GetMethod("GetAllByProperty", new[] { typeof(QuerySession), typeof(string), typeof(int?), typeof(IRestriction[]) })
+            var getAllByProperty = childTable.GetType().GetMethod("GetAllByProperty", new[] { typeof(QuerySession), typeof(string), typeof(int?), typeof(IRestriction[]) })
                 .MakeGenericMethod(new[] { OfType });
 
             // One IN restriction over all parent keys; Attr.Where is appended as raw SQL.
@@ -141,13 +141,13 @@ namespace SelteRo.Common.Orm.ActiveTable.Relations
             if (!string.IsNullOrEmpty(Attr.Where))
                 restrictions.Add(new Manual(Attr.Where));
 
-            object childResult = del.Invoke(fTable, new object[] { session, Attr.OrderBy, null, restrictions.ToArray() });
+            object childResult = getAllByProperty.Invoke(childTable, new object[] { session, Attr.OrderBy, null, restrictions.ToArray() });
 
-            var inverseMapping = fTable.BelongsToRelations.FirstOrDefault(x => x.Attr.ColumnName == Attr.ForeignKeyColumnName);
+            var inverseMapping = childTable.BelongsToRelations.FirstOrDefault(x => x.Attr.ColumnName == Attr.ForeignKeyColumnName);
 
             // The plain column field is preferred; the BelongsTo relation is used only when no
             // such field exists.
-            var inverseField = fTable.Fields.FirstOrDefault(x => x.ColumnName == Attr.ForeignKeyColumnName);
+            var inverseField = childTable.Fields.FirstOrDefault(x => x.ColumnName == Attr.ForeignKeyColumnName);
             foreach (var childEntity in (IEnumerable)childResult)
             {
                 PKey parentId = this.GetParentId(childEntity, inverseMapping, inverseField);
