@@ -19,8 +19,7 @@ namespace SelteRo.Common
             string json = JsonConvert.SerializeObject(obj);
             // Base64 over UTF-8 JSON keeps the result to ASCII letters, digits, '+', '/' and '=';
             // DeserializeObject reverses these steps in the opposite order.
-            string result = Convert.ToBase64String(Encoding.UTF8.GetBytes(json));
-            return result;
+            return Convert.ToBase64String(Encoding.UTF8.GetBytes(json));
         }
 
         public static T DeserializeObject<T>(string serializationString)
@@ -28,8 +27,7 @@ namespace SelteRo.Common
             // Throws FormatException when the input is not valid Base64, before any JSON is read.
             byte[] serializedData = Convert.FromBase64String(serializationString);
             string json = Encoding.UTF8.GetString(serializedData);
-            T result = JsonConvert.DeserializeObject<T>(json);
-            return result;
+            return JsonConvert.DeserializeObject<T>(json);
         }
 
         public static IEnumerable<string> GetFieldNames(IDictionary<string, string> fields, ContextCollection entities, bool includeAllFields)

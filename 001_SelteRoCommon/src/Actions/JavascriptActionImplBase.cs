@@ -41,11 +41,10 @@ namespace SelteRo.Common.Actions
 
         public virtual IActionResult Execute(ActionContext context)
         {
-            var result = new ExecuteJavascript
+            return new ExecuteJavascript
             {
                 JsCode = ComputeExecutableJsCode(context)
             };
-            return result;
         }
 
         protected string ComputeExecutableJsCode(ActionContext context)

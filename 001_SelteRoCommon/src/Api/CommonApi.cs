@@ -94,9 +94,7 @@ namespace SelteRo.Common.Api
                 {"GroupId", groupId}
             };
 
-            var data = src.GetData(null, null, null, parameters);
-
-            return data;
+            return src.GetData(null, null, null, parameters);
         }
 
         [WebMethod(DefaultResponseType = eResponseType.Json, AccessLevel = eAccessLevel.BasedOnModuleViewPermissions)]
@@ -150,14 +148,12 @@ namespace SelteRo.Common.Api
             }, requestData);
 
 
-            var result = new ConnectorSaveResult
+            return new ConnectorSaveResult
             {
                 entryId = connectorInfo.Id,
                 entryName = connectorInfo.Title,
                 model = connectorInfo.Data.WithShowSecureData(false).WithGroupedCustomData()
             };
-
-            return result;
         }
 
         [WebMethod(DefaultResponseType = eResponseType.Json, AccessLevel = eAccessLevel.AdministratorsOnly)]

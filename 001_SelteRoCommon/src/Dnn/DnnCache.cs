@@ -115,8 +115,7 @@ namespace SelteRo.Common.Dnn
         {
           // If the item was stored with the default OnRemoveCallback, Remove disposes it again.
           // Disposable values must tolerate a second Dispose.
-          var disp = dispose && item is IDisposable;
-          if (disp) ((IDisposable)item).Dispose();
+          if (dispose && item is IDisposable disposable) disposable.Dispose();
 
           Provider.Remove(cacheKey);
         }

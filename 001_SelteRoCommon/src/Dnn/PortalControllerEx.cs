@@ -146,7 +146,7 @@ namespace SelteRo.Common.Dnn
         {
             var cache = RootContainer.ServiceResolver.Invoke().Resolve<ICacheService>(false);
             var cacheKey = "DNN_SelteRo.Common.PortalControllerEx_AliasLookup";
-            var ret = cache.GetOrCreate<Dictionary<string, PortalAliasInfo>>(cacheKey, () =>
+            return cache.GetOrCreate<Dictionary<string, PortalAliasInfo>>(cacheKey, () =>
             {
                 var ct = new CacheItem<Dictionary<string, PortalAliasInfo>>();
 
@@ -175,8 +175,6 @@ namespace SelteRo.Common.Dnn
                 ct.Item = aliasLookup;
                 return ct;
             });
-
-            return ret;
         }
 
         private static PortalAliasInfo GetCurrentPortalAlias(HttpContext context)
@@ -418,9 +416,7 @@ namespace SelteRo.Common.Dnn
             // the original URL's spelling; "alias" is returned as given.
             if (context.Request.QueryString["_aliasid"] != null)
             {
-                var portalAlias =
-                    SanitizePortalAlias(GetOriginalUrl(context), GetCurrentPortalAlias(context)?.HTTPAlias)?.TrimEnd('?');
-                return portalAlias;
+                return SanitizePortalAlias(GetOriginalUrl(context), GetCurrentPortalAlias(context)?.HTTPAlias)?.TrimEnd('?');
             }
             if (context.Request.QueryString["alias"] != null)
             {

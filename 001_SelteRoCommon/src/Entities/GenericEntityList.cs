@@ -54,7 +54,6 @@ namespace SelteRo.Common.Entities
                     throw new Exception("Entry " + IdColumnName + " or 'id' was not found in the entry: " + JsonUtil.SerializeObject(entry, false) + ".");
                 }
 
-                var context = new ActionContext();
                 foreach (var field in entry.Keys)
                 {
                     // Each value is stored as its ToString text; a null value stays null.

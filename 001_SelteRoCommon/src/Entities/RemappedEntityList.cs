@@ -51,7 +51,7 @@ namespace SelteRo.Common.Entities
 
             // The target names become the property list in mapping order, followed by the keys of
             // AdditionalProperties, which must not be null.
-            var propNames = _Mapping.Select(x => (x.Fields[MappingEntityTargetPropertyName].ValueObj)?.ToString());
+            var propNames = _Mapping.Select(x => x.Fields[MappingEntityTargetPropertyName].ValueObj?.ToString());
 
             Properties = new List<ContextFieldDef>();
             foreach (var propName in propNames)
@@ -76,8 +76,8 @@ namespace SelteRo.Common.Entities
 
                 foreach (var mapping in _Mapping)
                 {
-                    var sourceProp = ((mapping.Fields[MappingEntitySourcePropertyName].ValueObj))?.ToString();
-                    var targetProp = ((mapping.Fields[MappingEntityTargetPropertyName].ValueObj))?.ToString();
+                    var sourceProp = mapping.Fields[MappingEntitySourcePropertyName].ValueObj?.ToString();
+                    var targetProp = mapping.Fields[MappingEntityTargetPropertyName].ValueObj?.ToString();
 
                     // Mapping entries whose source field the entity lacks are skipped. When two
                     // entries share a target, the later one wins.

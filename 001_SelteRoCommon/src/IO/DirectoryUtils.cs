@@ -377,7 +377,7 @@ namespace SelteRo.Common.IO
             {
                 // Paths that are already prefixed are left unchanged, so the prefix is never
                 // doubled. A network path takes the prefix's UNC form.
-                return path = path.StartsWith(@"\\") ? @"\\?\UNC\" + path.Substring(2) : @"\\?\" + path;
+                return path.StartsWith(@"\\") ? @"\\?\UNC\" + path.Substring(2) : @"\\?\" + path;
             }
             return path;
         }

@@ -160,11 +160,8 @@ namespace SelteRo.Common.IO
                 if (!matches.Success)
                     return;
 
-                var type = matches.Groups["type"].Value;
-                var subType = matches.Groups["subType"].Value;
-                
-                Type = type;
-                SubType = subType;
+                Type = matches.Groups["type"].Value;
+                SubType = matches.Groups["subType"].Value;
             }
 
             private string SanitizeExtension(string extension)

@@ -266,8 +266,7 @@ namespace SelteRo.Common.ItemDataSources
                     // value is escaped; the key is not.
                     var key = processedParam.Substring(0, processedParam.IndexOf("=")).Trim();
                     var value = processedParam.Substring(processedParam.IndexOf("=") + 1).Trim();
-                    var val = UriParamEscape(value);
-                    yield return new KeyValuePair<string, string>(key, val);
+                    yield return new KeyValuePair<string, string>(key, UriParamEscape(value));
                 }
             }
         }

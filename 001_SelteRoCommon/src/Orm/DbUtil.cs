@@ -57,8 +57,7 @@ namespace SelteRo.Common.Orm
             // The name is everything up to the next space, e.g. "SELECT a FROM dbo.T WHERE x"
             // gives "dbo.T"; with no FROM, an empty string is returned.
             var res = Regex.Match(query, @"FROM\s+([^ ]+)", RegexOptions.IgnoreCase);
-            var ret = res.Groups[1].Value;
-            return ret;
+            return res.Groups[1].Value;
         }
     }
 }

@@ -33,13 +33,12 @@ namespace SelteRo.Common.Config.ParameterTokenizers
 			else if (value is string sValue)
 			{
 				context.Log(eLogLevel.Debug, () => $"Received string value. SupportsExpressions: {definition.Settings.GetValue("SupportsExpressions", false)}");
-				var  keyValue = sValue;
 				// A bare string is wrapped as a literal (non-expression) selection, so no tokens
 				// are applied to it.
 				settings = new SettingsDictionary
 				{
 					["IsExpression"] = false,
-					["Value"] = keyValue
+					["Value"] = sValue
 				};
 			}
 			else if (typeof(IDictionary<string, object>).IsAssignableFrom(value.GetType()))

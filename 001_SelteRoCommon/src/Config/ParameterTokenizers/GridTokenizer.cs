@@ -49,10 +49,8 @@ namespace SelteRo.Common.Config.ParameterTokenizers
 
 			// Each cell is tokenized by its column's rule, so nested grids or select columns get
 			// their own handling.
-			var ret = new ListOfItems(columnDefinitions.Select(row => row.Select(column => new { column.Key, column.Value, Tokenizer = colTokenizers[column.Key] })
+			return new ListOfItems(columnDefinitions.Select(row => row.Select(column => new { column.Key, column.Value, Tokenizer = colTokenizers[column.Key] })
 				.ToDictionary(column => column.Key, column => column.Tokenizer.Tokenize(context, column.Value))));
-
-			return ret;
 		}
 
 		private List<ParameterDefinition> GetColumnDefinitions(IEnumerable<object> columnsDefList)

@@ -81,7 +81,7 @@ namespace SelteRo.Common.Orm.ActiveTable
             // The parameter name is the value's index in the shared list, so it must be read after
             // the Add, e.g. a third value becomes @2.
             // A text value goes in as it is: a parameter needs no quote escaping.
-            sqlParameters.Add("%" + EscapeSpecialCharacters(Val as string ?? Table.EncodeSql(Val, false, eSqlContext.Tsql)) + "%");
+            sqlParameters.Add("%" + EscapeSpecialCharacters(Val) + "%");
             return LikeExpr("[" + Name + "]", string.Format("@{0}", sqlParameters.Count - 1));
         }
 
