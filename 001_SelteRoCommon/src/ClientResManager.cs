@@ -105,12 +105,12 @@ function loadCSS(href) {
 			RegisterJs(page, app, path, path);
 		}
 		public static void RegisterJs(Page page, AppInfo app, string id, string path) {
-			string provider = "DnnBodyProvider";
+			string provider = ClientResManagerProviders.DnnBody;
 			string filename = System.IO.Path.GetFileName(UriUtil.DropQueryString(path));
 			// These files go to the page header provider, and every other script goes to the body
 			// provider.
 			if (filename == "angular.min.js" || filename == "dnnsf.js" || filename == "seamless.child.js") {
-				provider = "DnnPageHeaderProvider";
+				provider = ClientResManagerProviders.DnnPageHeader;
 			}
 			RegisterJs(page, app, id, path, provider);
 		}

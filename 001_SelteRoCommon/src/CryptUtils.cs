@@ -66,7 +66,7 @@ namespace SelteRo.Common
             if (plainText == null) { throw new ArgumentNullException("plainText"); }
             if (passPhrase == null || passPhrase.Length <= 0) { throw new ArgumentNullException("passPhrase"); }
 
-            var key = new PasswordDeriveBytes(passPhrase, null).GetBytes(256 / 8);
+            var key = new PasswordDeriveBytes(passPhrase, null).GetBytes(keysize / 8);
 
             byte[] encrypted;
             using (var rijAlg = new AesCryptoServiceProvider())
@@ -96,7 +96,7 @@ namespace SelteRo.Common
             if (input == null || input.Length <= 0) { throw new ArgumentNullException("input"); }
             if (passPhrase == null || passPhrase.Length <= 0) { throw new ArgumentNullException("passPhrase"); }
 
-            var key = new PasswordDeriveBytes(passPhrase, null).GetBytes(256 / 8);
+            var key = new PasswordDeriveBytes(passPhrase, null).GetBytes(keysize / 8);
             var cipherText = Convert.FromBase64String(input);
             string plaintext = null;
 

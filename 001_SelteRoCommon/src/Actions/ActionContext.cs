@@ -409,9 +409,9 @@ namespace SelteRo.Common.Actions
             {
                 // The prefix match ignores case, but the remainder is compared to SpecialContext
                 // with ordinal case-sensitive string equality.
-                if (token.Name.StartsWith("SpecialContext:", StringComparison.OrdinalIgnoreCase))
+                if (token.Name.StartsWith(SpecialContext.TokenNamespace, StringComparison.OrdinalIgnoreCase))
                 {
-                    return token.Name.Substring("SpecialContext:".Length) == (string)SpecialContext;
+                    return token.Name.Substring(SpecialContext.TokenNamespace.Length) == (string)SpecialContext;
                 }
 
                 return null;
