@@ -743,9 +743,9 @@ namespace SelteRo.Common
 
             command = "ALTER TABLE " + tempName + " ADD PRIMARY KEY(" + string.Join(",", primaryKeys) + ")";
 
-            var dbCommand2 = conn.CreateCommand();
-            dbCommand2.CommandText = command;
-            dbCommand2.ExecuteNonQuery();
+            var primaryKeyCommand = conn.CreateCommand();
+            primaryKeyCommand.CommandText = command;
+            primaryKeyCommand.ExecuteNonQuery();
 
             return GetDataTable(conn, tempName);
         }

@@ -269,7 +269,7 @@ namespace SelteRo.Common.Services
             // With no current request, no settings come from the query string.
             foreach (string key in HttpContext.Current?.Request?.QueryString ?? new NameValueCollection())
             {
-                if (key.StartsWith("_") || ids_queryStringKeysExcludedFromSettings.Contains(key))
+                if (key.StartsWith("_") || queryStringKeysExcludedFromSettings.Contains(key))
                 {
                     continue; // these parameters are processed by respective javascript objects and should not be read
                 }
@@ -313,7 +313,7 @@ namespace SelteRo.Common.Services
             return qsParamValue;
         }
 
-        private static HashSet<string> ids_queryStringKeysExcludedFromSettings = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
+        private static HashSet<string> queryStringKeysExcludedFromSettings = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
         {
             "tabid",
             "mid",

@@ -40,11 +40,11 @@ namespace SelteRo.Common.IO
             if (stream is MemoryStream)
                 return stream as MemoryStream;
 
-            var newms = new MemoryStream();
+            var memoryStream = new MemoryStream();
             // Copies from the current position; the result's position is left at the end, not
             // rewound.
-            stream.CopyTo(newms);
-            return newms;
+            stream.CopyTo(memoryStream);
+            return memoryStream;
         }
     }
 }

@@ -41,11 +41,11 @@ namespace SelteRo.Common.ItemDataSources
             var listItems = new List<ListItem>();
             // The list's own "Items" setting is preferred; the container's "Values" setting is
             // used only when Items is empty.
-            var dsv = query.ListSettings.GetValue<string>("Items", "");
+            var itemsText = query.ListSettings.GetValue<string>("Items", "");
 
-            if (string.IsNullOrEmpty(dsv))
+            if (string.IsNullOrEmpty(itemsText))
             {
-                dsv = query.ContainerSettings.GetValue<string>("Values", "");
+                itemsText = query.ContainerSettings.GetValue<string>("Values", "");
             }
 
             var allowLinkToAttribute = query.ContainerSettings.GetValue<System.Collections.ArrayList>("LinkTo", new System.Collections.ArrayList());
@@ -55,7 +55,7 @@ namespace SelteRo.Common.ItemDataSources
 
             // Tokens are applied before splitting, so a token that expands to several lines
             // produces several items.
-            var lines = query.Tokenizer.ApplyTokens(dsv).Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
+            var lines = query.Tokenizer.ApplyTokens(itemsText).Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
 
             if (!query.Search.IsNullOrEmpty())
             {
@@ -82,21 +82,21 @@ namespace SelteRo.Common.ItemDataSources
         {
             // backwards comp
             var listItems = new List<ListItem>();
-            var dsv = dataSourceParameters.GetValue<string>("Items", "");
+            var itemsText = dataSourceParameters.GetValue<string>("Items", "");
 
-            if (string.IsNullOrEmpty(dsv))
+            if (string.IsNullOrEmpty(itemsText))
             {
-                dsv = containerParameters.GetValue<string>("Values", "");
+                itemsText = containerParameters.GetValue<string>("Values", "");
             }
 
             var allowLinkToAttribute = containerParameters.GetValue<System.Collections.ArrayList>("LinkTo", new System.Collections.ArrayList());
             var sureAllowLinkToAttribute = allowLinkToAttribute.Count > 0 && allowLinkToAttribute[0].ToString() != "";
 
-            var dsvP = context.ApplyAllTokens(dsv);
+            var tokenizedItemsText = context.ApplyAllTokens(itemsText);
 
             // Blank lines are dropped only when fully empty; with "\r\n" line endings each line
             // keeps its trailing '\r'.
-            var lines = dsvP.Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
+            var lines = tokenizedItemsText.Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
 
             if (!searchText.IsNullOrEmpty())
             {

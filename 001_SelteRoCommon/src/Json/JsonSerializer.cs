@@ -108,9 +108,9 @@ namespace SelteRo.Common.Json
             }
 
             sb.Append('[');
-            foreach (object o2 in (IEnumerable) o)
+            foreach (object item in (IEnumerable) o)
             {
-                sb.AppendFormat("{0},", SerializeObject(o2, targetName, attrs, serializationContext));
+                sb.AppendFormat("{0},", SerializeObject(item, targetName, attrs, serializationContext));
             }
 
             if (sb[sb.Length - 1] == ',')

@@ -480,10 +480,10 @@ namespace SelteRo.XmlAddon
         public static bool IsValidFilePath(string xmlFilePattern, int portalId)
         {
             var folder = DirectoryUtils.GetFolderInfo(xmlFilePattern.TrimStart('/'), portalId, out var fileName);
-            bool fileExists = FileManager.Instance.GetFile(folder, fileName) != null;
+            bool existsWithoutLeadingSlash = FileManager.Instance.GetFile(folder, fileName) != null;
             folder = DirectoryUtils.GetFolderInfo(xmlFilePattern, portalId, out fileName);
-            bool fileExists2 = FileManager.Instance.GetFile(folder, fileName) != null;
-            return fileExists || fileExists2;
+            bool existsAsGiven = FileManager.Instance.GetFile(folder, fileName) != null;
+            return existsWithoutLeadingSlash || existsAsGiven;
         }
 
         /// <summary>

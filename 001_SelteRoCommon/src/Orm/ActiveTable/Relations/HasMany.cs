@@ -159,8 +159,8 @@ namespace SelteRo.Common.Orm.ActiveTable.Relations
                 {
                     // A null key value becomes the empty string; later children with the same key
                     // overwrite earlier ones.
-                    var iDictKey = ConvertUtils.ToStringOrDefault(KeyProp.GetValue(childEntity, null), "");
-                    (Property.GetValue(parentEntity, null) as IDictionary)[iDictKey] = childEntity;
+                    var dictionaryKey = ConvertUtils.ToStringOrDefault(KeyProp.GetValue(childEntity, null), "");
+                    (Property.GetValue(parentEntity, null) as IDictionary)[dictionaryKey] = childEntity;
                 }
                 else
                     (Property.GetValue(parentEntity, null) as IList).Add(childEntity);
