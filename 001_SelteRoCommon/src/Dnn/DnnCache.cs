@@ -88,7 +88,7 @@ namespace SelteRo.Common.Dnn
     /// </summary>
     /// <param name="cacheKey"></param>
     /// <param name="dispose">If true, it will call dispose for cached object if it implements IDisposable</param>
-    public static void ClearItem(string cacheKey, bool dispose = true) => ClearItem(_lockers.GetOrAdd(cacheKey, key => new ReaderWriterLockSlim(LockRecursionPolicy.SupportsRecursion)), cacheKey, dispose);
+    public static void ClearItem(string cacheKey, bool dispose = true) => ClearItem(LockerOf(cacheKey), cacheKey, dispose);
     /// <summary>
     /// Clears cache by specific key
     /// </summary>
@@ -157,7 +157,7 @@ namespace SelteRo.Common.Dnn
     /// <param name="getValue">The value in cache or null if not set </param>
     /// <param name="isPersistent">Enables or disabled persistent storage</param>
     /// <returns>The value as cached</returns>
-    public static T CreateOrUpdateItem<T>(string cacheKey, Func<T, CacheItem<T>> getValue, bool isPersistent = false) => CreateOrUpdateItem(_lockers.GetOrAdd(cacheKey, key => new ReaderWriterLockSlim(LockRecursionPolicy.SupportsRecursion)), cacheKey, getValue, isPersistent);
+    public static T CreateOrUpdateItem<T>(string cacheKey, Func<T, CacheItem<T>> getValue, bool isPersistent = false) => CreateOrUpdateItem(LockerOf(cacheKey), cacheKey, getValue, isPersistent);
 
     /// <summary>
     /// Creates or updates an item in cache.
@@ -370,7 +370,7 @@ namespace SelteRo.Common.Dnn
     /// <param name="getValue">Returns the <see cref="CacheItem{T}"/> object that defines the rules of cache</param>
     /// <param name="isPersistent">Enables or disabled persistent storage</param>
     /// <returns>The value as cached</returns>
-    public static T GetOrCreate<T>(string cacheKey, Func<CacheItem<T>> getValue, bool isPersistent = false) => GetOrCreate(_lockers.GetOrAdd(cacheKey, key => new ReaderWriterLockSlim(LockRecursionPolicy.SupportsRecursion)), cacheKey, getValue, isPersistent);
+    public static T GetOrCreate<T>(string cacheKey, Func<CacheItem<T>> getValue, bool isPersistent = false) => GetOrCreate(LockerOf(cacheKey), cacheKey, getValue, isPersistent);
 
     /// <summary>
     /// Get an item from cache. If item doesn't exist, cache function 
